@@ -1,0 +1,42 @@
+using Lumagate.Data.TableStorage;
+
+namespace DorneNo.Common.Entities
+{
+    /// <summary>
+    /// An entity storing the request to approve status for each app in a given pr request.
+    /// The "PartitionKey" is the PurchaseRequestEntity RowKey.
+    /// The "RowKey" is the combination of the PurchaseRequestEntity RowKey and the AppRowKey.
+    /// </summary>
+    public class PurchaseRequestAppStatusEntity : BaseTableEntity
+    {
+        /// <summary>
+        /// Same key scheme as deployment app statuses: partitioned by request, one row per
+        /// request/app pair.
+        /// </summary>
+        public PurchaseRequestAppStatusEntity(string requestRowKey, string appRowKey)
+        {
+            this.RequestRowKey = requestRowKey;
+            this.AppRowKey = appRowKey;
+            this.RowKey = requestRowKey + "_" + appRowKey;
+            this.PartitionKey = requestRowKey;
+        }
+
+        public PurchaseRequestAppStatusEntity() : base() { }
+        public string RequestRowKey { get; set; }
+        public string AppRowKey { get; set; }
+        public string AppStatus { get; set; } = AppStatuses.Pending.ToString();
+
+        public string ApproverId { get; set; }
+        public string ApproverEmail { get; set; }
+        public string ApprovalStatus { get; set; }
+        public string ApprovalComments { get; set; }
+
+        public string DelegatedApproverId { get; set; }
+        public string DelegatedApproverEmail { get; set; }
+        public string DelegatedApprovalStatus { get; set; }
+        public string DelegatedApprovalComments { get; set; }
+        public string DelegatedApprovalNotificationId { get; set; }
+
+        public string AdminApprovalNotificationId { get; set; }
+    }
+}
