@@ -74,7 +74,6 @@ using DorneNo.FE.Client;
 #nullable disable
 #nullable restore
 #line 10 "/home/runner/work/DorneNo/DorneNo/FE/DorneNo.FE.Client/_Imports.razor"
-using DorneNo.FE.Client.MyServices;
 
 #line default
 #line hidden
@@ -95,21 +94,18 @@ using DorneNo.FE.Client.Layout;
 #nullable disable
 #nullable restore
 #line 13 "/home/runner/work/DorneNo/DorneNo/FE/DorneNo.FE.Client/_Imports.razor"
-using DorneNo.FE.Client.Dialogs;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 14 "/home/runner/work/DorneNo/DorneNo/FE/DorneNo.FE.Client/_Imports.razor"
-using DorneNo.FE.Client.Components;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 15 "/home/runner/work/DorneNo/DorneNo/FE/DorneNo.FE.Client/_Imports.razor"
-using DorneNo.FE.Client.Layout.MainLayoutComponents;
 
 #line default
 #line hidden
@@ -123,7 +119,6 @@ using DorneNo.FE.Client.Pages;
 #nullable disable
 #nullable restore
 #line 17 "/home/runner/work/DorneNo/DorneNo/FE/DorneNo.FE.Client/_Imports.razor"
-using DorneNo.FE.Client.NavigationMenuItems;
 
 #line default
 #line hidden
@@ -144,7 +139,6 @@ using Microsoft.AspNetCore.Components.Web.Virtualization;
 #nullable disable
 #nullable restore
 #line 3 "/home/runner/work/DorneNo/DorneNo/FE/DorneNo.FE.Client/_Imports.razor"
-using Microsoft.AspNetCore.Mvc.Filters;
 
 #line default
 #line hidden

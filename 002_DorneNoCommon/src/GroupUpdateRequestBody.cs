@@ -1,4 +1,4 @@
-using Velvovan.StringHelpers;
+using Lumagate.StringHelpers;
 using System.Globalization;
 
 namespace DorneNo.Common

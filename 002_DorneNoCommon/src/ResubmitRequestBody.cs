@@ -6,7 +6,7 @@ namespace DorneNo.Common;
 /// <summary>
 /// Request for resubmit
 /// </summary>
-public class ResubmitRequestBody
+public class ResubmitRequestBody : JsonRequestBody
 {
     /// <summary>
     /// Type of resubmission. If no explicit type is sent, assume it is a Deployment Request

@@ -16,6 +16,8 @@ public static class ServiceExtensions
     public static IServiceCollection AddElronoAzureStorageService(this IServiceCollection services)
     {
         services.AddLogging();
+        // The service builds its SAS-mode table client from the named "tableClient" HttpClient.
+        services.AddHttpClient();
         // Scoped lifetime gives one storage service per scope, such as per request.
         services.AddScoped<IAzureStorageService, AzureStorageService>();
         

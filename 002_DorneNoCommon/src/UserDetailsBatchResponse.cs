@@ -1,4 +1,5 @@
 using Microsoft.Graph.Models;
+using DorneNo.Common.Services;
 
 namespace DorneNo.Common
 {

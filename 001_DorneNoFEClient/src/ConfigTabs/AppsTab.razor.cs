@@ -1,8 +1,6 @@
 using DorneNo.Common;
 using DorneNo.Common.Entities;
-using DorneNo.FE.Client.Helpers;
 using DorneNo.FE.Client.Models;
-using DorneNo.FE.Client.Pages.Index;
 using DorneNo.FE.Shared.Dto;
 
 using Microsoft.AspNetCore.Components.Web;

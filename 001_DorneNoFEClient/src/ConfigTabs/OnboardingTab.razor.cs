@@ -403,5 +403,17 @@ namespace DorneNo.FE.Client.ConfigTabs
                 await JS.InvokeVoidAsync("downloadFileFromStream", fileName, streamRef).ConfigureAwait(false);
             }
         }
+
+        /// <summary>
+        /// Builds the Teams app package from the manifest template and icons and, when asked,
+        /// hands it to the browser to download.
+        /// </summary>
+        private async Task PublishTeamsApp(bool buildPackage, bool downloadPackage)
+        {
+            if (buildPackage && downloadPackage)
+            {
+                await DownloadTeamsAppPackageAsync().ConfigureAwait(false);
+            }
+        }
     }
 }

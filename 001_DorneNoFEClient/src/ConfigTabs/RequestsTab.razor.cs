@@ -1,5 +1,5 @@
 using System.Net.Http.Json;
-using Velvovan.Data.TableStorage;
+using Lumagate.Data.TableStorage;
 using DorneNo.Common;
 using DorneNo.Common.Entities;
 using DorneNo.FE.Client.Pages.Components;

@@ -11,7 +11,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Localization;
 using System.Net.Http.Json;
 using Microsoft.Identity.Web;
-using Velvovan.StringHelpers;
+using Lumagate.StringHelpers;
 using DorneNo.FE.Client.Models;
 
 namespace DorneNo.FE.Client.ConfigTabs;

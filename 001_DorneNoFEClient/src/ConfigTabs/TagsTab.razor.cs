@@ -1,7 +1,6 @@
 using Microsoft.FluentUI.AspNetCore.Components;
 using DorneNo.Common;
 using DorneNo.Common.Entities;
-using DorneNo.FE.Client.Labels;
 using DorneNo.FE.Client.Models;
 using DorneNo.FE.Client.Pages.Components;
 using DorneNo.FE.Shared.Dto;

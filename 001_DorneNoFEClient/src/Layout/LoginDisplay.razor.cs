@@ -11,7 +11,7 @@ namespace DorneNo.FE.Client.Layout
 
         public void BeginLogIn()
         {
-            Navigator?.NavigateToLogout("authentication/login");
+            Navigator?.NavigateToLogin("authentication/login");
         }
 
         protected override async Task OnParametersSetAsync()

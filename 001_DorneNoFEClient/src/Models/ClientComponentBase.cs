@@ -308,7 +308,7 @@ public class ClientComponentBase : ComponentBase
                         {
                             var scopes = new List<string>() { "https://graph.microsoft.com/User.Read", "https://graph.microsoft.com/GroupMember.Read.All" };
                             GraphAuthenticationProvider.Scopes = scopes;
-                            var result = await GraphServiceClient.BatchGetMyDetailsAsync(imageSize: "96x96", adminGroupId: State.Configuration.AdminGroupId).ConfigureAwait(false);
+                            var result = await GraphServiceClient.BatchGetMyDetailsAsync(photoSize: "96x96", adminGroupIdToCheck: State.Configuration.AdminGroupId).ConfigureAwait(false);
                             if (result != null)
                             {
                                 //If user is member of admin group, set as admin.
@@ -576,7 +576,7 @@ public class ClientComponentBase : ComponentBase
                     {
                         var scopes = new List<string>() { "https://graph.microsoft.com/User.Read", "https://graph.microsoft.com/GroupMember.Read.All" };
                         GraphAuthenticationProvider.Scopes = scopes;
-                        var result = await GraphServiceClient.BatchGetMyDetailsAsync(imageSize: "96x96", adminGroupId: State.Configuration.AdminGroupId).ConfigureAwait(false);
+                        var result = await GraphServiceClient.BatchGetMyDetailsAsync(photoSize: "96x96", adminGroupIdToCheck: State.Configuration.AdminGroupId).ConfigureAwait(false);
                         if (result != null && result.GroupIds.Any() && !string.IsNullOrEmpty(State.Configuration.AdminGroupId) && result.GroupIds.Contains(State.Configuration.AdminGroupId))
                         {
                             isAdmin = true;

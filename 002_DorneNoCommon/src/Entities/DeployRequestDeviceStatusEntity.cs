@@ -25,6 +25,6 @@ namespace DorneNo.Common.Entities
         public DeployRequestDeviceStatusEntity() : base() { }
         public string RequestRowKey { get; set; }
         public string DeviceRowKey { get; set; }
-        public string DeviceStatus { get; set; } = DeviceStatuses.DeviceDeploymentPending.ToString();
+        public string DeviceStatus { get; set; } = StringConstants.DEVICE_STATUS_DEPLOYMENT_PENDING;
     }
 }

@@ -29,7 +29,7 @@ namespace DorneNo.Common.Entities
         public DateTimeOffset? EndDateTime { get; set; }
         public string Action { get; set; }
         public string BillingCode { get; set; }
-        public string Status { get; set; } = DeploymentRequestStatuses.DeploymentSubmitted.ToString();
+        public string Status { get; set; } = StringConstants.DEPLOYMENT_STATUS_SUBMITTED;
         public string RequestorId { get; set; }
         public string ContactEmailAddress { get; set; }
         public string LocationRowKey { get; set; }

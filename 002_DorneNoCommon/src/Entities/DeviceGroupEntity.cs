@@ -32,8 +32,8 @@ namespace DorneNo.Common.Entities
         /// <summary>
         /// Grade | Room
         /// </summary>
-        public string GroupType { get; set; } = DeviceGroupTypes.Grade.ToString();
-        public string OwnerType { get; set; } = DeviceGroupOwnerTypes.Location.ToString();
+        public string GroupType { get; set; } = DeviceGroupType.Grade;
+        public string OwnerType { get; set; } = DeviceGroupOwnerType.Location;
         public string OwnerRowKey { get; set; }
     }
 }

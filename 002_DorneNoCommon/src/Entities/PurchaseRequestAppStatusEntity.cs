@@ -24,7 +24,7 @@ namespace DorneNo.Common.Entities
         public PurchaseRequestAppStatusEntity() : base() { }
         public string RequestRowKey { get; set; }
         public string AppRowKey { get; set; }
-        public string AppStatus { get; set; } = AppStatuses.Pending.ToString();
+        public string AppStatus { get; set; } = StringConstants.APP_STATUS_RESULT_PENDING;
 
         public string ApproverId { get; set; }
         public string ApproverEmail { get; set; }

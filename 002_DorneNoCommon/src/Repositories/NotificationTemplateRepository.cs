@@ -1,4 +1,3 @@
-using Lumagate.Core.Interfaces;
 using Lumagate.Data.TableStorage.Interfaces;
 using Lumagate.Data.TableStorage.Repository;
 using DorneNo.Common.Entities;

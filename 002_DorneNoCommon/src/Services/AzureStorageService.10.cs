@@ -1,10 +1,9 @@
 using Azure;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using DorneNo.Common.Constants;
 using DorneNo.Common.Entities;
 using Microsoft.Extensions.Configuration;
-using Velvovan.Internal.Activation;
+using Lumagate.Internal.Activation;
 using System.Net.Http;
 using Microsoft.Kiota.Abstractions.Authentication;
 using Azure.Data.Tables;

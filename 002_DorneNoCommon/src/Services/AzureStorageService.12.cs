@@ -373,6 +373,7 @@ namespace DorneNo.Common.Services
 				// Local tables were dropped, so the next call must initialize again and recreate
 				// whatever setup the service needs.
 				IsInitialized = false;
+				isSuccess = true;
 			}
 			catch (Azure.RequestFailedException ex)
 			{

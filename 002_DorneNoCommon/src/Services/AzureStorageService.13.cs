@@ -163,6 +163,7 @@ public partial class AzureStorageService : IAzureStorageService
                 }
 
             }
+            isSuccess = true;
 
         }
         catch (RequestFailedException ex)
@@ -270,6 +271,7 @@ public partial class AzureStorageService : IAzureStorageService
             ConfigurationEntity config = await GetConfigurationAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
             config.AppAuthGrantedDate = null;
             await SaveConfigurationAsync(config, cancellationToken).ConfigureAwait(false);
+            isSuccess = true;
         }
         catch (RequestFailedException ex)
         {

@@ -8,9 +8,8 @@ namespace DorneNo.Common.Services
     using Azure.Storage.Queues;
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.Logging;
-    using DorneNo.Common.Services.Interfaces;
 
-    /// <seealso cref="DorneNo.Common.Services.Interfaces.IAzureStorageService" />
+    /// <seealso cref="DorneNo.Common.Services.IAzureStorageService" />
     public partial class AzureStorageService : IAzureStorageService
     {
         #region LIFECYCLE
@@ -29,7 +28,7 @@ namespace DorneNo.Common.Services
                 // Connection strings without an endpoint suffix get the public cloud suffix
                 // appended, for example "AccountName=a;AccountKey=k;" becomes
                 // "AccountName=a;AccountKey=k;EndpointSuffix=core.windows.net".
-                if (!connectionStringValue.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase))
+                if (!connectionStringValue.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase) && !connectionStringValue.Contains("UseDevelopmentStorage", StringComparison.OrdinalIgnoreCase))
                 {
                     connectionStringValue = $"{connectionStringValue.TrimEnd(';')};EndpointSuffix=core.windows.net";
                 }
@@ -112,7 +111,7 @@ namespace DorneNo.Common.Services
                             // Unlike the tables, containers use a plain create, so if another
                             // instance creates the same container first the request fails and the
                             // queues section still runs.
-                            await blobServiceClient.CreateBlobContainerAsync(name: BACKUP_BLOB_CONTAINER_NAME, cancellationToken: cancellationToken).ConfigureAwait(false);
+                            await blobServiceClient.CreateBlobContainerAsync(blobContainerName: BACKUP_BLOB_CONTAINER_NAME, cancellationToken: cancellationToken).ConfigureAwait(false);
                         }
 
                         if (!existentContainers.Where(r => r.Name == WEB_PACKAGES_CONTAINER_NAME).Any())
@@ -120,7 +119,7 @@ namespace DorneNo.Common.Services
                             // Web packages get blob-level public read access, so individual blobs
                             // can be downloaded anonymously by URL while the container listing
                             // stays private.
-                            await blobServiceClient.CreateBlobContainerAsync(name: WEB_PACKAGES_CONTAINER_NAME, publicAccessType: Azure.Storage.Blobs.Models.PublicAccessType.Blob, cancellationToken: cancellationToken).ConfigureAwait(false);
+                            await blobServiceClient.CreateBlobContainerAsync(blobContainerName: WEB_PACKAGES_CONTAINER_NAME, publicAccessType: Azure.Storage.Blobs.Models.PublicAccessType.Blob, cancellationToken: cancellationToken).ConfigureAwait(false);
                         }
                     }
                     catch (Azure.RequestFailedException ex)

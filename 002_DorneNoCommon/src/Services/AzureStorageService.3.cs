@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Azure;
 using Azure.Data.Tables;
 
-using Velvovan.Internal.Activation;
+using Lumagate.Internal.Activation;
 
 using Microsoft.Extensions.Logging;
 

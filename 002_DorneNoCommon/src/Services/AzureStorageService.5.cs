@@ -4,7 +4,6 @@ using Lumagate.Data.TableStorage;
 using Lumagate.StringHelpers;
 using Microsoft.Extensions.Logging;
 using DorneNo.Common.Entities;
-using DorneNo.Common.Models.Defaults;
 using System.Linq.Expressions;
 
 namespace DorneNo.Common.Services
@@ -56,7 +55,7 @@ namespace DorneNo.Common.Services
                     Expression<Func<AppTokenLocationAssignmentEntity, bool>> web_filter = (appTagAssignment) => appTagAssignment.PartitionKey == appTokenRowKey && appTagAssignment.RowKey == assignmentRowKey;
                     // All pages are drained so that results beyond the service's per-response
                     // limit are included.
-                    await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).ConfigureAwait(false).AsPages())
+                    await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                     {
                         resultList.AddRange(page.Values);
                     }
@@ -66,7 +65,7 @@ namespace DorneNo.Common.Services
                     // Return all the assignments for the specific token row key.
                     Expression<Func<AppTokenLocationAssignmentEntity, bool>> web_filter = (appTagAssignment) => appTagAssignment.PartitionKey == appTokenRowKey && (appTagAssignment.AppTokenRowKey == appTokenRowKey || appTagAssignment.VppTokenRowKey == appTokenRowKey);
 
-                    await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).ConfigureAwait(false).AsPages())
+                    await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                     {
                         resultList.AddRange(page.Values);
                     }
@@ -97,7 +96,7 @@ namespace DorneNo.Common.Services
 
                         // Return only the specific assignment row requested by the caller.
                         Expression<Func<AppTokenLocationAssignmentEntity, bool>> web_filter = (appTagAssignment) => appTagAssignment.PartitionKey == partitionKey && appTagAssignment.RowKey == assignmentRowKey;
-                        await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).ConfigureAwait(false).AsPages())
+                        await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                         {
                             resultList.AddRange(page.Values);
                         }
@@ -106,7 +105,7 @@ namespace DorneNo.Common.Services
                     {
                         // Return only the assignments that involve the specific location the caller is interested in.
                         Expression<Func<AppTokenLocationAssignmentEntity, bool>> web_filter = (appTagAssignment) => appTagAssignment.LocationRowKey == locationRowKey;
-                        await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).ConfigureAwait(false).AsPages())
+                        await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                         {
                             resultList.AddRange(page.Values);
                         }
@@ -115,7 +114,7 @@ namespace DorneNo.Common.Services
                     {
                         // With no usable key, every row in the table is read. An empty string and
                         // INVALID_ROWKEY both count as "no key".
-                        await foreach (var page in tableClient.QueryAsync<AppTokenLocationAssignmentEntity>(cancellationToken: cancellationToken).ConfigureAwait(false).AsPages())
+                        await foreach (var page in tableClient.QueryAsync<AppTokenLocationAssignmentEntity>(cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                         {
                             resultList.AddRange(page.Values);
                         }

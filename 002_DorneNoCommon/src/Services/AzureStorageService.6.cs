@@ -302,6 +302,9 @@ public partial class AzureStorageService : IAzureStorageService
                         resultList.AddRange(page.Values);
                     }
                 }
+                // The table client reads object-typed properties back as null, so each Value is
+                // taken from its stored row.
+                foreach (var item in resultList) item.Value = (await tableClient.GetEntityAsync<TableEntity>(item.PartitionKey, item.RowKey, cancellationToken: cancellationToken).ConfigureAwait(false)).Value.TryGetValue("Value", out var value) ? value : null;
             }
         }
         catch (RequestFailedException ex)
@@ -353,6 +356,9 @@ public partial class AzureStorageService : IAzureStorageService
                         resultList.AddRange(page.Values);
                     }
                 }
+                // The table client reads object-typed properties back as null, so each Value is
+                // taken from its stored row.
+                foreach (var item in resultList) item.Value = (await tableClient.GetEntityAsync<TableEntity>(item.PartitionKey, item.RowKey, cancellationToken: cancellationToken).ConfigureAwait(false)).Value.TryGetValue("Value", out var value) ? value : null;
             }
         }
         catch (RequestFailedException ex)

@@ -63,7 +63,7 @@ namespace DorneNo.Common.Services
                             .QueryAsync<DeviceEntity>(
                                 device => device.PartitionKey == platform &&
                                           device.ManagedDeviceId == managedDeviceId,
-                                properties: properties,
+                                select: properties,
                                 cancellationToken: cancellationToken)
                             .AsPages()
                             .ConfigureAwait(false))
@@ -82,7 +82,7 @@ namespace DorneNo.Common.Services
                                 .QueryAsync<DeviceEntity>(
                                     device => device.PartitionKey == platform &&
                                               device.RowKey == deviceRowKey,
-                                    properties: properties,
+                                    select: properties,
                                     cancellationToken: cancellationToken)
                                 .AsPages()
                                 .ConfigureAwait(false))
@@ -101,7 +101,7 @@ namespace DorneNo.Common.Services
                                     .QueryAsync<DeviceEntity>(
                                         device => device.PartitionKey == platform &&
                                                   device.LocationRowKey == locationRowKey,
-                                        properties: properties,
+                                        select: properties,
                                         cancellationToken: cancellationToken)
                                     .AsPages()
                                     .ConfigureAwait(false))
@@ -124,7 +124,7 @@ namespace DorneNo.Common.Services
                                         .QueryAsync<DeviceEntity>(
                                             device => device.PartitionKey == platform &&
                                                       device.SerialNumber == serialNumber,
-                                            properties: properties,
+                                            select: properties,
                                             cancellationToken: cancellationToken)
                                         .AsPages()
                                         .ConfigureAwait(false))
@@ -185,7 +185,7 @@ namespace DorneNo.Common.Services
                                             await foreach (Azure.Page<DeviceEntity> page in client
                                                 .QueryAsync<DeviceEntity>(
                                                     queryFilter,
-                                                    properties: properties, 
+                                                    select: properties, 
                                                     cancellationToken: cancellationToken)
                                                 .AsPages()
                                                 .ConfigureAwait(false))
@@ -210,7 +210,7 @@ namespace DorneNo.Common.Services
                                         await foreach (Azure.Page<DeviceEntity> page in client
                                             .QueryAsync<DeviceEntity>(
                                                 odataFilter,
-                                                properties: properties,
+                                                select: properties,
                                                 cancellationToken: cancellationToken)
                                             .AsPages()
                                             .ConfigureAwait(false))
@@ -231,7 +231,7 @@ namespace DorneNo.Common.Services
                                         await foreach (Azure.Page<DeviceEntity> page in client
                                             .QueryAsync<DeviceEntity>(
                                                 device => device.SerialNumber == serialNumber,
-                                                properties: properties,
+                                                select: properties,
                                                 cancellationToken: cancellationToken)
                                             .AsPages()
                                             .ConfigureAwait(false))
@@ -246,7 +246,7 @@ namespace DorneNo.Common.Services
                                             await foreach (Azure.Page<DeviceEntity> page in client
                                                 .QueryAsync<DeviceEntity>(
                                                     device => device.RowKey == deviceRowKey,
-                                                    properties: properties,
+                                                    select: properties,
                                                     cancellationToken: cancellationToken)
                                                 .AsPages()
                                                 .ConfigureAwait(false))
@@ -261,7 +261,7 @@ namespace DorneNo.Common.Services
                                                 await foreach (Azure.Page<DeviceEntity> page in client
                                                     .QueryAsync<DeviceEntity>(
                                                         device => device.LocationRowKey == locationRowKey,
-                                                        properties: properties,
+                                                        select: properties,
                                                         cancellationToken: cancellationToken)
                                                     .AsPages()
                                                     .ConfigureAwait(false))
@@ -278,7 +278,7 @@ namespace DorneNo.Common.Services
                                                         .QueryAsync<DeviceEntity>(
                                                             device =>
                                                                 device.ManagedDeviceId == managedDeviceId,
-                                                            properties: properties,
+                                                            select: properties,
                                                             cancellationToken: cancellationToken)
                                                         .AsPages()
                                                         .ConfigureAwait(false))
@@ -299,7 +299,7 @@ namespace DorneNo.Common.Services
                                                                 .QueryAsync<DeviceEntity>(
                                                                     device =>
                                                                         device.PartitionKey == platform,
-                                                                    properties: properties,
+                                                                    select: properties,
                                                                     cancellationToken: cancellationToken)
                                                                 .AsPages()
                                                                 .ConfigureAwait(false))
@@ -317,7 +317,7 @@ namespace DorneNo.Common.Services
                                                         await foreach (Azure.Page<DeviceEntity> page in client
                                                             .QueryAsync<DeviceEntity>(
                                                                 odataFilter,
-                                                                properties: properties,
+                                                                select: properties,
                                                                 cancellationToken: cancellationToken)
                                                             .AsPages()
                                                             .ConfigureAwait(false))

@@ -94,7 +94,7 @@ public partial class AzureStorageService : IAzureStorageService
     {
         // A null injected logger falls back to one created through the project's own logger
         // extension, so logging calls below can rely on a logger being present.
-        this.logger = logger ?? LoggerExtensions.CreateLogger<AzureStorageService>();
+        this.logger = logger ?? DorneNo.Common.LoggerExtensions.CreateLogger<AzureStorageService>();
         this.configuration = configuration;
         this.httpClientFactory = httpClientFactory;
     }
@@ -150,7 +150,7 @@ public partial class AzureStorageService : IAzureStorageService
         {
             // The match is case-insensitive, so any "EndpointSuffix=" already present, whatever
             // its value or casing, is kept.
-            if (!storageConnectionString.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase))
+            if (!storageConnectionString.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase) && !storageConnectionString.Contains("UseDevelopmentStorage", StringComparison.OrdinalIgnoreCase))
             {
                 // Connection strings without a suffix get the public cloud endpoint. For example,
                 // "AccountName=a;AccountKey=k;" becomes
@@ -173,10 +173,10 @@ public partial class AzureStorageService : IAzureStorageService
 
                     var response = this.tableServiceClient.GetProperties();
 
-                    // Origins is a comma-separated string, so this is a case-insensitive substring
+                    // AllowedOrigins is a comma-separated string, so this is a case-insensitive substring
                     // match. A rule listing several origins, one of them this wildcard, also
                     // counts as present.
-                    if (!response.Value.Cors.Where(c => c.Origins.Contains("https://*.azurewebsites.net", StringComparison.OrdinalIgnoreCase)).Any())
+                    if (!response.Value.Cors.Where(c => c.AllowedOrigins.Contains("https://*.azurewebsites.net", StringComparison.OrdinalIgnoreCase)).Any())
                     {
                         // Max age is 200 seconds. All origins matching the wildcard get every
                         // method, including MERGE and PATCH used by table entity updates, and any
@@ -189,7 +189,7 @@ public partial class AzureStorageService : IAzureStorageService
                     }
                     else
                     {
-                        var corsRule = response.Value.Cors.Where(c => c.Origins.Contains("https://*.azurewebsites.net", StringComparison.OrdinalIgnoreCase)).First();
+                        var corsRule = response.Value.Cors.Where(c => c.AllowedOrigins.Contains("https://*.azurewebsites.net", StringComparison.OrdinalIgnoreCase)).First();
 
                         // A matching rule without PATCH is swapped for the full rule. A rule that
                         // already has PATCH is left as is, even if it differs in other methods,
@@ -293,7 +293,7 @@ public partial class AzureStorageService : IAzureStorageService
 
         if (!string.IsNullOrEmpty(storageConnectionString))
         {
-            if (!storageConnectionString.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase))
+            if (!storageConnectionString.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase) && !storageConnectionString.Contains("UseDevelopmentStorage", StringComparison.OrdinalIgnoreCase))
             {
                 storageConnectionString = $"{storageConnectionString.TrimEnd(';')};EndpointSuffix=core.windows.net";
             }
@@ -307,14 +307,14 @@ public partial class AzureStorageService : IAzureStorageService
 
                     var response = await this.tableServiceClient.GetPropertiesAsync(cancellationToken);
 
-                    if (!response.Value.Cors.Where(c => c.Origins.Contains("https://*.azurewebsites.net", StringComparison.OrdinalIgnoreCase)).Any())
+                    if (!response.Value.Cors.Where(c => c.AllowedOrigins.Contains("https://*.azurewebsites.net", StringComparison.OrdinalIgnoreCase)).Any())
                     {
                         response.Value.Cors.Add(new TableCorsRule("https://*.azurewebsites.net", "DELETE,GET,HEAD,MERGE,POST,PATCH,OPTIONS,PUT", "*", "*", 200));
                         await this.tableServiceClient.SetPropertiesAsync(response, cancellationToken);
                     }
                     else
                     {
-                        var corsRule = response.Value.Cors.Where(c => c.Origins.Contains("https://*.azurewebsites.net", StringComparison.OrdinalIgnoreCase)).First();
+                        var corsRule = response.Value.Cors.Where(c => c.AllowedOrigins.Contains("https://*.azurewebsites.net", StringComparison.OrdinalIgnoreCase)).First();
 
                         if (!corsRule.AllowedMethods.Contains("PATCH", StringComparison.OrdinalIgnoreCase))
                         {
@@ -419,7 +419,7 @@ public partial class AzureStorageService : IAzureStorageService
                         Transport = new HttpClientTransport(client)
                     };
 
-                    if (sasResponse.Value.Contains("/?", StringComparison.OrdinalIgnoreCase))
+                    if (sasResponse.Value.Contains("?", StringComparison.OrdinalIgnoreCase))
                     {
                         // The endpoint is the text before the first '?'.
                         var tableEndpoint = sasResponse.Value.Split("?")?.FirstOrDefault() ?? string.Empty;
@@ -450,7 +450,7 @@ public partial class AzureStorageService : IAzureStorageService
                     }
                     else
                     {
-                        // Without "/?", the whole value is handed to the connection-string
+                        // Without "?", the whole value is handed to the connection-string
                         // constructor. It must then be a valid table connection string, for
                         // example one holding SharedAccessSignature and TableEndpoint.
                         tableServiceClient = new TableServiceClient(sasResponse.Value, tableOptions);
@@ -517,8 +517,8 @@ public partial class AzureStorageService : IAzureStorageService
                         Transport = new HttpClientTransport(httpClient)
                     };
 
-                    // Same "/?" split as in the synchronous version. Keep both parsers identical.
-                    if (sasResponse.Value.Contains("/?", StringComparison.OrdinalIgnoreCase))
+                    // Same "?" split as in the synchronous version. Keep both parsers identical.
+                    if (sasResponse.Value.Contains("?", StringComparison.OrdinalIgnoreCase))
                     {
                         var tableEndpoint = sasResponse.Value.Split("?")?.FirstOrDefault() ?? string.Empty;
                         var tableCredential = sasResponse.Value.Split("?")?.LastOrDefault() ?? string.Empty;

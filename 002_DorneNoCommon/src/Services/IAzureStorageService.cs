@@ -1,9 +1,9 @@
 using Azure.Data.Tables;
 using Azure.Storage.Blobs;
 using Azure.Storage.Queues.Models;
-using Velvovan.Data.TableStorage;
-using Velvovan.Data.TableStorage.Interfaces;
-using Velvovan.StringHelpers;
+using Lumagate.Data.TableStorage;
+using Lumagate.Data.TableStorage.Interfaces;
+using Lumagate.StringHelpers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using DorneNo.Common.Entities;

@@ -7,9 +7,6 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 using DorneNo.Common.Entities;
 using DorneNo.FE.Client.Models;
-using DorneNo.FE.Client.Services;
-using DorneNo.FE.Client.Shared.Diagnostics;
-using DorneNo.FE.Shared.Resources;
 
 using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
 

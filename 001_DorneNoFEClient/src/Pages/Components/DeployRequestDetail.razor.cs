@@ -5,8 +5,8 @@ using DorneNo.Common;
 using DorneNo.Common.Entities;
 using DorneNo.FE.Client.Models;
 using DorneNo.FE.Shared.Dto;
-using Velvovan.Data.TableStorage;
-using Velvovan.StringHelpers;
+using Lumagate.Data.TableStorage;
+using Lumagate.StringHelpers;
 using Microsoft.AspNetCore.Components.WebAssembly.Http;
 
 namespace DorneNo.FE.Client.Pages.Components;
@@ -158,7 +158,7 @@ public partial class DeployRequestDetail : ClientComponentBase
                 var resubmitRequestBody = new ResubmitRequestBody 
                 { 
                     RequestRowKey = SelectedRequest!.RowKey, 
-                    RequestType = ResubmitRequestType.Deployment 
+                    RequestType = ResubmitRequestType.DeploymentRequest 
                 };
 
                 using StringContent stringContent = new(resubmitRequestBody.ToNewtonsoftJson(), System.Text.Encoding.UTF8, "application/json");

@@ -2,7 +2,6 @@ using DorneNo.Common;
 using DorneNo.Common.Entities;
 using DorneNo.FE.Client.Models;
 using Microsoft.AspNetCore.Components;
-using Lumagate.Core;
 using Microsoft.FluentUI.AspNetCore.Components;
 using System.Text.Json;
 using DorneNo.FE.Shared.Dto;
@@ -30,9 +29,9 @@ public partial class DeployRequestListItem : ClientComponentBase
     /// status, including null, shows amber.
     /// </summary>
     Color StatusColor =>
-        RequestItem.Status == DeployRequestLogStatusEnum.DeploymentCompletedWithExceptions.ToString() ? Color.Error :
-        RequestItem.Status == DeployRequestLogStatusEnum.DeploymentCompleted.ToString() ||
-        RequestItem.Status == StatusEnum.Completed.ToString() ? Color.Success :
+        RequestItem.Status == StringConstants.DEPLOYMENT_STATUS_COMPLETED_WITH_EXCEPTIONS ? Color.Error :
+        RequestItem.Status == StringConstants.DEPLOYMENT_STATUS_COMPLETED ||
+        RequestItem.Status == StringConstants.LEGACY_DEPLOYMENT_STATUS_COMPLETED ? Color.Success :
         Color.Warning;
 
     string StatusString => RequestItem.GetLocalizedStatus(CommonSharedResourceLocalizer);

@@ -2,10 +2,10 @@ using System.Linq.Expressions;
 using DorneNo.Common.Entities;
 using DorneNo.FE.Shared.Dto;
 using DorneNo.FE.Client.Models;
-using DorneNo.FE.Client.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.FluentUI.AspNetCore.Components;
+using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
 using DorneNo.Common.Services;
 using Newtonsoft.Json;
 

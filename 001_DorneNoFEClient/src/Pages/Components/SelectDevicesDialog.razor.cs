@@ -1,10 +1,8 @@
-using Velvovan.Core.StringHelpers;
 using Microsoft.AspNetCore.Components;
 using Microsoft.FluentUI.AspNetCore.Components;
 using DorneNo.Common;
 using DorneNo.Common.Entities;
 using DorneNo.FE.Client.Models;
-using DorneNo.FE.Shared.ApplicationState;
 using DorneNo.FE.Shared.Dto;
 
 namespace DorneNo.FE.Client.Pages.Components;

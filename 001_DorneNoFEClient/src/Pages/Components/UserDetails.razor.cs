@@ -43,7 +43,7 @@ public partial class UserDetails : ClientComponentBase
         {
             var scopes = new List<string>() { "https://graph.microsoft.com/User.Read", "https://graph.microsoft.com/GroupMember.Read.All" };
             GraphAuthenticationProvider.Scopes = scopes;
-            var result = await GraphServiceClient.BatchGetMyDetailsAsync(imageSize: "96x96", adminGroupId: State.Configuration?.AdminGroupId);
+            var result = await GraphServiceClient.BatchGetMyDetailsAsync(photoSize: "96x96", adminGroupIdToCheck: State.Configuration?.AdminGroupId);
             if (result != null)
             {
                 UserPhoto = result.UserPhoto;

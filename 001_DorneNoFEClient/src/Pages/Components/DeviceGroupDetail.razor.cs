@@ -37,14 +37,14 @@ public partial class DeviceGroupDetail : ClientComponentBase
         await base.OnInitializedAsync().ConfigureAwait(false);
         if (DeviceGroup != null)
         {
-            if (DeviceGroup.OwnerType == CrossRefValues.OwnerType.Location)
+            if (DeviceGroup.OwnerType == DeviceGroupOwnerType.Location)
             {
                 // The display name comes from the location whose RowKey matches the owner key.
                 // With no match or no location data, it falls back to empty.
                 Details = LocationData?.Locations?.FirstOrDefault(i => DeviceGroup?.OwnerRowKey == i.RowKey)?.DisplayName ?? string.Empty;
 
             }
-            else if (DeviceGroup.OwnerType == CrossRefValues.OwnerType.User)
+            else if (DeviceGroup.OwnerType == DeviceGroupOwnerType.User)
             {
                 var state = await AuthenticationStateTask.ConfigureAwait(false);
 
@@ -71,11 +71,11 @@ public partial class DeviceGroupDetail : ClientComponentBase
         await base.OnParametersSetAsync().ConfigureAwait(false);
         if (DeviceGroup != null)
         {
-            if (DeviceGroup.OwnerType == CrossRefValues.OwnerType.Location)
+            if (DeviceGroup.OwnerType == DeviceGroupOwnerType.Location)
             {
                 Details = LocationData?.Locations?.FirstOrDefault(i => DeviceGroup?.OwnerRowKey == i.RowKey)?.DisplayName ?? string.Empty;
             }
-            else if (DeviceGroup.OwnerType == CrossRefValues.OwnerType.User)
+            else if (DeviceGroup.OwnerType == DeviceGroupOwnerType.User)
             {
                 var state = await AuthenticationStateTask.ConfigureAwait(false);
                 if ((await TokenProvider.RequestAccessToken().ConfigureAwait(false)).TryGetToken(out var token))
