@@ -30,9 +30,10 @@ case "${1:-test}" in
     ;;
   start)
     start_azurite
+    # The stand-in host references the client, so this builds the client too.
     dotnet build stubs/StandIn/StandIn.csproj
     echo "DorneNo is starting: open $URL"
-    exec dotnet run --no-build --project stubs/StandIn -- --urls "$URL"
+    exec dotnet run --no-build --no-launch-profile --project stubs/StandIn -- --urls "$URL" --environment Development
     ;;
   *)
     echo "usage: $0 [test|start]" >&2; exit 2 ;;

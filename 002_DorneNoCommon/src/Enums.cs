@@ -23,7 +23,9 @@ public enum LocationGroupType
     Ios,
     Mac,
     SelfService,
-    FieldTech
+    FieldTech,
+    Card,
+    Store
 }
 
 public enum ResubmitRequestType

@@ -40,13 +40,6 @@ namespace DorneNo.Common
     /// </summary>
     public static partial class GraphExtensions
     {
-        #region Private Properties
-        /// <summary>
-        /// Graph extensions logger.
-        /// </summary>
-        private static readonly ILogger Logger = LoggerExtensions.CreateLogger(nameof(GraphExtensions));
-        #endregion
-
         #region Public Extensions
         /// <summary>
         ///  Create a new role assignment with a members added.

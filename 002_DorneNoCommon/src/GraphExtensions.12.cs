@@ -268,8 +268,15 @@ public static partial class GraphExtensions
                             MembershipRule = locationGroupUpdate.Value.GroupRuleAfterUpdate
                         };
 
+                        // The PATCH body carries only the rule and, where it was set, the role flag
+                        Microsoft.Graph.Models.Group groupPatchBody = new() { MembershipRule = groupPatch.MembershipRule };
+                        if (groupPatch.IsAssignableToRole.HasValue)
+                        {
+                            groupPatchBody.IsAssignableToRole = groupPatch.IsAssignableToRole;
+                        }
+
                         // Create a PATCH request to update this location group membership rule
-                        Microsoft.Kiota.Abstractions.RequestInformation requestPatchInformation = graphServiceClient.Groups[locationGroupUpdate.Value.ObjectIdOrKey].ToPatchRequestInformation(groupPatch);
+                        Microsoft.Kiota.Abstractions.RequestInformation requestPatchInformation = graphServiceClient.Groups[locationGroupUpdate.Value.ObjectIdOrKey].ToPatchRequestInformation(groupPatchBody);
                         // Add to the batch
                         string? requestId = batchRequest.AddBatchRequestStepAsync(requestPatchInformation).Result;
                         // This counts groups queued for a PATCH, not groups that were updated.

@@ -1,6 +1,6 @@
 using System.Net;
 using System.Text.Json;
-using Velvovan.StringHelpers;
+using Lumagate.StringHelpers;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Models.ODataErrors;

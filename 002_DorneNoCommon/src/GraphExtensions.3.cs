@@ -407,5 +407,79 @@ namespace DorneNo.Common
 
             return userDetails;
         }
+
+        /// <summary>
+        /// Reads, in one Graph batch, the user (or the signed-in user when upnOrObjectId is empty),
+        /// the user's photo as a data URL, the admin group id when the user is a member of
+        /// adminGroupIdToCheck, the user's managed devices and the tenant's mobile apps. A step that
+        /// fails leaves its part empty and is recorded in Errors.
+        /// </summary>
+        private static async Task<UserDetailsBatchResponse> GetDetailedUserResultAsync(GraphServiceClient graphServiceClient, string? upnOrObjectId, string photoSize, string? adminGroupIdToCheck, CancellationToken cancellationToken)
+        {
+            var result = new UserDetailsBatchResponse();
+            var errors = new List<ServiceException>();
+            var forMe = string.IsNullOrEmpty(upnOrObjectId);
+            var batchRequestContent = new BatchRequestContentCollection(graphServiceClient);
+
+            var userStepId = await batchRequestContent.AddBatchRequestStepAsync(forMe
+                ? graphServiceClient.Me.ToGetRequestInformation()
+                : graphServiceClient.Users[upnOrObjectId].ToGetRequestInformation()).ConfigureAwait(false);
+            var photoStepId = await batchRequestContent.AddBatchRequestStepAsync(forMe
+                ? graphServiceClient.Me.Photos[photoSize].Content.ToGetRequestInformation()
+                : graphServiceClient.Users[upnOrObjectId].Photos[photoSize].Content.ToGetRequestInformation()).ConfigureAwait(false);
+            var devicesStepId = await batchRequestContent.AddBatchRequestStepAsync(forMe
+                ? graphServiceClient.Me.ManagedDevices.ToGetRequestInformation()
+                : graphServiceClient.Users[upnOrObjectId].ManagedDevices.ToGetRequestInformation()).ConfigureAwait(false);
+            var appsStepId = await batchRequestContent.AddBatchRequestStepAsync(
+                graphServiceClient.DeviceAppManagement.MobileApps.ToGetRequestInformation()).ConfigureAwait(false);
+            string? groupsStepId = null;
+            if (!string.IsNullOrEmpty(adminGroupIdToCheck))
+            {
+                groupsStepId = await batchRequestContent.AddBatchRequestStepAsync(forMe
+                    ? graphServiceClient.Me.CheckMemberGroups.ToPostRequestInformation(new() { GroupIds = [adminGroupIdToCheck] })
+                    : graphServiceClient.Users[upnOrObjectId].CheckMemberGroups.ToPostRequestInformation(new() { GroupIds = [adminGroupIdToCheck] })).ConfigureAwait(false);
+            }
+
+            var batchResponseContent = await graphServiceClient.Batch.PostAsync(batchRequestContent, cancellationToken).ConfigureAwait(false);
+
+            // Each step is read on its own, so one failed step does not lose the others.
+            async Task ReadStepAsync(Func<Task> readStep)
+            {
+                try
+                {
+                    await readStep().ConfigureAwait(false);
+                }
+                catch (ODataError ex)
+                {
+                    errors.Add(new ServiceException(ex.Message, ex));
+                }
+                catch (ServiceException ex)
+                {
+                    errors.Add(ex);
+                }
+            }
+
+            await ReadStepAsync(async () => result.User = await batchResponseContent.GetResponseByIdAsync<User>(userStepId).ConfigureAwait(false)).ConfigureAwait(false);
+            await ReadStepAsync(async () =>
+            {
+                // A batch answers binary content as a base64 string, which becomes the data URL.
+                using var photoResponse = await batchResponseContent.GetResponseByIdAsync(photoStepId).ConfigureAwait(false);
+                var photoContent = photoResponse.Content == null ? string.Empty : await photoResponse.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+                if (!photoResponse.IsSuccessStatusCode)
+                {
+                    throw new ServiceException($"No photo {photoSize} for the user", photoResponse.Headers, (int)photoResponse.StatusCode, photoContent);
+                }
+                result.UserPhoto = $"data:{photoResponse.Content?.Headers.ContentType?.MediaType ?? "image/jpeg"};base64,{photoContent}";
+            }).ConfigureAwait(false);
+            await ReadStepAsync(async () => result.SetManagedDevices((await batchResponseContent.GetResponseByIdAsync<ManagedDeviceCollectionResponse>(devicesStepId).ConfigureAwait(false))?.Value ?? [])).ConfigureAwait(false);
+            await ReadStepAsync(async () => result.SetMobileApps((await batchResponseContent.GetResponseByIdAsync<MobileAppCollectionResponse>(appsStepId).ConfigureAwait(false))?.Value ?? [])).ConfigureAwait(false);
+            if (groupsStepId != null)
+            {
+                await ReadStepAsync(async () => result.SetGroupIds((await batchResponseContent.GetResponseByIdAsync<Microsoft.Graph.Me.CheckMemberGroups.CheckMemberGroupsPostResponse>(groupsStepId).ConfigureAwait(false))?.Value ?? [])).ConfigureAwait(false);
+            }
+
+            result.SetErrors(errors);
+            return result;
+        }
     }
 }

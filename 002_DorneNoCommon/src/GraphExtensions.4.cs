@@ -9,7 +9,6 @@ using System.Text.Json;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 
-using Lumagate.Core.Entities;
 using Lumagate.StringHelpers;
 
 using Microsoft.Extensions.Configuration;
@@ -67,7 +66,6 @@ public static partial class GraphExtensions
 
             if (deviceResultsResponse?.Value != null)
             {
-                aadDevices = deviceResultsResponse.Value.ToList();
                 // The page iterator follows the next links so that every directory device is
                 // loaded before matching starts.
                 var pageIterator = PageIterator<Device, DeviceCollectionResponse>.CreatePageIterator(graphServiceBetaClient, deviceResultsResponse, device =>

@@ -1,4 +1,4 @@
-using Velvovan.StringHelpers;
+using Lumagate.StringHelpers;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Velvovan.StringHelpers;
+using Lumagate.StringHelpers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;

@@ -442,7 +442,7 @@ namespace DorneNo.Common
                 }, cancellationToken: cancellationToken).ConfigureAwait(false);
                 if (enrollmentProfilesResponse?.Value != null)
                 {
-                    PageIterator<DepIOSEnrollmentProfile, EnrollmentProfileCollectionResponse> pageIterator = PageIterator<DepIOSEnrollmentProfile, EnrollmentProfileCollectionResponse>
+                    PageIterator<EnrollmentProfile, EnrollmentProfileCollectionResponse> pageIterator = PageIterator<EnrollmentProfile, EnrollmentProfileCollectionResponse>
                         .CreatePageIterator(graphServiceBetaClient, enrollmentProfilesResponse, (group) =>
                         {
                             // The collection is typed as the EnrollmentProfile base, so items of

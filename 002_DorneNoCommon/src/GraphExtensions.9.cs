@@ -1,4 +1,4 @@
-using Velvovan.StringHelpers;
+using Lumagate.StringHelpers;
 using Microsoft.Graph;
 using Microsoft.Graph.Beta.DeviceAppManagement.VppTokens;
 using Microsoft.Graph.Beta.DeviceManagement.RoleAssignments.Item;
@@ -60,10 +60,6 @@ public static partial class GraphExtensions
 
                 if (appTokensResponse?.Value != null)
                 {
-                    // The first page is copied before iterating, and the callback appends the
-                    // items the iterator reports.
-                    resultList = [.. appTokensResponse.Value];
-
                     PageIterator<VppToken, VppTokenCollectionResponse> pageIterator = PageIterator<VppToken, VppTokenCollectionResponse>.CreatePageIterator(graphServiceBetaClient, appTokensResponse, (appToken) =>
                     {
                         resultList.Add(appToken);
@@ -79,8 +75,6 @@ public static partial class GraphExtensions
 
                 if (appTokensResponse?.Value != null)
                 {
-                    resultList = [.. appTokensResponse.Value];
-
                     PageIterator<VppToken, VppTokenCollectionResponse> pageIterator = PageIterator<VppToken, VppTokenCollectionResponse>.CreatePageIterator(graphServiceBetaClient, appTokensResponse, (group) =>
                     {
                         resultList.Add(group);
@@ -175,7 +169,6 @@ public static partial class GraphExtensions
 
                 if (roleAssignmentsResponse?.Value != null)
                 {
-                    roleAssignments.AddRange(roleAssignmentsResponse.Value);
                     PageIterator<RoleAssignment, RoleAssignmentCollectionResponse> pageIterator =
                         PageIterator<RoleAssignment, RoleAssignmentCollectionResponse>.CreatePageIterator(graphServiceBetaClient,
                             roleAssignmentsResponse,

@@ -6,7 +6,6 @@ using Microsoft.Graph.Models.ODataErrors;
 using Microsoft.Graph.Users.Item;
 using Microsoft.Kiota.Abstractions;
 using Microsoft.Kiota.Abstractions.Serialization;
-using Lumagate.Internal.Helpers;
 using Lumagate.StringHelpers;
 using Microsoft.Graph.Groups.Item.Members;
 using Microsoft.Graph.Users;
@@ -18,13 +17,22 @@ using BetaServicePrincipal = Microsoft.Graph.Beta.Models.ServicePrincipal;
 
 namespace DorneNo.Common;
 
-public static class GraphExtensions
+public static partial class GraphExtensions
 {
     /// <summary>
     /// A single logger is shared by all these static helpers. Every caught Graph error is reported
     /// through it instead of being thrown.
     /// </summary>
-    private static readonly ILogger Logger = CommonLogging.CreateLogger(nameof(GraphExtensions));
+    private static readonly ILogger Logger = LoggerExtensions.CreateLogger(nameof(GraphExtensions));
+
+    /// <summary>
+    /// Options for the JSON bodies these helpers serialise themselves: null members are left out
+    /// and names given by attributes are kept.
+    /// </summary>
+    public static System.Text.Json.JsonSerializerOptions JsonSerializerOptions { get; } = new()
+    {
+        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
+    };
 
     /// <summary>
     /// Retrieves the <see cref="User"/> instance representing the current user of the

@@ -40,6 +40,14 @@ namespace DorneNo.Common
             }
         }
 
+        /// <summary>
+        /// An empty body for a patch that sets only the members given.
+        /// </summary>
+        public GroupUpdateRequestBody()
+        {
+        }
+
+        public bool? IsAssignableToRole { get; set; }
         public string DisplayName { get; set; }
         public string Description { get; set; }
         public string MailNickname { get; set; }

@@ -188,5 +188,22 @@ public class LocationDynamicGroupMapping
     /// Azure AD group id for the location's Android Enterprise device group
     /// </summary>
     public string? AndroidEntGroupId { get; set; }
+
+    /// <summary>
+    /// Object id (or key) of the group whose membership rule is being updated
+    /// </summary>
+    public string? ObjectIdOrKey { get; set; }
+
+    /// <summary>
+    /// Membership rule of that group before and after the update
+    /// </summary>
+    public string? GroupRuleBeforeUpdate { get; set; }
+
+    public string? GroupRuleAfterUpdate { get; set; }
+
+    /// <summary>
+    /// Whether that group is the location's common users group
+    /// </summary>
+    public bool IsCommonUsersGroup { get; set; }
     #endregion
 }

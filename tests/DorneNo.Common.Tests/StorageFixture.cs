@@ -24,13 +24,14 @@ public class StorageFixture
     public IAzureStorageService Storage { get; } = Create();
 
     /// <summary>The service as a caller gets it: AddElronoServices over a configuration holding AzureWebJobsStorage.</summary>
-    public static IAzureStorageService Create(string? connection = Emulator)
+    public static IAzureStorageService Create(string? connection = Emulator, Action<IServiceCollection>? host = null)
     {
         var settings = new Dictionary<string, string?>();
         if (connection != null) settings["AzureWebJobsStorage"] = connection;
         var services = new ServiceCollection()
             .AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(settings).Build())
             .AddElronoServices();
+        host?.Invoke(services);
         return services.BuildServiceProvider().CreateScope().ServiceProvider.GetRequiredService<IAzureStorageService>();
     }
 

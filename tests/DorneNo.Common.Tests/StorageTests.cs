@@ -5,6 +5,7 @@ using Azure.Storage.Blobs.Models;
 using Azure.Storage.Queues;
 using DorneNo.Common.Entities;
 using DorneNo.Common.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static DorneNo.Common.Tests.StorageFixture;
 
@@ -14,6 +15,7 @@ namespace DorneNo.Common.Tests;
 [Collection("Storage")]
 public class StorageTests(StorageFixture fx)
 {
+    private const string Origin = "https://*.azurewebsites.net";
     private readonly IAzureStorageService s = fx.Storage;
 
     // L1 storage start
@@ -27,8 +29,8 @@ public class StorageTests(StorageFixture fx)
         await tables.DeleteTableAsync("logs");
         await new BlobServiceClient(Emulator).GetBlobContainerClient("backups").DeleteIfExistsAsync();
         var props = (await tables.GetPropertiesAsync()).Value;
-        props.Cors.Clear();
-        props.Cors.Add(new TableCorsRule("https://*.azurewebsites.net", "GET", "*", "*", 10));
+        props.Cors.Where(c => c.AllowedOrigins == Origin).ToList().ForEach(c => props.Cors.Remove(c));
+        props.Cors.Add(new TableCorsRule(Origin, "GET", "*", "*", 10));
         await tables.SetPropertiesAsync(props);
 
         var started = Create();
@@ -43,8 +45,7 @@ public class StorageTests(StorageFixture fx)
         Assert.Equal(PublicAccessType.Blob, (await blobs.GetBlobContainerClient("webpackages").GetAccessPolicyAsync()).Value.BlobPublicAccess);
         Assert.True(await new QueueClient(Emulator, "newdeploymentrequests").ExistsAsync());
         Assert.True(await new QueueClient(Emulator, "pendingpurchaserequests").ExistsAsync());
-        var rule = Assert.Single((await tables.GetPropertiesAsync()).Value.Cors);
-        Assert.Contains("PATCH", rule.AllowedMethods);
+        Assert.Contains("PATCH", Assert.Single((await tables.GetPropertiesAsync()).Value.Cors, c => c.AllowedOrigins == Origin).AllowedMethods);
     }
 
     [Fact]
@@ -70,7 +71,8 @@ public class StorageTests(StorageFixture fx)
         Assert.Equal(sas.Value, s.GenerateTableSasUriForWebClient().Value);
         Assert.InRange(sas.ExpiryDateTime!.Value, DateTimeOffset.UtcNow.AddMinutes(90), DateTimeOffset.UtcNow.AddHours(2));
 
-        var web = Create(null);
+        var calls = 0;
+        var web = Create(null, services => services.AddHttpClient("tableClient").AddHttpMessageHandler(() => new Counting(() => calls++)));
         if (async) await web.InitializeTableClientFromSasUriAsync(sas);
         else web.InitializeTableClientFromSasUri(sas);
 
@@ -78,6 +80,16 @@ public class StorageTests(StorageFixture fx)
         var location = new LocationEntity("sas" + Id(), "Through SAS");
         Assert.True(await web.SaveLocationAsync(location));
         Assert.Single(await s.GetLocationsAsync(location.RowKey));
+        Assert.NotEqual(0, calls);
+    }
+
+    private sealed class Counting(Action count) : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            count();
+            return base.SendAsync(request, cancellationToken);
+        }
     }
 
     // L2 apps, tags, tokens and assignments
@@ -85,7 +97,7 @@ public class StorageTests(StorageFixture fx)
     public async Task Apps_SaveListFindPageAndBackup()
     {
         var token = Id();
-        var apps = Enumerable.Range(0, 3).Select(i => new AppEntity(Id()) { DisplayName = $"Zeta{token} {i}", Platform = "iOS", LicenseCount = i, AppTokenRowKey = token }).ToList();
+        var apps = Enumerable.Range(0, 3).Select(i => new AppEntity(Id()) { DisplayName = $"Zeta{token} {i}", DisplayNameFr = $"Zeta{token} fr", Platform = "iOS", LicenseCount = i, AppTokenRowKey = token }).ToList();
         Assert.True(await s.SaveAppListAsync(apps));
 
         Assert.Equal(2, (await s.GetAppsAsync(appTokenRowKey: token)).Count);
@@ -164,6 +176,7 @@ public class StorageTests(StorageFixture fx)
         var next = await s.GetDevicesPageAsync(locationRowKey: location, continuationToken: first.ContinuationToken, maxPageSize: 2);
         Assert.Single(next!.Values);
         Assert.Equal(3, (await s.GetDevicesPageAsync(displayName: "lab" + location))!.Values.Count);
+        Assert.Empty((await s.GetDevicesPageAsync(platform: "iOS", displayName: "sn" + location))!.Values);
 
         Assert.True(await s.DeleteDeviceAsync(devices[0]));
         Assert.Empty(await s.GetDevicesAsync(devices[0].RowKey));
@@ -257,7 +270,7 @@ public class StorageTests(StorageFixture fx)
         var item = new ConfigItemEntity(tenant) { Name = "MaxDevices", Value = 25 };
         Assert.True(await s.SaveConfigItemAsync(item));
         Assert.Equal(25, Assert.IsType<int>((await s.GetConfigItemAsync("MAXDEVICES", tenant)).GetSettingValue()));
-        Assert.Single(await s.GetConfigItemsAsync(tenant));
+        Assert.Equal(25, Assert.Single(await s.GetConfigItemsAsync(tenant)).Value);
     }
 
     [Fact]
@@ -348,13 +361,17 @@ public class StorageTests(StorageFixture fx)
         else await s.AddNewPurchaseRequestToQueueAsync(rowKey);
         var receive = () => deployment ? s.ProcessNewDeploymentRequestQueueAsync() : s.ProcessNewPurchaseRequestQueueAsync();
 
-        var message = Assert.Single(await receive(), m => m.MessageText == rowKey);
-        Assert.DoesNotContain(await receive(), m => m.MessageText == rowKey);
+        var received = await receive();
+        var message = Assert.Single(received, m => m.MessageText == rowKey);
+        var again = await receive();
+        Assert.DoesNotContain(again, m => m.MessageText == rowKey);
         if (deployment) await s.RemoveNewDeploymentRequestQueueItemAsync(message);
         else await s.RemoveNewPurchaseRequestQueueItemAsync(message);
 
         var queue = new QueueClient(Emulator, deployment ? "newdeploymentrequests" : "pendingpurchaserequests");
         Assert.DoesNotContain((await queue.PeekMessagesAsync(32)).Value, m => m.MessageText == rowKey);
+        foreach (var other in received.Concat(again).Where(m => m != message))
+            await queue.UpdateMessageAsync(other.MessageId, other.PopReceipt, visibilityTimeout: TimeSpan.Zero);
     }
 
     // L6 alerts, sent notifications, notification source and templates
@@ -442,7 +459,9 @@ public class StorageTests(StorageFixture fx)
     public async Task DropTables_DropsTheTablesNamedByTheOtherAccount()
     {
         var table = "drop" + Id();
-        var sourceTable = new TableServiceClient(Source).GetTableClient(table);
+        var source = new TableServiceClient(Source);
+        foreach (var left in source.Query()) await source.DeleteTableAsync(left.Name);
+        var sourceTable = source.GetTableClient(table);
         await sourceTable.CreateIfNotExistsAsync();
         var local = new TableServiceClient(Emulator);
         await local.CreateTableIfNotExistsAsync(table);

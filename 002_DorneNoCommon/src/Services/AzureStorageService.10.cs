@@ -130,7 +130,7 @@ namespace DorneNo.Common.Services
                     {
                         // A platform turns the name search into a single-partition query by
                         // placing a PartitionKey condition in front of the range terms.
-                        odataFilter2 = TableClient.CreateQueryFilter($"PartitionKey eq {platform}") + " and " + odataFilter2;
+                        odataFilter2 = TableClient.CreateQueryFilter($"PartitionKey eq {platform}") + " and (" + odataFilter2 + ")";
 
                         if (!string.IsNullOrEmpty(odataFilter))
                         {

@@ -375,7 +375,7 @@ public partial class AzureStorageService : IAzureStorageService
 
                     if (!string.IsNullOrEmpty(platform))
                     {
-                        odataFilter = $"{TableClient.CreateQueryFilter($"Platform eq {platform}")} and {odataFilter}";
+                        odataFilter = $"{TableClient.CreateQueryFilter($"Platform eq {platform}")} and ({odataFilter})";
                     }
 
                     await foreach (Page<AppEntity> page

@@ -206,8 +206,8 @@ namespace DorneNo.Common.Services
                 var tableClient = this.tableServiceClient.GetTableClient(AzureStorageService.APPS_TABLE_NAME);
 
                 // Azure Table transactions accept at most 100 operations, and all of them must
-                // share one partition key, so the list is submitted in groups of 100.
-                var batches = appList.SplitIntoSets(100);
+                // share one partition key, so the list is submitted per partition in groups of 100.
+                var batches = appList.GroupBy(a => a.PartitionKey).SelectMany(g => g.SplitIntoSets(100));
                 foreach (var batch in batches)
                 {
                     var batchActions = new List<TableTransactionAction>();
