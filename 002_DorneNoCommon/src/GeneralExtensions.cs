@@ -90,9 +90,9 @@ public static class GeneralExtensions
 
                     if (device.LastSynced.HasValue)
                     {
-                        // Sync times are shifted into the requested zone and written with the "u"
+                        // Sync times are shifted into the requested zone and written with the "s"
                         // sortable pattern. Devices never synced leave the cell blank.
-                        worksheet.Cells[row, 9].Value = device.LastSynced.Value.GetDateTimeOffsetForTimeZoneId(timeZoneId).ToString("u");
+                        worksheet.Cells[row, 9].Value = device.LastSynced.Value.GetDateTimeOffsetForTimeZoneId(timeZoneId).ToString("s");
                     }
 
                     worksheet.Cells[row, 10].Value = device.Platform;

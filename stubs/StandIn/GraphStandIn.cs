@@ -232,7 +232,13 @@ public sealed class GraphStore
     GraphResult Batch(string version, JsonNode? body, string? meId, string baseUrl)
     {
         var responses = new JsonArray();
-        foreach (var step in body?["requests"]?.AsArray() ?? [])
+        var steps = body?["requests"]?.AsArray() ?? [];
+        if (steps.Count > 20)
+        {
+            return Error(400, "BadRequest", "Number of requests in a batch cannot exceed 20.");
+        }
+
+        foreach (var step in steps)
         {
             var url = Text(step?["url"]) ?? string.Empty;
             var stepVersion = version;
