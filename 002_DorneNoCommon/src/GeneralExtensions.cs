@@ -606,18 +606,17 @@ public static class GeneralExtensions
 
                                 if (duplicateSimilarTokens.Count > 1)
                                 {
-                                    // This uses the "y" pattern of the current culture (year and
-                                    // month), not the "s" pattern used for AppEntity, so the date
-                                    // suffix here depends on the culture and carries no day or
-                                    // time.
-                                    tokenPrefix = $"{tokenPrefix}-{token.DateCreatedUtc.ToString("y", CultureInfo.CurrentCulture).Replace("T", "-", StringComparison.OrdinalIgnoreCase).Replace(":", "-", StringComparison.OrdinalIgnoreCase)}";
+                                    // The same "s" pattern as for AppEntity, so a Graph VPP app
+                                    // gets the same token prefix, and group names, as its app
+                                    // entity.
+                                    tokenPrefix = $"{tokenPrefix}-{token.DateCreatedUtc.ToString("s", CultureInfo.CurrentCulture).Replace("T", "-", StringComparison.OrdinalIgnoreCase).Replace(":", "-", StringComparison.OrdinalIgnoreCase)}";
                                 }
                             }
                             else
                             {
-                                // Same culture-dependent "y" suffix as above, for a single-word
+                                // Same "s" suffix as above, for a single-word
                                 // token name that shares its first word with another token.
-                                tokenPrefix = $"{tokenPrefix}-{token.DateCreatedUtc.ToString("y", CultureInfo.CurrentCulture).Replace("T", "-", StringComparison.OrdinalIgnoreCase).Replace(":", "-", StringComparison.OrdinalIgnoreCase)}";
+                                tokenPrefix = $"{tokenPrefix}-{token.DateCreatedUtc.ToString("s", CultureInfo.CurrentCulture).Replace("T", "-", StringComparison.OrdinalIgnoreCase).Replace(":", "-", StringComparison.OrdinalIgnoreCase)}";
                             }
                         }
                     }
@@ -670,16 +669,14 @@ public static class GeneralExtensions
 
                                 if (duplicateSimilarTokens.Count > 1)
                                 {
-                                    // Same culture-dependent "y" suffix as the macOS overload. Two
-                                    // tokens created in the same month still produce the same
-                                    // suffix.
-                                    tokenPrefix = $"{tokenPrefix}-{token.DateCreatedUtc.ToString("y", CultureInfo.CurrentCulture).Replace("T", "-", StringComparison.OrdinalIgnoreCase).Replace(":", "-", StringComparison.OrdinalIgnoreCase)}";
+                                    // Same "s" suffix as the macOS overload.
+                                    tokenPrefix = $"{tokenPrefix}-{token.DateCreatedUtc.ToString("s", CultureInfo.CurrentCulture).Replace("T", "-", StringComparison.OrdinalIgnoreCase).Replace(":", "-", StringComparison.OrdinalIgnoreCase)}";
                                 }
                             }
                             else
                             {
-                                // Single-word token names fall back to the year-month suffix.
-                                tokenPrefix = $"{tokenPrefix}-{token.DateCreatedUtc.ToString("y", CultureInfo.CurrentCulture).Replace("T", "-", StringComparison.OrdinalIgnoreCase).Replace(":", "-", StringComparison.OrdinalIgnoreCase)}";
+                                // Single-word token names fall back to the same date suffix.
+                                tokenPrefix = $"{tokenPrefix}-{token.DateCreatedUtc.ToString("s", CultureInfo.CurrentCulture).Replace("T", "-", StringComparison.OrdinalIgnoreCase).Replace(":", "-", StringComparison.OrdinalIgnoreCase)}";
                             }
                         }
                     }

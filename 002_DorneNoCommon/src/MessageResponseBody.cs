@@ -50,9 +50,9 @@ public class MessageResponseBody
     /// <returns></returns>
     public string ToSystemJson()
     {
-        // Serializing through this declared type would drop subclass properties; ToNewtonsoftJson
-        // includes them.
-        return System.Text.Json.JsonSerializer.Serialize(this, jsonSerializerOptions);
+        // Serializes the runtime type, as ToNewtonsoftJson does, so subclass properties are
+        // included.
+        return System.Text.Json.JsonSerializer.Serialize(this, GetType(), jsonSerializerOptions);
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,7 +22,13 @@ public class GraphCollection : ICollectionFixture<GraphFixture> { }
 
 public sealed class GraphFixture : IDisposable, IAuthenticationProvider, ILoggerProvider, ILogger
 {
-    public const string Ada = "10000000-0000-0000-0000-000000000001";
+    public const string Ada = "10000000-0000-0000-0000-000000000001", Tom = "10000000-0000-0000-0000-000000000002", Fia = "10000000-0000-0000-0000-000000000003";
+    public const string Unknown = "99999999-0000-0000-0000-000000000000";
+
+    /// <summary>Seeded ids: groups, Entra devices, managed devices.</summary>
+    public static string G(int n) => $"20000000-0000-0000-0000-0000000000{n:00}";
+    public static string Ad(int n) => $"30000000-0000-0000-0000-0000000000{n:00}";
+    public static string Md(int n) => $"40000000-0000-0000-0000-0000000000{n:00}";
     private readonly WebApplicationFactory<GraphStore> factory;
     private readonly string token = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{{\"oid\":\"{Ada}\"}}")).TrimEnd('=') + ".";
 
@@ -41,6 +48,10 @@ public sealed class GraphFixture : IDisposable, IAuthenticationProvider, ILogger
     public Beta.GraphServiceClient Beta { get; }
     public GraphStore Store => factory.Services.GetRequiredService<GraphStore>();
     public ConcurrentQueue<string> Logs { get; } = new();
+
+    /// <summary>The stand-in's items of a collection path, and one of them by id.</summary>
+    public List<JsonObject> List(string path) => Store.Lists.GetValueOrDefault(path) ?? [];
+    public JsonObject? Item(string path, string id) => List(path).FirstOrDefault(o => (string?)o["id"] == id);
 
     /// <summary>Whether the library logged an error since the mark taken by <see cref="Mark"/>.</summary>
     public bool ErrorSince(int mark) => Logs.Skip(mark).Any(l => l.StartsWith("Error"));

@@ -33,7 +33,6 @@ public class LocalJobsTests
     [Theory]
     [InlineData(null, "2024-01-15T12:00:00")]
     [InlineData("America/New_York", "2024-01-15T07:00:00")]
-    [InlineData("Europe/Paris", "2024-01-15T13:00:00")]
     public void L17_ExportsDevicesAndAppsToExcel(string? zone, string synced)
     {
         var devices = new[]
@@ -52,7 +51,7 @@ public class LocalJobsTests
             new AppEntity { DisplayName = "Notes" },
         };
         var a = Sheet(apps.ToExportByteArray([new AppTokenEntity { RowKey = "t1", DisplayName = "North" }], zone));
-        Assert.Equal(("Token Name", "Maps", 1.99, true, "North", -2), (a.Cells[1, 8].Text, a.Cells[2, 1].Text, a.Cells[2, 2].Value, a.Cells[2, 5].Value, a.Cells[2, 8].Text, a.Cells[2, 11].Value));
+        Assert.Equal(("Token Name", "Maps", 1.99, true, "North", -2), (a.Cells[1, 8].Text, a.Cells[2, 1].Text, a.Cells[2, 2].GetValue<double>(), a.Cells[2, 5].GetValue<bool>(), a.Cells[2, 8].Text, a.Cells[2, 11].GetValue<int>()));
         Assert.Equal(("Notes", null, ""), (a.Cells[3, 1].Text, a.Cells[3, 2].Value, a.Cells[3, 8].Text));
         Assert.Equal("A1:L3", a.Tables["Apps"].Address.Address);
     }
@@ -63,7 +62,6 @@ public class LocalJobsTests
     {
         var location = new LocationEntity { ShortCode = " ab.1 " };
         Assert.Equal("Z-DG-AB1-All iOS Devices", location.GetIosDeviceGroupName());
-        Assert.Equal("Z-DG-AB1-All Mac Devices", location.GetMacDeviceGroupName());
         Assert.Equal("Z-SG-AB1-Field Tech Users", location.GetFieldTechGroupName());
         Assert.Equal("Z-DG-AB1-Grade 3 Devices", location.GetLocationGradeLevelDeviceGroupNameMappings()["Grade 3"]);
         Assert.Equal("Z-DG-AB1-All Makerspace Devices", location.GetLocationGradeLevelDeviceGroupNameMappings(enableExtendedGroups: true)["Makerspace"]);

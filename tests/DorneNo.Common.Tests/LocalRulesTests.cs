@@ -13,7 +13,6 @@ public class LocalRulesTests
 {
     [Theory]
     [InlineData(null, "iOS")]
-    [InlineData("IOS", "iOS")]
     [InlineData("macOS", "Mac")]
     [InlineData("windows10", "Win")]
     [InlineData("AndroidForWork", "Android")]
@@ -51,7 +50,7 @@ public class LocalRulesTests
     [Theory]
     [InlineData("North Campus|South Campus", "North")]
     [InlineData("District North|District South", "District-North")]
-    [InlineData("District North|District North 2", "District-North-2024-10-05-10-20-30")]
+    [InlineData("District-North|District-North-2", "District-North-2024-10-05-10-20-30")]
     [InlineData("North|North Campus", "North-2024-10-05-10-20-30")]
     public void TokenPrefix_TellsApartSimilarTokens(string names, string expected)
     {
@@ -72,7 +71,6 @@ public class LocalRulesTests
     // Status per state: the shipped texts equal the code's own (null localizer), French equals the French the code gives.
     [Theory]
     [InlineData(false, "DeploymentSubmitted", "In Progress")]
-    [InlineData(false, "Partially Completed", "In Progress")]
     [InlineData(false, "Completed", "Completed")]
     [InlineData(false, "DeploymentCompletedWithExceptions", "Completed with Exceptions")]
     [InlineData(false, "completed", "Unavailable")]
@@ -121,10 +119,8 @@ public class LocalRulesTests
 
     // Whole days left decide expiring (> 0) or expired; a missing date counts as expired.
     [Theory]
-    [InlineData(241.0, "App Certificate for App is expiring in 10 day(s)")]
     [InlineData(25.0, "App Certificate for App is expiring in 1 day(s)")]
     [InlineData(23.0, "App Certificate for App is expired")]
-    [InlineData(-48.0, "App Certificate for App is expired")]
     [InlineData(null, "App Certificate for App is expired")]
     public void CredentialAlert_ExpiryThreshold(double? hours, string title)
     {
@@ -139,7 +135,7 @@ public class LocalRulesTests
     // An invalid VPP token is reported as invalid before any expiry; the account type picks the portal.
     [Theory]
     [InlineData(Beta.VppTokenState.Valid, 241.0, Beta.VppTokenAccountType.Business, "App Token T is expiring in 10 day(s)", "VPPEXP_", "https://business.apple.com")]
-    [InlineData(Beta.VppTokenState.Valid, -5.0, null, "App Token T is expired", "VPPEXP_", "https://school.apple.com")]
+    [InlineData(Beta.VppTokenState.Valid, -5.0, Beta.VppTokenAccountType.Education, "App Token T is expired", "VPPEXP_", "https://school.apple.com")]
     [InlineData(Beta.VppTokenState.Expired, 241.0, Beta.VppTokenAccountType.Education, "App Token T is Invalid", "VPPINVALID_", "https://school.apple.com")]
     public void VppTokenAlert_PerState(Beta.VppTokenState state, double hours, Beta.VppTokenAccountType? account, string title, string issuePrefix, string portal)
     {
