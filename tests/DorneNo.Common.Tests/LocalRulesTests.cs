@@ -1,3 +1,5 @@
+// Entity properties are non-nullable strings; the cases set them to null on purpose.
+#pragma warning disable CS8601, CS8625
 using System.Text.Json;
 using DorneNo.Common.Entities;
 using Lumagate.Data.TableStorage;
