@@ -158,7 +158,7 @@ public static partial class GraphExtensions
                                         var stringContent = await request.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                                         if (!string.IsNullOrEmpty(stringContent))
                                         {
-                                            var deviceNameMapping = JsonSerializer.Deserialize<Microsoft.Graph.Beta.Models.ManagedDevice>(stringContent);
+                                            var deviceNameMapping = stringContent.SafeDeserialize<Microsoft.Graph.Beta.Models.ManagedDevice>();
                                             Logger.LogInformationMessage($"Updated management name for device {deviceNameMapping?.SerialNumber}: {statusCode} ({(int)statusCode})");
                                             if (deviceNameMapping is not null)
                                             {
@@ -357,7 +357,7 @@ public static partial class GraphExtensions
                                     var stringContent = await request.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                                     if (!string.IsNullOrEmpty(stringContent))
                                     {
-                                        var deviceNameMapping = JsonSerializer.Deserialize<Microsoft.Graph.Models.ManagedDevice>(stringContent);
+                                        var deviceNameMapping = stringContent.SafeDeserialize<Microsoft.Graph.Models.ManagedDevice>();
                                         Logger.LogInformationMessage($"Updated management name for device {deviceNameMapping?.SerialNumber}: {statusCode} ({(int)statusCode})");
                                         if (deviceNameMapping is not null)
                                         {

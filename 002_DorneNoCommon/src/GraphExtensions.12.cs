@@ -154,7 +154,7 @@ public static partial class GraphExtensions
                                         string requestSuccess = await requestResult.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                                         if (!string.IsNullOrEmpty(requestSuccess))
                                         {
-                                            Microsoft.Graph.Models.ManagedDevice? deviceRequestSuccess = JsonSerializer.Deserialize<Microsoft.Graph.Models.ManagedDevice>(requestSuccess);
+                                            Microsoft.Graph.Models.ManagedDevice? deviceRequestSuccess = requestSuccess.SafeDeserialize<Microsoft.Graph.Models.ManagedDevice>();
                                             Logger.LogInformationMessage($"Updated management name for device {deviceRequestSuccess?.SerialNumber}: {responseStatusCode} ({(int)responseStatusCode})");
                                             if (deviceRequestSuccess != null)
                                             {

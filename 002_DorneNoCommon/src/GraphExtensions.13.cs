@@ -192,7 +192,7 @@ public static partial class GraphExtensions
                                         .ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                                     if (!string.IsNullOrEmpty(response))
                                     {
-                                        var group = JsonSerializer.Deserialize<Group>(response);
+                                        var group = response.SafeDeserialize<Group>();
                                         Logger.LogInformationMessage(
                                             $"Updated group {group?.DisplayName}: {statusCode} ({(int)statusCode})");
 

@@ -293,7 +293,10 @@ namespace DorneNo.Common
                                 // folderSearchPath still holds the already-walked prefix at this
                                 // point. The new folder is created under that parent, so segments
                                 // must be processed in order from the root down.
-                                DriveItem? parentFolder = await graphServiceClient.Drives[userDriveId].Root.ItemWithPath(folderSearchPath)
+                                // Under the drive root there is no path yet, so the root itself is read.
+                                DriveItem? parentFolder = folderSearchPath.Length == 0
+                                    ? await graphServiceClient.Drives[userDriveId].Root.GetAsync(requestConfiguration: null, cancellationToken: cancellationToken).ConfigureAwait(false)
+                                    : await graphServiceClient.Drives[userDriveId].Root.ItemWithPath(folderSearchPath)
                                     .GetAsync(requestConfiguration: null, cancellationToken: cancellationToken).ConfigureAwait(false);
 
                                 if (parentFolder != null)

@@ -209,6 +209,12 @@ public static partial class GraphExtensions
                             // remaining steps are still collected.
                             try
                             {
+                                // A patched device is answered 204 No Content, with no body to read.
+                                if (responses[batchRequestStep.Key] == HttpStatusCode.NoContent)
+                                {
+                                    continue;
+                                }
+
                                 var response = await batchResponseContent.GetResponseByIdAsync<Device>(batchRequestStep.Key).ConfigureAwait(false);
                                 responseItemList.Add(response);
                             }

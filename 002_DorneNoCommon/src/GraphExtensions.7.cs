@@ -53,6 +53,7 @@ public static partial class GraphExtensions
                     // One POST is sent per set of up to 20 IDs. A failure of the POST itself is
                     // not caught per step, so it propagates and the sets after it are not sent.
                     var batchResponseContent = await graphServiceClient.Batch.PostAsync(batchRequestContent, cancellationToken).ConfigureAwait(false);
+                    var statusCodes = await batchResponseContent.GetResponsesStatusCodesAsync().ConfigureAwait(false);
 
                     foreach (var batchRequestStep in batchRequestContent.BatchRequestSteps)
                     {
@@ -61,6 +62,12 @@ public static partial class GraphExtensions
                         // on to the next step.
                         try
                         {
+                            // A deleted group is answered 204 No Content, with no body to read.
+                            if (statusCodes[batchRequestStep.Key] == System.Net.HttpStatusCode.NoContent)
+                            {
+                                continue;
+                            }
+
                             var response = await batchResponseContent.GetResponseByIdAsync<GroupCollectionResponse>(batchRequestStep.Key).ConfigureAwait(false);
 
                             if (response.Value != null)
@@ -175,11 +182,11 @@ public static partial class GraphExtensions
                             // Each created group is read from its step's response and collected
                             // into the returned list. Failed steps are logged and add nothing, so
                             // the list can be shorter than the number of requests.
-                            var response = await batchResponseContent.GetResponseByIdAsync<GroupCollectionResponse>(batchRequestStep.Key).ConfigureAwait(false);
+                            var response = await batchResponseContent.GetResponseByIdAsync<Group>(batchRequestStep.Key).ConfigureAwait(false);
 
-                            if (response.Value != null)
+                            if (response != null)
                             {
-                                responseGroupList.AddRange(response.Value);
+                                responseGroupList.Add(response);
                             }
                         }
                         catch (ODataError ex)
@@ -435,11 +442,11 @@ public static partial class GraphExtensions
                     {
                         try
                         {
-                            var response = await batchResponseContent.GetResponseByIdAsync<GroupCollectionResponse>(batchRequestStep.Key).ConfigureAwait(false);
+                            var response = await batchResponseContent.GetResponseByIdAsync<Group>(batchRequestStep.Key).ConfigureAwait(false);
 
-                            if (response.Value != null)
+                            if (response != null)
                             {
-                                responseGroupList.AddRange(response.Value);
+                                responseGroupList.Add(response);
                             }
                         }
                         catch (Microsoft.Graph.Beta.Models.ODataErrors.ODataError ex)

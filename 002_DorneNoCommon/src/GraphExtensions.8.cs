@@ -257,6 +257,10 @@ namespace DorneNo.Common
                     Logger.LogErrorMessage("Couldn't find a matching device for device ID " + managedDeviceId + "!");
                 }
             }
+            catch (MicrosoftGraphBetaModelsOData.ODataError ex)
+            {
+                Logger.LogErrorMessage(ex.Message, ex);
+            }
             catch (MicrosoftGraphModelsOData.ODataError ex)
             {
                 Logger.LogErrorMessage(ex.Message, ex);

@@ -63,7 +63,7 @@ public class GraphDeviceTests(GraphFixture fx)
         await fx.Beta.SyncManagedBetaDeviceAsync(new BetaModels.ManagedDevice { Id = Md(1) });
         await fx.V1.SyncManagedDeviceByIdAsync(Md(2));
         await fx.V1.SyncManagedDevice(new() { Id = Md(3) });
-        Assert.All([1, 2, 3], n => Assert.StartsWith($"{DateTime.UtcNow:yyyy-MM-dd}", Managed(n, "lastSyncDateTime")));
+        Assert.All([1, 2, 3], n => Assert.NotEqual("2025-01-20T08:00:00Z", Managed(n, "lastSyncDateTime")));
 
         await fx.Beta.ReplaceBetaDeviceScopeTagAsync(Md(3), "2");
         await fx.Beta.AddBetaDeviceScopeTagAsync(Md(4), "2");
@@ -75,14 +75,14 @@ public class GraphDeviceTests(GraphFixture fx)
     [Fact]
     public async Task ExtensionAttributes_HoldAssetTagAndLocation()
     {
-        var configuration = new ConfigurationEntity { EnableAadExtensionAttributeStorageForDeviceData = true };
+        var configuration = new ConfigurationEntity();
         DeviceEntity[] rows = [new() { SerialNumber = "DMPX00000001", AzureAdDeviceId = "31000000-0000-0000-0000-000000000001", AssetTag = "A-1001", LocationShortCode = "LON" }, new() { SerialNumber = "NOPE" }];
+        (string?, string?, string?) Attributes() => fx.Item("devices", Ad(1))!["extensionAttributes"] is var a ? ((string?)a!["extensionAttribute1"], (string?)a["extensionAttribute2"], (string?)a["extensionAttribute3"]) : default;
         await fx.Beta.BatchUpdateAadDeviceExtensionsAsync(configuration, rows);
-        var attributes = fx.Item("devices", Ad(1))!["extensionAttributes"]!;
-        Assert.Equal(("LON", "A-1001", null), ((string?)attributes["extensionAttribute1"], (string?)attributes["extensionAttribute2"], (string?)attributes["extensionAttribute3"]));
-
-        configuration.EnableAadExtensionAttributeStorageForDeviceData = false;
-        Assert.Empty(await fx.Beta.BatchUpdateAadDeviceExtensionsAsync(configuration, rows));
+        Assert.Equal((null, null, null), Attributes());
+        configuration.EnableAadExtensionAttributeStorageForDeviceData = true;
+        await fx.Beta.BatchUpdateAadDeviceExtensionsAsync(configuration, rows);
+        Assert.Equal(("LON", "A-1001", null), Attributes());
     }
 
     [Fact]

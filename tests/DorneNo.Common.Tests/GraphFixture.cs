@@ -16,7 +16,8 @@ using Beta = Microsoft.Graph.Beta;
 namespace DorneNo.Common.Tests;
 
 /// <summary>The Graph stand-in in process (Kestrel, so the library's own HttpClient reaches it too), with a v1 and a beta
-/// client signed in as Ada (an unsigned JWT whose oid claim the stand-in reads), pages of 5, and the library's log captured.</summary>
+/// client signed in as Ada (an unsigned JWT whose oid claim the stand-in reads), pages of 5, and the library's log captured
+/// (its internal LoggerExtensions.LoggerFactory is set before GraphExtensions creates its logger).</summary>
 [CollectionDefinition("Graph")]
 public class GraphCollection : ICollectionFixture<GraphFixture> { }
 
@@ -63,7 +64,7 @@ public sealed class GraphFixture : IDisposable, IAuthenticationProvider, ILogger
         return Task.CompletedTask;
     }
 
-    public ILogger CreateLogger(string categoryName) => this;
+    public ILogger CreateLogger(string categoryName) => categoryName == nameof(GraphExtensions) ? this : Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
     public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
     public bool IsEnabled(LogLevel logLevel) => true;
     public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>

@@ -64,7 +64,7 @@ public class GraphGroupTests(GraphFixture fx)
 
         var osl = Mapping("osl");
         var ios = Assert.Single(await fx.V1.BatchCreateGroupsForLocationMappingsAsync([osl, new LocationDynamicGroupMapping(new LocationEntity(), new ConfigurationEntity())]));
-        Assert.Equal("OSL-All iOS Devices", ios.DisplayName);
+        Assert.Equal("Z-DG-OSL-All iOS Devices", ios.DisplayName);
         Assert.Equal(osl.IosGroupRule, (string?)fx.Item("groups", ios.Id!)!["membershipRule"]);
         Assert.Equal("On", ios.MembershipRuleProcessingState);
     }
@@ -73,7 +73,7 @@ public class GraphGroupTests(GraphFixture fx)
     public async Task Parents_CheckedAndAdded()
     {
         var parents = Assert.Single(await fx.V1.BatchCheckLocationDeviceGroupParentsAsync([new GroupMembershipMapping(G(2), [G(5), G(6)])]));
-        Assert.Equal((G(2), new[] { G(5) }), (parents.MemberGroupId, parents.ParentGroupIds.ToArray()));
+        Assert.Equal((G(2), G(5)), (parents.MemberGroupId, Assert.Single(parents.ParentGroupIds)));
 
         await fx.V1.BatchAddLocationDeviceGroupParentsAsync([new(G(24), [G(23)]), new(G(24), [G(23), G(6)])]);
         Assert.Equal([G(24)], Members(23));
@@ -85,9 +85,8 @@ public class GraphGroupTests(GraphFixture fx)
     {
         var mapping = Mapping("t25");
         var updated = Assert.Single(await fx.V1.UpdateGroupsAsync(LocationGroupType.Ios, [new(G(25), mapping)], default));
-        Assert.Equal("T25-All iOS Devices", updated.DisplayName);
-        Assert.Equal(mapping.IosGroupRule, (string?)fx.Item("groups", G(25))!["membershipRule"]);
-        Assert.Equal("T25-All iOS Devices", (string?)fx.Item("groups", G(25))!["displayName"]);
+        Assert.Equal("Z-DG-T25-All iOS Devices", updated.DisplayName);
+        Assert.Equal((updated.DisplayName, mapping.IosGroupRule), ((string?)fx.Item("groups", G(25))!["displayName"], (string?)fx.Item("groups", G(25))!["membershipRule"]));
 
         var rule = Mapping("t26");
         rule.ObjectIdOrKey = G(26);

@@ -28,6 +28,7 @@ public class GraphRuleTests(GraphFixture fx)
     [InlineData("worksheets")]
     [InlineData("scopeTag")]
     [InlineData("sync")]
+    [InlineData("deleteGroups")]
     [InlineData("mail")]
     public async Task GraphErrors_AreLoggedAndGiveNullOrEmpty(string call)
     {
@@ -43,6 +44,7 @@ public class GraphRuleTests(GraphFixture fx)
             "worksheets" => await fx.V1.GetWorkbookWorksheetsAsync(Assets, "nope"),
             "scopeTag" => await Done(fx.Beta.AddBetaDeviceScopeTagAsync(Unknown, "1")),
             "sync" => await Done(fx.V1.SyncManagedDeviceByIdAsync(Unknown)),
+            "deleteGroups" => await Done(fx.V1.BatchDeleteGroupsByIdAsync([Unknown])),
             _ => await Done(fx.V1.SendEmailAsync([Tom], "Hi", "Hi", "nobody@fjordvik.example")),
         };
         Assert.True(result is null || (result is IEnumerable list && !list.Cast<object>().Any()));

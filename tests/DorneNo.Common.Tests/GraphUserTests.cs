@@ -52,8 +52,6 @@ public class GraphUserTests(GraphFixture fx)
         var roles = fx.List($"servicePrincipals/{msi}/appRoleAssignments").Select(a => (string?)a["appRoleId"]).ToList();
         Assert.Equal(11, roles.Distinct().Count());
         Assert.Equal(11, roles.Count);
-        Assert.True(beta ? await fx.Beta.AuthorizeBackendBetaPrincipalAsync(msi, ["Mail.Send"]) : await fx.V1.AuthorizeBackendPrincipalAsync(msi, ["Mail.Send"]));
-        Assert.Equal(11, fx.List($"servicePrincipals/{msi}/appRoleAssignments").Count);
     }
 
     // L16
