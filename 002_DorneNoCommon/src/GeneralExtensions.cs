@@ -2343,10 +2343,9 @@ public static class GeneralExtensions
         {
             ArgumentNullException.ThrowIfNull(sourceList, nameof(sourceList));
 
-            // The group key is the first physical ID that starts with "[HWID]". A device that has
-            // physical IDs but none with that tag makes First() throw InvalidOperationException
-            // during enumeration.
-            var grouping = sourceList.Where(device => device.PhysicalIds != null && device.PhysicalIds.Count > 0).GroupBy(device => device.PhysicalIds.Where(physicalId => !string.IsNullOrEmpty(physicalId) && physicalId.StartsWith("[HWID]", StringComparison.OrdinalIgnoreCase)).First()).Where(group => group != null && group.Count() > 1 && !string.IsNullOrEmpty(group.Key));
+            // The group key is the first physical ID that starts with "[HWID]"; devices without
+            // that tag get no key and are left out.
+            var grouping = sourceList.Where(device => device.PhysicalIds != null && device.PhysicalIds.Count > 0).GroupBy(device => device.PhysicalIds.Where(physicalId => !string.IsNullOrEmpty(physicalId) && physicalId.StartsWith("[HWID]", StringComparison.OrdinalIgnoreCase)).FirstOrDefault()).Where(group => group != null && group.Count() > 1 && !string.IsNullOrEmpty(group.Key));
 
             return grouping;
         }

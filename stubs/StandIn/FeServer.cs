@@ -267,7 +267,8 @@ public static class FeServerStandInExtensions
             var request = (await storage.GetDeploymentRequestsAsync(requestRowKey: rowKey)).FirstOrDefault();
             if (request == null)
             {
-                return Results.NotFound();
+                // The Requests tab asks for the blank request it starts with; an unknown key gets an empty answer.
+                return Results.Ok(new DeployRequestDto());
             }
 
             var deviceStatuses = await storage.GetDeploymentRequestDeviceStatusesAsync(requestRowKey: rowKey);
