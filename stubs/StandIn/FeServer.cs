@@ -330,13 +330,13 @@ public static class FeServerStandInExtensions
         {
             var timezoneId = (await storage.GetConfigurationAsync(User(context)!.TenantId)).TimezoneId;
             var workbook = (await storage.GetAppsAsync(skipUnlicensedApps: false)).ToExportByteArray(await storage.GetAppTokensAsync(), timezoneId);
-            return Results.Text(await storage.UploadFileAsync(workbook, $"Apps-{DateTime.UtcNow:yyyyMMddHHmmss}.xlsx"));
+            return Results.Text(await storage.UploadFileAsync(workbook, $"Apps-{DateTime.UtcNow:yyyyMMddHHmmssfff}.xlsx"));
         });
         admin.MapGet("/export/devices", async (HttpContext context, IAzureStorageService storage) =>
         {
             var timezoneId = (await storage.GetConfigurationAsync(User(context)!.TenantId)).TimezoneId;
             var workbook = (await storage.GetDevicesAsync(odataFilter: null!)).ToExportByteArray(await storage.GetLocationsAsync(), timezoneId);
-            return Results.Text(await storage.UploadFileAsync(workbook, $"Devices-{DateTime.UtcNow:yyyyMMddHHmmss}.xlsx"));
+            return Results.Text(await storage.UploadFileAsync(workbook, $"Devices-{DateTime.UtcNow:yyyyMMddHHmmssfff}.xlsx"));
         });
 
         return app;
