@@ -1,0 +1,120 @@
+// Shared bUnit fixture of the client tests: the client's components with the services its Program.cs registers, their
+// HTTP (host API, back-end functions, Graph) going to the stand-in host run in process over Azurite (127.0.0.1:10002).
+using System.Security.Claims;
+using Bunit;
+using DorneNo.Common.Services;
+using DorneNo.FE.Shared.Dto;
+using GraphClientExtensions;
+using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.FluentUI.AspNetCore.Components;
+using Microsoft.Graph;
+using StandIn;
+
+namespace DorneNo.FE.Client.Tests;
+
+/// <summary>The stand-in host in process, one for the whole test run, on the development storage account.</summary>
+public sealed class StandInHost : WebApplicationFactory<GraphStore>
+{
+    static readonly Lazy<StandInHost> shared = new(() => new StandInHost());
+
+    public static StandInHost Shared => shared.Value;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.UseEnvironment("Development").UseSetting("AzureWebJobsStorage", "UseDevelopmentStorage=true");
+}
+
+/// <summary>
+/// A bUnit context joined like the client's Program.cs: the named host clients (the token one through
+/// BaseAddressAuthorizationMessageHandler), the Graph client on the host's /v1.0, FluentUI, localization and the
+/// cascading StateDto; the token provider hands out a token the host issues for the user signed in with SignInAs.
+/// </summary>
+public class ClientTestContext : BunitContext
+{
+    public const string Admin = "ada.admin@fjordvik.example";
+    public const string Teacher = "tom.teacher@fjordvik.example";
+
+    readonly BunitAuthorizationContext authorization;
+
+    public ClientTestContext() : this(Admin, "admin")
+    {
+    }
+
+    /// <param name="userId">A user id or UPN of the Graph seed; null for nobody signed in.</param>
+    public ClientTestContext(string? userId, params string[] roles)
+    {
+        var server = Host.Server;
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddLogging();
+        Services.AddSingleton<IAccessTokenProvider>(new HostTokenProvider(this));
+        Services.AddTransient<BaseAddressAuthorizationMessageHandler>();
+        Services.AddHttpClient("DorneNo.FE.VN.Hosted.ServerAPI", client => client.BaseAddress = server.BaseAddress)
+            .AddHttpMessageHandler<BaseAddressAuthorizationMessageHandler>()
+            .ConfigurePrimaryHttpMessageHandler(server.CreateHandler);
+        Services.AddHttpClient("DorneNo.FE.VN.Hosted.AnonServerAPI", client => client.BaseAddress = server.BaseAddress)
+            .ConfigurePrimaryHttpMessageHandler(server.CreateHandler);
+        Services.AddScoped<GraphAuthenticationProvider>();
+        Services.AddScoped(sp => new GraphServiceClient(new HttpClient(server.CreateHandler()), sp.GetRequiredService<GraphAuthenticationProvider>(),
+            new Uri(server.BaseAddress, "v1.0").ToString()));
+        Services.AddFluentUIComponents();
+        Services.AddLocalization();
+        Services.AddCascadingValue(_ => State);
+        authorization = AddAuthorization();
+        SignInAs(userId, roles);
+    }
+
+    public static StandInHost Host => StandInHost.Shared;
+
+    /// <summary>DorneNo.Common's storage service of the host, to store and read the data the tests make.</summary>
+    public static IAzureStorageService Storage => Host.Services.GetRequiredService<IAzureStorageService>();
+
+    /// <summary>The state the client cascades from its root (Program.cs AddCascadingValue).</summary>
+    public StateDto State { get; } = new();
+
+    /// <summary>The signed-in user as the host reads it from the token; null when nobody is signed in.</summary>
+    public SignedInUser? User { get; private set; }
+
+    public string? Token { get; private set; }
+
+    /// <summary>Signs in a user of the Graph seed with the given roles (the host issues the token), or nobody (null).</summary>
+    public void SignInAs(string? userId, params string[] roles)
+    {
+        if (userId == null)
+        {
+            (Token, User) = (null, null);
+            authorization.SetNotAuthorized();
+            return;
+        }
+
+        var settings = new Dictionary<string, string?> { ["SignIn:UserId"] = userId };
+        for (var i = 0; i < Math.Max(1, roles.Length); i++)
+        {
+            settings[$"SignIn:Roles:{i}"] = roles.ElementAtOrDefault(i) ?? string.Empty;
+        }
+
+        var configuration = new ConfigurationBuilder().AddConfiguration(Host.Services.GetRequiredService<IConfiguration>()).AddInMemoryCollection(settings).Build();
+        Token = new SignInTokens(configuration, Host.Services.GetRequiredService<GraphStore>()).Issue()["accessToken"]!.GetValue<string>();
+        var request = new Microsoft.AspNetCore.Http.DefaultHttpContext().Request;
+        request.Headers.Authorization = $"Bearer {Token}";
+        User = Host.Services.GetRequiredService<SignInTokens>().Read(request)!;
+        authorization.SetAuthorized(User.Name);
+        authorization.SetClaims([new("oid", User.Oid), new("tid", User.TenantId), new("name", User.Name), new("preferred_username", User.Upn),
+            .. User.Roles.Select(r => new Claim("roles", r))]);
+        authorization.SetRoles(User.Roles);
+    }
+
+    /// <summary>Runs the client on a device: the browser storage holds its serial (deviceSn.get).</summary>
+    public void OnDevice(string serialNumber) => JSInterop.Setup<string>("deviceSn.get").SetResult(serialNumber);
+
+    sealed class HostTokenProvider(ClientTestContext context) : IAccessTokenProvider
+    {
+        public ValueTask<AccessTokenResult> RequestAccessToken() => RequestAccessToken(new AccessTokenRequestOptions());
+
+        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => ValueTask.FromResult(context.Token is { } token
+            ? new AccessTokenResult(AccessTokenResultStatus.Success, new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1), GrantedScopes = [.. options.Scopes ?? []] }, null)
+            : new AccessTokenResult(AccessTokenResultStatus.RequiresRedirect, null, "authentication/login"));
+    }
+}
