@@ -1,17 +1,50 @@
 using Bunit;
+using Bunit.TestDoubles;
 using DorneNo.FE.Client.Layout;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J1: sign in and out, profile card, culture choice, dark mode, nav menu.</summary>
+/// <summary>J1: sign in and out, profile card (J2's Home), culture choice, dark mode, nav menu.</summary>
 public class J01LayoutTests : ClientTestContext
 {
-    [Fact]
-    public void NavMenu_greets_the_signed_in_admin_and_links_the_config_page()
-    {
-        var menu = Render<NavMenu>();
+    NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
 
-        menu.WaitForAssertion(() => Assert.Contains("ConfigLink", menu.Markup), TimeSpan.FromSeconds(20));
-        Assert.Contains("Greeting, Ada", menu.Markup);
+    [Fact]
+    public async Task Layout_greets_the_admin_links_config_keeps_the_culture_goes_dark_and_signs_out()
+    {
+        var layout = Render<MainLayout>(p => p.Add(l => l.Body, b => b.AddContent(0, "page")));
+        layout.WaitForAssertion(() => Assert.Contains("ConfigLink", layout.Markup), Wait);
+        Assert.Contains("Greeting, Ada", layout.Markup);
+
+        await layout.InvokeAsync(() => layout.FindComponent<FluentSelect<string>>().Instance.ValueChanged.InvokeAsync("fr-CA"));
+        Assert.Equal("fr-CA", JSInterop.VerifyInvoke("blazorCulture.set").Arguments.Single());
+        Assert.True(((BunitNavigationManager)Navigation).History.First().Options.ForceLoad);
+
+        await layout.InvokeAsync(() => layout.FindComponent<FluentSelect<DesignThemeModes>>().Instance.SelectedOptionChanged.InvokeAsync(DesignThemeModes.Dark));
+        Assert.Equal(DesignThemeModes.Dark, layout.FindComponent<FluentDesignTheme>().Instance.Mode);
+
+        layout.FindAll("fluent-button").Single(b => b.TextContent.Contains("LogoutButton")).Click();
+        Assert.EndsWith("authentication/logout", Navigation.Uri);
+    }
+
+    [Theory]
+    [InlineData(Teacher)]
+    [InlineData(null)]
+    public void NavMenu_hides_the_config_link_from_others_and_offers_sign_in_to_nobody(string? user)
+    {
+        SignInAs(user);
+        var menu = Render<NavMenu>();
+        menu.WaitForState(() => menu.Instance.State.IsConfigLoaded && (user == null || menu.Instance.State.IsAdminValidated), Wait);
+
+        Assert.DoesNotContain("ConfigLink", menu.Markup);
+        Assert.Equal(user == null, menu.Markup.Contains("LoginButton"));
+        if (user == null)
+        {
+            menu.FindAll("fluent-button").Single(b => b.TextContent.Contains("LoginButton")).Click();
+            Assert.EndsWith("authentication/login", Navigation.Uri);
+        }
     }
 }
