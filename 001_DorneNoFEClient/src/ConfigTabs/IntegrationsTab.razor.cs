@@ -255,9 +255,9 @@ public partial class IntegrationsTab : ClientComponentBase
                     EnrollmentProfileEntity? enrollmentProfile = await httpResponseMessage.Content.ReadFromJsonAsync<EnrollmentProfileEntity>().ConfigureAwait(false);
                     if (enrollmentProfile != null)
                     {
-                        // The server's copy replaces the selection. The entry in
-                        // EnrollmentProfileMappings is still the older object, so choosing it
-                        // again in the dropdown shows the values from before the save.
+                        // The server's copy replaces the selection and its entry in
+                        // EnrollmentProfileMappings, so the dropdown keeps it selected.
+                        EnrollmentProfileMappings[EnrollmentProfileMappings.IndexOf(SelectedEnrollmentProfile)] = enrollmentProfile;
                         SelectedEnrollmentProfile = enrollmentProfile;
                     }
                     ToastService?.ShowSuccess("Enrollment Profile changes saved!");
@@ -305,9 +305,9 @@ public partial class IntegrationsTab : ClientComponentBase
                     AssetMgmtSystemEntity? namingAuth = await httpResponseMessage.Content.ReadFromJsonAsync<AssetMgmtSystemEntity>().ConfigureAwait(false);
                     if (namingAuth != null)
                     {
-                        // The returned system replaces SelectedSystem but not its entry in
-                        // AssetMgmtSystems. The dropdown list and SelectedNamingAuthority
-                        // therefore still hold the object from before the save.
+                        // The returned system replaces SelectedSystem and its entry in
+                        // AssetMgmtSystems, so both dropdowns hold the saved object.
+                        AssetMgmtSystems[AssetMgmtSystems.IndexOf(SelectedSystem)] = namingAuth;
                         SelectedSystem = namingAuth;
                     }
                     ToastService?.ShowSuccess("Asset System changes saved!");
@@ -332,6 +332,7 @@ public partial class IntegrationsTab : ClientComponentBase
 
     private async Task SelectedNamingSystemChanged(AssetMgmtSystemEntity namingAuthority)
     {
+        State.Configuration.NamingAuthorityAssetMgmtSystemRowKey = namingAuthority.RowKey;
         await InvokeAsync(StateHasChanged).ConfigureAwait(false);
     }
 

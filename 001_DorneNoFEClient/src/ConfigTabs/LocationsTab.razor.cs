@@ -193,8 +193,9 @@ public partial class LocationsTab : ClientComponentBase
                                .ConfigureAwait(false);
         DialogResult result = await dialog.Result.ConfigureAwait(false);
 
-        // Null Data is taken to mean the dialog was dismissed without saving.
-        if (result.Data != null)
+        // A cancelled dialog (its Cancel button still returns the content) or null Data means the
+        // dialog was dismissed without saving.
+        if (!result.Cancelled && result.Data != null)
         {
             EditLocationDto? newLocationResult = result.Data as EditLocationDto;
             DorneNoLogger.LogInformationMessage("Got a new location " + newLocationResult.Location?.DisplayName);

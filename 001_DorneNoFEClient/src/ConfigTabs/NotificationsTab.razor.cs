@@ -218,8 +218,9 @@ public partial class NotificationsTab
                     .ConfigureAwait(false);
                 if (result is not null)
                 {
-                    // Adopts the server's copy of the template. If the body is empty, the local
-                    // edits stay as they are.
+                    // Adopts the server's copy of the template, in the list as well, so the select
+                    // keeps it selected. If the body is empty, the local edits stay as they are.
+                    notificationsData!.NotificationTemplates[notificationsData.NotificationTemplates.IndexOf(SelectedNotificationTemplate)] = result;
                     SelectedNotificationTemplate = result;
                 }
                 ToastService?.ShowSuccess($"Notification template changes saved!");

@@ -63,6 +63,8 @@ namespace DorneNo.FE.Client.ConfigTabs
 
         private bool UseAdminTeamsForConfigPermission { get; set; }
 
+        private string ActiveStepId { get; set; } = "enableFeatures";
+
         private string TeamCreatedHelpText => State?.Configuration?.DorneNoAdminTeamCreatedDate is not null ? string.Format(CultureInfo.CurrentCulture, FESharedResourceLocalizer?["CreateDorneNoAdminTeamHelp"]!, State.Configuration.DorneNoAdminTeamCreatedDate.Value.ToOffset(State.TzOffset)) : string.Empty;
 
         private List<string> AutomationPermissionDescriptionBulletPoints => GetEnabledAutomationPermissionBulletPoints();

@@ -1,0 +1,68 @@
+using Bunit;
+using DorneNo.Common.Entities;
+using DorneNo.FE.Client.ConfigTabs;
+using Microsoft.FluentUI.AspNetCore.Components;
+
+namespace DorneNo.FE.Client.Tests;
+
+/// <summary>J9: an asset-management system, the naming authority and an enrollment profile's naming saved.</summary>
+[Collection("Configuration")]
+public class J09IntegrationsTests : ClientTestContext
+{
+    [Fact]
+    public async Task Admin_saves_an_asset_system_and_a_profile_naming_and_both_stay_selected()
+    {
+        var system = new AssetMgmtSystemEntity("topdesk", "Desk " + JobData.NewId());
+        var profile = new EnrollmentProfileEntity("P" + JobData.NewId()) { Name = "Profile " + JobData.NewId(), DeviceNameFormat = "%serialNumber%" };
+        Assert.True(await Storage.SaveAssetManagementSystemAsync(system));
+        Assert.True(await Storage.SaveEnrollmentProfileAsync(profile));
+        var (page, integrations) = await OpenIntegrationsAsync();
+
+        await SelectAsync(integrations.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[0], system.RowKey);
+        await integrations.Find("fluent-text-field[placeholder='TopdeskApiUsernamePlaceholder']").ChangeAsync(new() { Value = "svc-dorneno" });
+        integrations.SaveCard("AssetIntegrationTitle");
+        page.WaitForAssertion(() => Assert.Contains("Asset System changes saved!", page.Markup), Wait);
+        await SelectAsync(integrations.FindComponent<FluentSelect<EnrollmentProfileEntity>>(), profile.RowKey);
+        await integrations.Find("fluent-text-field[placeholder='NamingFormatPlaceholder']").ChangeAsync(new() { Value = "LON-%assetTag%" });
+        integrations.SaveCard("NamingConventionsTitle");
+        page.WaitForAssertion(() => Assert.Contains("Enrollment Profile changes saved!", page.Markup), Wait);
+
+        Assert.Equal("svc-dorneno", (await Storage.GetAssetManagementSystemsAsync()).Single(s => s.RowKey == system.RowKey).ApiUsername);
+        Assert.Equal("LON-%assetTag%", (await Storage.GetEnrollmentProfileAsync()).Single(p => p.RowKey == profile.RowKey).DeviceNameFormat);
+        Assert.Equal(system.RowKey, integrations.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[0].Instance.SelectedOption?.RowKey);
+        Assert.Equal(profile.RowKey, integrations.FindComponent<FluentSelect<EnrollmentProfileEntity>>().Instance.SelectedOption?.RowKey);
+    }
+
+    [Fact]
+    public async Task Naming_authority_chosen_is_saved_with_the_configuration_and_read_back()
+    {
+        var system = new AssetMgmtSystemEntity("excel", "Register " + JobData.NewId());
+        Assert.True(await Storage.SaveAssetManagementSystemAsync(system));
+        var (page, integrations) = await OpenIntegrationsAsync();
+
+        await SelectAsync(integrations.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[1], system.RowKey);
+        integrations.SaveCard("NamingAuthorityTitle");
+
+        page.WaitForAssertion(() => Assert.Contains("Config changes saved!", page.Markup), Wait);
+        Assert.Equal(system.RowKey, (await Storage.GetConfigurationAsync(User!.TenantId)).NamingAuthorityAssetMgmtSystemRowKey);
+        page.Dispose();
+        var reloaded = (await OpenIntegrationsAsync()).Tab;
+        Assert.Equal(system.RowKey, reloaded.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[1].Instance.Value);
+    }
+
+    async Task<(IRenderedComponent<Bunit.Rendering.ContainerFragment> Page, IRenderedComponent<IntegrationsTab> Tab)> OpenIntegrationsAsync()
+    {
+        var opened = await this.OpenAsync<IntegrationsTab>("integrations");
+        opened.Tab.WaitForState(() => opened.Tab.FindComponents<FluentSelect<EnrollmentProfileEntity>>().Count == 1
+            && opened.Tab.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[1].Instance.Items!.Count() > 1, Wait);
+        return opened;
+    }
+
+    /// <summary>Picks the option with the row key the way the select reports a choice: the option, then its value.</summary>
+    static async Task SelectAsync<TOption>(IRenderedComponent<FluentSelect<TOption>> select, string rowKey) where TOption : Lumagate.Data.TableStorage.BaseTableEntity
+    {
+        var option = select.Instance.Items!.Single(o => o.RowKey == rowKey);
+        await select.InvokeAsync(() => select.Instance.SelectedOptionChanged.InvokeAsync(option));
+        await select.InvokeAsync(() => select.Instance.ValueChanged.InvokeAsync(rowKey));
+    }
+}
