@@ -3,6 +3,7 @@
 // Azurite (AzureWebJobsStorage). The signed-in user comes from the bearer token the sign-in stand-in issued; the
 // admin routes need its "admin" role. When a signed-in user asks for the configuration and none is stored for the
 // tenant, it stores the plainest one, with BESiteUrl = this host (the back-end functions stand-in).
+using System.Reflection;
 using System.Text.Json;
 using DorneNo.Common;
 using DorneNo.Common.Entities;
@@ -19,6 +20,15 @@ public static class FeServerStandInExtensions
 
     static DeviceItemDto ToItem(DeviceEntity device) => JsonSerializer.Deserialize<DeviceItemDto>(JsonSerializer.Serialize(device))!;
 
+    /// <summary>The versions the Support tab shows: of the client this host serves (FE) and of this host, whose back-end functions stand in for the BE.</summary>
+    static ConfigurationEntity WithVersions(ConfigurationEntity configuration)
+    {
+        (configuration.FEVersion, configuration.BEVersion) = (Version(typeof(DorneNo.FE.Client.Models.ClientComponentBase)), Version(typeof(FeServerStandInExtensions)));
+        return configuration;
+
+        static string? Version(Type type) => type.Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+    }
+
     public static IEndpointRouteBuilder MapFeServerStandIn(this IEndpointRouteBuilder app)
     {
         // Routes for the signed-in user; routes for admins; routes for everyone (the anonymous client too).
@@ -33,7 +43,7 @@ public static class FeServerStandInExtensions
         app.MapPost("/configuration", async (StateDto state, HttpContext context, IAzureStorageService storage) =>
         {
             var user = User(context);
-            state.Configuration = await storage.GetConfigurationAsync(user?.TenantId!);
+            state.Configuration = WithVersions(await storage.GetConfigurationAsync(user?.TenantId!));
             if (user != null && state.Configuration.Timestamp == null)
             {
                 // None stored for the tenant yet: store the plainest one, with the back-end functions at this host.
@@ -58,7 +68,7 @@ public static class FeServerStandInExtensions
                 return Results.Problem("Configuration was not saved.");
             }
 
-            state.Configuration = await storage.GetConfigurationAsync(tenantId);
+            state.Configuration = WithVersions(await storage.GetConfigurationAsync(tenantId));
             state.TzOffset = state.Configuration.GetUtcOffset();
             return Results.Ok(state);
         });
@@ -81,7 +91,9 @@ public static class FeServerStandInExtensions
         admin.MapPatch("/apps/tags", async (AppTagEntity tag, IAzureStorageService storage) => Saved(await storage.SaveAppTagAsync(tag), tag));
         admin.MapPost("/apps/tagAssignments", async (AppTagAssignmentsDto request, IAzureStorageService storage) =>
         {
-            if (request.AppTag == null || !await storage.SaveAppTagAsync(request.AppTag))
+            // A tag the tab added is stored with its first assignments; a stored one only through PATCH apps/tags, which the
+            // tab's copy of the tag may be older than.
+            if (request.AppTag == null || ((await storage.GetAppTagsAsync(tagRowKey: request.AppTag.RowKey)).Count == 0 && !await storage.SaveAppTagAsync(request.AppTag)))
             {
                 return Results.BadRequest("The tag was not saved.");
             }
@@ -127,7 +139,8 @@ public static class FeServerStandInExtensions
         admin.MapPatch("/devices/devicegroups", async (DeviceGroupEntity group, IAzureStorageService storage) => Saved(await storage.SaveDeviceGroupAsync(group), group));
         admin.MapPost("/devices/deviceGroupAssignments", async (DeviceGroupAssignmentsDto request, IAzureStorageService storage) =>
         {
-            if (request.DeviceGroup == null || !await storage.SaveDeviceGroupAsync(request.DeviceGroup))
+            // As with tags: a group the tab added is stored here, a stored one only through PATCH devices/devicegroups.
+            if (request.DeviceGroup == null || ((await storage.GetDeviceGroupsAsync(groupRowKey: request.DeviceGroup.RowKey)).Count == 0 && !await storage.SaveDeviceGroupAsync(request.DeviceGroup)))
             {
                 return Results.BadRequest("The device group was not saved.");
             }

@@ -148,6 +148,8 @@ public partial class DeviceGroupsTab : ClientComponentBase
     private async Task AddNewGroup()
     {
         SelectedDeviceGroup = new DeviceGroupEntity("NAME", SelectedLocation.RowKey, "Location");
+        // Listed with the location's groups, so the list keeps it selected and the detail shows it.
+        DeviceData.DeviceGroups.Add(SelectedDeviceGroup);
         await InvokeAsync(() => StateHasChanged()).ConfigureAwait(false);
     }
 
@@ -196,7 +198,7 @@ public partial class DeviceGroupsTab : ClientComponentBase
             List<DeviceGroupAssignmentEntity> deviceGroupAssignments = [];
             foreach (var selectedItem in SelectedItems)
             {
-                deviceGroupAssignments.Add(new DeviceGroupAssignmentEntity(SelectedDeviceGroup.RowKey, selectedItem.RowKey));
+                deviceGroupAssignments.Add(new DeviceGroupAssignmentEntity(selectedItem.RowKey, SelectedDeviceGroup.RowKey));
             }
 
             deviceGroupAssignmentsDto.DeviceGroupAssignments = deviceGroupAssignments;

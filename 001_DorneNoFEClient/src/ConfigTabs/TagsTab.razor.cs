@@ -244,7 +244,7 @@ public partial class TagsTab : ClientComponentBase
                 {
                     // One assignment is sent per selected app, all keyed to the selected tag's
                     // RowKey. An empty selection sends an empty list under that tag.
-                    appTAgAssignments.Add(new AppTagAssignmentEntity(SelectedAppTag.RowKey, app.RowKey));
+                    appTAgAssignments.Add(new AppTagAssignmentEntity(app.RowKey, SelectedAppTag.RowKey));
                 }
 
                 requestDto.AppTagAssignments = appTAgAssignments;
