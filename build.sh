@@ -26,7 +26,9 @@ case "${1:-test}" in
   test)
     start_azurite
     dotnet build DorneNo.sln
-    dotnet test DorneNo.sln --no-build
+    # One test project after the other: both write to the same emulator account. --blame names the test running if a
+    # test host ever dies.
+    for tests in tests/DorneNo.Common.Tests tests/DorneNo.FE.Client.Tests; do dotnet test "$tests" --no-build --blame; done
     ;;
   start)
     start_azurite
