@@ -137,7 +137,7 @@ public sealed class GraphStore
     /// <summary>Reads the unvalidated "oid" claim of a bearer JWT.</summary>
     public static string? OidFromBearer(string? authorization)
     {
-        var parts = authorization?.StartsWith("Bearer ", Ic) == true ? authorization[7..].Trim().Split('.') : [];
+        var parts = SignInTokens.BearerParts(authorization);
         if (parts.Length < 2)
         {
             return null;
@@ -145,9 +145,7 @@ public sealed class GraphStore
 
         try
         {
-            var payload = parts[1].Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + ((4 - (payload.Length % 4)) % 4), '=');
-            return Text(JsonNode.Parse(Convert.FromBase64String(payload))?["oid"]);
+            return Text(SignInTokens.Claims(parts[1])?["oid"]);
         }
         catch (Exception ex) when (ex is FormatException or JsonException)
         {
