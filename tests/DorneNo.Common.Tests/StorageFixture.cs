@@ -15,16 +15,17 @@ public class StorageCollection : ICollectionFixture<StorageFixture> { }
 
 public class StorageFixture
 {
-    public const string Emulator = "UseDevelopmentStorage=true";
+    /// <summary>Azurite's development account, as build.sh sets AzureWebJobsStorage.</summary>
+    public static readonly string Emulator = Environment.GetEnvironmentVariable("AzureWebJobsStorage")!;
 
-    /// <summary>Azurite's second account (AZURITE_ACCOUNTS in build.sh).</summary>
-    public const string Source = "DefaultEndpointsProtocol=http;AccountName=dornenosource;AccountKey=ZG9ybmVub3NvdXJjZWtleWRvcm5lbm9zb3VyY2VrZXk=;"
-        + "BlobEndpoint=http://127.0.0.1:10000/dornenosource;QueueEndpoint=http://127.0.0.1:10001/dornenosource;TableEndpoint=http://127.0.0.1:10002/dornenosource;";
+    /// <summary>Azurite's second account (AZURITE_ACCOUNTS in build.sh), at the same endpoints.</summary>
+    public static readonly string Source = Emulator.Replace("devstoreaccount1", "dornenosource")
+        .Replace("Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==", "ZG9ybmVub3NvdXJjZWtleWRvcm5lbm9zb3VyY2VrZXk=");
 
-    public IAzureStorageService Storage { get; } = Create();
+    public IAzureStorageService Storage { get; } = Create(Emulator);
 
     /// <summary>The service as a caller gets it: AddElronoServices over a configuration holding AzureWebJobsStorage.</summary>
-    public static IAzureStorageService Create(string? connection = Emulator, Action<IServiceCollection>? host = null)
+    public static IAzureStorageService Create(string? connection, Action<IServiceCollection>? host = null)
     {
         var settings = new Dictionary<string, string?>();
         if (connection != null) settings["AzureWebJobsStorage"] = connection;

@@ -33,7 +33,7 @@ public class StorageTests(StorageFixture fx)
         props.Cors.Add(new TableCorsRule(Origin, "GET", "*", "*", 10));
         await tables.SetPropertiesAsync(props);
 
-        var started = Create();
+        var started = Create(Emulator);
         if (way == 0) await started.InitializeFromEnvironmentAsync();
         else if (way == 1) started.InitializeFromEnvironment();
         else await ((AzureStorageService)started).InitializeAsync();
@@ -465,7 +465,7 @@ public class StorageTests(StorageFixture fx)
         await sourceTable.CreateIfNotExistsAsync();
         var local = new TableServiceClient(Emulator);
         await local.CreateTableIfNotExistsAsync(table);
-        var dropping = Create();
+        var dropping = Create(Emulator);
         try
         {
             Assert.True(await dropping.DropExistingTablesAsync(Source));
@@ -485,7 +485,7 @@ public class StorageTests(StorageFixture fx)
     {
         var name = $"export-{Id()}.txt";
         var url = await s.UploadFileAsync("first"u8.ToArray(), name);
-        Assert.Equal($"http://127.0.0.1:10000/devstoreaccount1/downloads/{name}", url);
+        Assert.Equal($"{new BlobContainerClient(Emulator, "downloads").Uri}/{name}", url);
         using var http = new HttpClient();
         Assert.Equal("first", await http.GetStringAsync(url));
 

@@ -1,5 +1,5 @@
 // Shared bUnit fixture of the client tests: the client's components with the services its Program.cs registers, their
-// HTTP (host API, back-end functions, Graph) going to the stand-in host run in process over Azurite (127.0.0.1:10002).
+// HTTP (host API, back-end functions, Graph) going to the stand-in host run in process over Azurite (AzureWebJobsStorage).
 global using Xunit;
 using System.Collections.Concurrent;
 using System.Security.Claims;
@@ -28,8 +28,7 @@ public sealed class StandInHost : WebApplicationFactory<GraphStore>
 
     public static StandInHost Shared => shared.Value;
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        builder.UseEnvironment("Development").UseSetting("AzureWebJobsStorage", "UseDevelopmentStorage=true");
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Development");
 }
 
 /// <summary>
@@ -87,7 +86,7 @@ public class ClientTestContext : BunitContext
     /// </summary>
     public static async Task<bool> TakeQueuedAsync(string queueName, string rowKey)
     {
-        var queue = new QueueClient("UseDevelopmentStorage=true", queueName);
+        var queue = new QueueClient(StandInHost.Shared.Services.GetRequiredService<IConfiguration>()["AzureWebJobsStorage"], queueName);
         for (var until = DateTime.UtcNow + Wait; DateTime.UtcNow < until; await Task.Delay(250))
         {
             var others = new List<QueueMessage>();

@@ -28,7 +28,7 @@ namespace DorneNo.Common.Services
                 // Connection strings without an endpoint suffix get the public cloud suffix
                 // appended, for example "AccountName=a;AccountKey=k;" becomes
                 // "AccountName=a;AccountKey=k;EndpointSuffix=core.windows.net".
-                if (!connectionStringValue.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase) && !connectionStringValue.Contains("UseDevelopmentStorage", StringComparison.OrdinalIgnoreCase))
+                if (!connectionStringValue.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase))
                 {
                     connectionStringValue = $"{connectionStringValue.TrimEnd(';')};EndpointSuffix=core.windows.net";
                 }

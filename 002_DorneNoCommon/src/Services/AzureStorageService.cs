@@ -150,7 +150,7 @@ public partial class AzureStorageService : IAzureStorageService
         {
             // The match is case-insensitive, so any "EndpointSuffix=" already present, whatever
             // its value or casing, is kept.
-            if (!storageConnectionString.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase) && !storageConnectionString.Contains("UseDevelopmentStorage", StringComparison.OrdinalIgnoreCase))
+            if (!storageConnectionString.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase))
             {
                 // Connection strings without a suffix get the public cloud endpoint. For example,
                 // "AccountName=a;AccountKey=k;" becomes
@@ -293,7 +293,7 @@ public partial class AzureStorageService : IAzureStorageService
 
         if (!string.IsNullOrEmpty(storageConnectionString))
         {
-            if (!storageConnectionString.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase) && !storageConnectionString.Contains("UseDevelopmentStorage", StringComparison.OrdinalIgnoreCase))
+            if (!storageConnectionString.Contains("endpointsuffix", StringComparison.OrdinalIgnoreCase))
             {
                 storageConnectionString = $"{storageConnectionString.TrimEnd(';')};EndpointSuffix=core.windows.net";
             }
