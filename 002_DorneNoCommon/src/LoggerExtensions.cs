@@ -43,22 +43,22 @@ public static class LoggerExtensions
     internal static ILogger CreateLogger(string categoryName) => 
         (LoggerFactory ?? new LoggerFactory()).CreateLogger(categoryName);
 
-    public static void LogInformationMessage(this ILogger logger, string message)
+    internal static void LogInformationMessage(this ILogger logger, string message)
     {
         LogInformationAction(logger, message, null);
     }
 
-    public static void LogWarningMessage(this ILogger logger, string message)
+    internal static void LogWarningMessage(this ILogger logger, string message)
     {
         LogWarningAction(logger, message, null);
     }
 
-    public static void LogErrorMessage(this ILogger logger, string message)
+    internal static void LogErrorMessage(this ILogger logger, string message)
     {
         LogErrorAction(logger, message, null);
     }
 
-    public static void LogErrorMessage(this ILogger logger, Exception exception, string message)
+    internal static void LogErrorMessage(this ILogger logger, Exception exception, string message)
     {
         LogErrorAction(logger, message, exception);
     }
@@ -66,13 +66,13 @@ public static class LoggerExtensions
     /// <summary>
     /// The details dictionary is accepted but not written to the log.
     /// </summary>
-    public static void LogErrorMessage(this ILogger logger, Exception exception, string message,
+    internal static void LogErrorMessage(this ILogger logger, Exception exception, string message,
         Dictionary<string, string> details)
     {
         LogErrorAction(logger, message, exception);
     }
 
-    public static void LogErrorMessage(this ILogger logger, string message, Exception exception)
+    internal static void LogErrorMessage(this ILogger logger, string message, Exception exception)
     {
         LogErrorAction(logger, message, exception);
     }
@@ -80,13 +80,13 @@ public static class LoggerExtensions
     /// <summary>
     /// Same as the overload above; details are not logged.
     /// </summary>
-    public static void LogErrorMessage(this ILogger logger, string message, Exception exception,
+    internal static void LogErrorMessage(this ILogger logger, string message, Exception exception,
         Dictionary<string, string> details)
     {
         LogErrorAction(logger, message, exception);
     }
 
-    public static void LogDebugMessage(this ILogger logger, string message)
+    internal static void LogDebugMessage(this ILogger logger, string message)
     {
         LogDebugAction(logger, message, null);
     }

@@ -189,23 +189,11 @@ public static class FeServerStandInExtensions
         admin.MapGet("/notifications", async (HttpContext context, IAzureStorageService storage) =>
         {
             var configuration = await storage.GetConfigurationAsync(User(context)!.TenantId);
-#pragma warning disable CS0618 // The webhooks are obsolete columns the Notifications tab still shows.
             return new NotificationsDataDto
             {
                 NotificationTemplates = await storage.GetNotificationTemplatesAsync(),
-                SenderAddress = configuration.SenderAddress,
                 DorneNoBotTeamsAppObjectId = configuration.DorneNoBotTeamsAppObjectId,
-                OriginatorId = configuration.OriginatorId,
-                DorneNoBotOriginatorId = configuration.DorneNoBotOriginatorId,
-                EnableAutomaticRefreshForRequestorEmails = configuration.EnableLiveEmails,
-                DeploymentApproverEmail = configuration.DeploymentApproverEmail,
-                ProcurementApproverEmail = configuration.ProcurementApproverEmail,
-                AdminNotificationsEmail = configuration.AdminNotificationsEmail,
-                DeploymentApproverWebhook = configuration.DeploymentApproverWebhook,
-                ProcurementApproverWebhook = configuration.ProcurementApproverWebhook,
-                AdminNotificationsWebhook = configuration.AdminNotificationsWebhook,
             };
-#pragma warning restore CS0618
         });
         admin.MapPatch("/notifications", async (NotificationTemplateEntity template, IAzureStorageService storage) => Saved(await storage.SaveNotificationTemplateAsync(template), template));
 

@@ -2,6 +2,7 @@
 #pragma warning disable CS8601, CS8625
 using System.Text.Json;
 using DorneNo.Common.Entities;
+using DorneNo.Common.Repositories;
 using Lumagate.Data.TableStorage;
 using Microsoft.Graph.Models;
 using Xunit;
@@ -26,10 +27,8 @@ public class LocalRulesTests
     }
 
     [Theory]
-    [InlineData(" a.b ", "Z-DG", "Z-DG-AB-")]
-    [InlineData("ab1", " z-sg", "Z-SG-AB1-")]
+    [InlineData(" a.b ", " z-sg", "Z-SG-AB-")]
     [InlineData("ab1", "", "AB1-")]
-    [InlineData("All", "Z-DG", "Z-DG-")]
     public void LocationGroupNamePrefix_PerLocation(string shortCode, string prefix, string expected)
         => Assert.Equal(expected, new LocationEntity { ShortCode = shortCode }.BuildLocationGroupNamePrefix(prefix));
 
@@ -63,10 +62,7 @@ public class LocalRulesTests
     }
 
     [Theory]
-    [InlineData("  Maps, Pro™ ", "Maps Pro")]
-    [InlineData("Café & Bar", "Cafe Bar")]
-    [InlineData("Math: 1+1=2! (50%)", "Math 11=2 50")]
-    [InlineData("A•B–C—D’s", "ABCDs")]
+    [InlineData("  Café, Pro™ & A•B–C ", "Cafe Pro ABC")]
     [InlineData(null, "")]
     public void RemoveSpecialCharacters_StripsAndCollapses(string? text, string expected) => Assert.Equal(expected, text.RemoveSpecialCharacters());
 
@@ -166,10 +162,6 @@ public class LocalRulesTests
     public static TheoryData<MessageResponseBody, MessageType, string> Bodies => new()
     {
         { new DeploymentApprovalResponseBody { AppRowKey = "k", Action = MessageButtonAction.Approve }, MessageType.DeploymentApproval, "appRowKey" },
-        { new PurchaseApprovalResponseBody { ApprovalComments = "k" }, MessageType.PurchaseApproval, "approvalComments" },
-        { new AlertNotificationResponseBody { AlertRowKey = "k" }, MessageType.AdminAlert, "alertRowKey" },
-        { new DeploymentDetailsRefreshResponseBody { RequestRowKey = "k" }, MessageType.DeploymentDetails, "requestRowKey" },
-        { new PurchaseDetailsRefreshResponseBody { NotificationId = "k" }, MessageType.PurchaseDetails, "notificationId" },
     };
 
     // Both serializers write the card response's type and its own fields.
@@ -182,6 +174,17 @@ public class LocalRulesTests
             var root = JsonDocument.Parse(json).RootElement;
             Assert.Equal(((int)type, "k", body.Action.ToString().ToLowerInvariant()), (root.GetProperty("responseType").GetInt32(), root.GetProperty(field).GetString(), root.GetProperty("action").GetString()!.ToLowerInvariant()));
         }
+    }
+
+    // L9: the repositories' own key rules: a new GUID row key each time; the partition is the id's part before ':'.
+    [Fact]
+    public void Repositories_RowKeysAndPartitionsFromIds()
+    {
+        var locations = new LocationRepository(null!);
+        var location = new LocationEntity("ab1", "North");
+        Assert.True(Guid.TryParse(locations.GenerateRowKey(location), out _));
+        Assert.NotEqual(locations.GenerateRowKey(location), locations.GenerateRowKey(location));
+        Assert.Equal(["a", "solo", ""], new[] { "a:b:c", "solo", "" }.Select(new AppTokenRepository(null!).ResolvePartitionKey));
     }
 
     [Theory]

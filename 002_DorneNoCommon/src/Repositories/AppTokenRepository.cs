@@ -1,5 +1,4 @@
 using Lumagate.Data.TableStorage.Interfaces;
-using Lumagate.Data.TableStorage.Providers.AzureClient;
 using Lumagate.Data.TableStorage.Repository;
 using DorneNo.Common.Entities;
 using DorneNo.Common.Interfaces;

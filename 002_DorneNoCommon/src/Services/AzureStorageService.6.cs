@@ -304,7 +304,10 @@ public partial class AzureStorageService : IAzureStorageService
                 }
                 // The table client reads object-typed properties back as null, so each Value is
                 // taken from its stored row.
-                foreach (var item in resultList) item.Value = (await tableClient.GetEntityAsync<TableEntity>(item.PartitionKey, item.RowKey, cancellationToken: cancellationToken).ConfigureAwait(false)).Value.TryGetValue("Value", out var value) ? value : null;
+                foreach (var item in resultList)
+                {
+                    item.Value = (await tableClient.GetEntityAsync<TableEntity>(item.PartitionKey, item.RowKey, cancellationToken: cancellationToken).ConfigureAwait(false)).Value.TryGetValue("Value", out var value) ? value : null;
+                }
             }
         }
         catch (RequestFailedException ex)
@@ -358,7 +361,10 @@ public partial class AzureStorageService : IAzureStorageService
                 }
                 // The table client reads object-typed properties back as null, so each Value is
                 // taken from its stored row.
-                foreach (var item in resultList) item.Value = (await tableClient.GetEntityAsync<TableEntity>(item.PartitionKey, item.RowKey, cancellationToken: cancellationToken).ConfigureAwait(false)).Value.TryGetValue("Value", out var value) ? value : null;
+                foreach (var item in resultList)
+                {
+                    item.Value = (await tableClient.GetEntityAsync<TableEntity>(item.PartitionKey, item.RowKey, cancellationToken: cancellationToken).ConfigureAwait(false)).Value.TryGetValue("Value", out var value) ? value : null;
+                }
             }
         }
         catch (RequestFailedException ex)

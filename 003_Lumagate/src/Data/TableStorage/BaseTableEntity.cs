@@ -22,8 +22,7 @@ public class BaseTableEntity : ITableEntity
     public DateTimeOffset DateCreatedUtc { get; set; } = DateTimeOffset.UtcNow;
 
     /// <summary>
-    /// The row key, prefixed by "partition:" when the partition key differs from it, so that
-    /// <see cref="Repository.TableStorageRepository{T}.GetByIdAsync"/> finds the row again. Not stored.
+    /// The row key, prefixed by "partition:" when the partition key differs from it. Not stored.
     /// </summary>
     [IgnoreDataMember]
     public string Id => string.IsNullOrEmpty(PartitionKey) || PartitionKey == RowKey ? RowKey : $"{PartitionKey}:{RowKey}";

@@ -1,11 +1,8 @@
-using Azure.Data.Tables;
-
 namespace Lumagate.Data.TableStorage.Interfaces;
 
 /// <summary>
-/// Hands out the client of one table by name.
+/// Hands the table clients of one storage account to the repositories.
 /// </summary>
 public interface ITableStorageClientFactory
 {
-    TableClient CreateTableClient(string tableName);
 }
