@@ -339,7 +339,7 @@ public static partial class GraphExtensions
                     }
                 }
 
-                if (batchRequestContent.BatchRequestSteps.Any())
+                if (!evalOnly && batchRequestContent.BatchRequestSteps.Any())
                 {
                     var batchResponseContent = await graphServiceBetaClient.Batch.PostAsync(batchRequestContent, cancellationToken).ConfigureAwait(false);
 
@@ -429,8 +429,7 @@ public static partial class GraphExtensions
                 }
             }
 
-            // This flag only changes the wording of the summary log. The count is the same queued
-            // total in both cases.
+            // With evalOnly no batch was sent, so the count is what would have been renamed.
             if (evalOnly)
             {
                 Logger.LogWarningMessage($"Would have attempted to rename {totalDevicesToRename} managed devices");

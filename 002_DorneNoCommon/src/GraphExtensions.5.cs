@@ -67,8 +67,8 @@ public static partial class GraphExtensions {
 
 
                 // An empty batch is not posted. This happens when no mapping in the set matched a
-                // device or every matched device already had its name.
-                if (batchRequestContent.BatchRequestSteps.Any()) {
+                // device or every matched device already had its name. With evalOnly nothing is posted.
+                if (!evalOnly && batchRequestContent.BatchRequestSteps.Any()) {
 
                     BatchResponseContentCollection batchResponseContent = await graphServiceBetaClient.Batch.PostAsync(batchRequestContent, cancellationToken).ConfigureAwait(false);
 

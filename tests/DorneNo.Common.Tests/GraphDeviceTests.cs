@@ -45,6 +45,13 @@ public class GraphDeviceTests(GraphFixture fx)
         DeviceNameMapping[] mappings = [new() { SerialNumber = $"DMPX000000{n:00}", DeviceName = name }, new() { SerialNumber = "NOPE", DeviceName = "x" }];
         var v1 = await fx.V1.GetManagedDevicesAsync();
         var beta = await fx.Beta.GetBetaManagedDevicesAsync();
+        if (way < 2)
+        {
+            // With evalOnly the two batch renames only count what they would rename: nothing is sent.
+            var before = Managed(n, property);
+            var counted = way == 0 ? (await fx.Beta.BatchRenameBetaDeviceToMappingAsync(mappings, beta, evalOnly: true)).Count : (await fx.Beta.BatchRenameDeviceToMappingAsync(mappings, v1, evalOnly: true)).Count;
+            Assert.Equal((0, before), (counted, Managed(n, property)));
+        }
         var renamed = way switch
         {
             0 => (await fx.Beta.BatchRenameBetaDeviceToMappingAsync(mappings, beta)).Select(d => d.DeviceName),

@@ -313,6 +313,28 @@ public class StorageTests(StorageFixture fx)
         Assert.Single(await s.GetUsersAsync(upn));
     }
 
+    // The name and app filters return only their matching rows.
+    [Fact]
+    public async Task Lookups_ByDisplayNameAndAppReturnOnlyTheirRows()
+    {
+        var name = "Named " + Id();
+        LocationEntity location = new("n" + Id(), name), other = new("o" + Id(), "Other");
+        Assert.True(await s.SaveLocationAsync(location) && await s.SaveLocationAsync(other));
+        Assert.Equal(location.RowKey, Assert.Single(await s.GetLocationsAsync(displayName: name)).RowKey);
+
+        EnrollmentProfileEntity profile = new(Id()) { Name = name }, otherProfile = new(Id()) { Name = "Other" };
+        Assert.True(await s.SaveEnrollmentProfileAsync(profile) && await s.SaveEnrollmentProfileAsync(otherProfile));
+        Assert.Equal(profile.RowKey, Assert.Single(await s.GetEnrollmentProfileAsync(displayName: name)).RowKey);
+
+        string request = Id(), app = Id();
+        foreach (var status in new DeployRequestAppStatusEntity[] { new(request, app), new(request, Id()), new(Id(), app) })
+        {
+            Assert.True(await s.SaveDeploymentRequestAppStatusAsync(status));
+        }
+        Assert.Equal(request, Assert.Single(await s.GetDeploymentRequestAppStatusesAsync(request, app)).RequestRowKey);
+        Assert.Equal([app, app], (await s.GetDeploymentRequestAppStatusesAsync(appRowKey: app)).Select(status => status.AppRowKey));
+    }
+
     // L5 deployment and purchase requests and their queues
     [Fact]
     public async Task DeploymentRequests_SaveWithStatusesAndFind()

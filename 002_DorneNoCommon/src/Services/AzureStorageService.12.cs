@@ -267,10 +267,16 @@ namespace DorneNo.Common.Services
 				TableClient tableClient = tableServiceClient.GetTableClient(ENROLLMENT_PROFILES_TABLE_NAME);
 
 				// profileId is used as both partition key and row key, so this is a point lookup.
-				// A null, empty or INVALID_ROWKEY id returns every profile instead.
+				// Without a valid id, a display name finds the profiles of that name; with neither,
+				// every profile is returned.
 				if (!string.IsNullOrEmpty(profileId) && profileId != INVALID_ROWKEY)
 				{
 					await foreach (Page<EnrollmentProfileEntity> page in tableClient.QueryAsync<EnrollmentProfileEntity>(profile => profile.PartitionKey == profileId && profile.RowKey == profileId, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+						resultList.AddRange(page.Values);
+				}
+				else if (!string.IsNullOrEmpty(displayName))
+				{
+					await foreach (Page<EnrollmentProfileEntity> page in tableClient.QueryAsync<EnrollmentProfileEntity>(profile => profile.Name == displayName, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 						resultList.AddRange(page.Values);
 				}
 				else

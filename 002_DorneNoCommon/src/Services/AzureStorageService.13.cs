@@ -329,6 +329,13 @@ public partial class AzureStorageService : IAzureStorageService
                     resultList.AddRange(page.Values);
                 }
             }
+            else if (!string.IsNullOrEmpty(displayName))
+            {
+                await foreach (var page in tableClient.QueryAsync<LocationEntity>(location => location.DisplayName == displayName, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+                {
+                    resultList.AddRange(page.Values);
+                }
+            }
             else
             {
                 // With no filters, every location is returned.

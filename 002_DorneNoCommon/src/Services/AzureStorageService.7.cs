@@ -112,17 +112,32 @@ namespace DorneNo.Common.Services
                 Azure.Data.Tables.TableClient tableClient = tableServiceClient.GetTableClient(DEPLOYMENT_REQUEST_APP_STATUSES_TABLE_NAME);
 
                 // App statuses are partitioned by the request row key, so filtering on both
-                // partition and RequestRowKey stays inside one partition.
-                if (!string.IsNullOrEmpty(requestRowKey) && requestRowKey != INVALID_ROWKEY)
+                // partition and RequestRowKey stays inside one partition; an app key narrows it to that app.
+                if (!string.IsNullOrEmpty(requestRowKey) && requestRowKey != INVALID_ROWKEY && !string.IsNullOrEmpty(appRowKey) && appRowKey != INVALID_ROWKEY)
+                {
+                    await foreach (Azure.Page<DorneNo.Common.Entities.DeployRequestAppStatusEntity> page in tableClient.QueryAsync<DorneNo.Common.Entities.DeployRequestAppStatusEntity>(request => request.PartitionKey == requestRowKey && request.RequestRowKey == requestRowKey && request.AppRowKey == appRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+                    {
+                        resultList.AddRange(page.Values);
+                    }
+                }
+                else if (!string.IsNullOrEmpty(requestRowKey) && requestRowKey != INVALID_ROWKEY)
                 {
                     await foreach (Azure.Page<DorneNo.Common.Entities.DeployRequestAppStatusEntity> page in tableClient.QueryAsync<DorneNo.Common.Entities.DeployRequestAppStatusEntity>(request => request.PartitionKey == requestRowKey && request.RequestRowKey == requestRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                     {
                         resultList.AddRange(page.Values);
                     }
                 }
+                else if (!string.IsNullOrEmpty(appRowKey) && appRowKey != INVALID_ROWKEY)
+                {
+                    // App only: that app's statuses across all requests.
+                    await foreach (Azure.Page<DorneNo.Common.Entities.DeployRequestAppStatusEntity> page in tableClient.QueryAsync<DorneNo.Common.Entities.DeployRequestAppStatusEntity>(request => request.AppRowKey == appRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+                    {
+                        resultList.AddRange(page.Values);
+                    }
+                }
                 else
                 {
-                    // With no usable request key, every app status for every request is returned.
+                    // With neither key usable, every app status for every request is returned.
                     await foreach (Azure.Page<DorneNo.Common.Entities.DeployRequestAppStatusEntity> page in tableClient.QueryAsync<DorneNo.Common.Entities.DeployRequestAppStatusEntity>(cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                     {
                         resultList.AddRange(page.Values);
