@@ -16,8 +16,8 @@ public class J01LayoutTests : ClientTestContext
     public async Task Layout_greets_the_admin_links_config_keeps_the_culture_goes_dark_and_signs_out()
     {
         var layout = Render<MainLayout>(p => p.Add(l => l.Body, b => b.AddContent(0, "page")));
-        layout.WaitForAssertion(() => Assert.Contains("ConfigLink", layout.Markup), Wait);
-        Assert.Contains("Greeting, Ada", layout.Markup);
+        layout.WaitForAssertion(() => Assert.Contains("Configuration", layout.Markup), Wait);
+        Assert.Contains("Hello, Ada", layout.Markup);
 
         await layout.InvokeAsync(() => layout.FindComponent<FluentSelect<string>>().Instance.ValueChanged.InvokeAsync("fr-CA"));
         Assert.Equal("fr-CA", JSInterop.VerifyInvoke("blazorCulture.set").Arguments.Single());
@@ -26,7 +26,7 @@ public class J01LayoutTests : ClientTestContext
         await layout.InvokeAsync(() => layout.FindComponent<FluentSelect<DesignThemeModes>>().Instance.SelectedOptionChanged.InvokeAsync(DesignThemeModes.Dark));
         Assert.Equal(DesignThemeModes.Dark, layout.FindComponent<FluentDesignTheme>().Instance.Mode);
 
-        layout.FindAll("fluent-button").Single(b => b.TextContent.Contains("LogoutButton")).Click();
+        layout.FindAll("fluent-button").Single(b => b.TextContent.Contains("Log out")).Click();
         Assert.EndsWith("authentication/logout", Navigation.Uri);
     }
 
@@ -39,11 +39,11 @@ public class J01LayoutTests : ClientTestContext
         var menu = Render<NavMenu>();
         menu.WaitForState(() => menu.Instance.State.IsConfigLoaded && (user == null || menu.Instance.State.IsAdminValidated), Wait);
 
-        Assert.DoesNotContain("ConfigLink", menu.Markup);
-        Assert.Equal(user == null, menu.Markup.Contains("LoginButton"));
+        Assert.DoesNotContain("Configuration", menu.Markup);
+        Assert.Equal(user == null, menu.Markup.Contains("Log in"));
         if (user == null)
         {
-            menu.FindAll("fluent-button").Single(b => b.TextContent.Contains("LoginButton")).Click();
+            menu.FindAll("fluent-button").Single(b => b.TextContent.Contains("Log in")).Click();
             Assert.EndsWith("authentication/login", Navigation.Uri);
         }
     }

@@ -13,8 +13,8 @@ public class J03ResubmitTests() : ClientTestContext("fia.tech@fjordvik.example",
         var home = Render<Home>();
         home.WaitForAssertion(() => Assert.Contains(device.SerialNumber, home.Markup), Wait);
 
-        home.WaitForState(() => home.Markup.Contains("ResubmitText"), Wait);
-        home.FindAll("fluent-button").Single(b => b.TextContent.Contains("ResubmitText")).Click();
+        home.WaitForState(() => home.Markup.Contains("Resubmit"), Wait);
+        home.FindAll("fluent-button").Single(b => b.TextContent.Contains("Resubmit")).Click();
 
         Assert.True(await TakeQueuedAsync("newdeploymentrequests", request.RowKey));
     }

@@ -71,8 +71,8 @@ public class J04DeployTests : ClientTestContext
         var select = deploy.FindComponent<FluentSelect<LocationEntity>>().Instance;
         await deploy.InvokeAsync(() => select.SelectedOptionChanged.InvokeAsync(select.Items!.Single(l => l.RowKey == location.RowKey)));
 
-        Pick<DeployFormAppItem>("ChooseAppsButtonText", i => i.App.RowKey, Pages, Keynote);
-        Pick<DeployFormDeviceItem>("ChooseDevicesButtonText", i => i.Device.RowKey, devices[0].RowKey, devices[1].RowKey);
+        Pick<DeployFormAppItem>("Choose apps", i => i.App.RowKey, Pages, Keynote);
+        Pick<DeployFormDeviceItem>("Choose devices", i => i.Device.RowKey, devices[0].RowKey, devices[1].RowKey);
         deploy.Find("form").Submit();
 
         deploy.WaitForState(() => Navigation.Uri == Navigation.BaseUri, Wait);
@@ -89,9 +89,9 @@ public class J04DeployTests : ClientTestContext
         var device = await JobData.DeviceAsync(JobData.NewId());
         var deploy = RenderDeploy(device.SerialNumber);
         Assert.Contains(device.SerialNumber, deploy.Markup);
-        Assert.DoesNotContain("ChooseDevicesButtonText", deploy.Markup);
+        Assert.DoesNotContain("Choose devices", deploy.Markup);
 
-        Pick<DeployFormAppItem>("ChooseAppsButtonText", i => i.App.RowKey, app.RowKey);
+        Pick<DeployFormAppItem>("Choose apps", i => i.App.RowKey, app.RowKey);
         var fields = deploy.FindComponents<FluentTextField>();
         await deploy.InvokeAsync(() => fields[^2].Instance.ValueChanged.InvokeAsync("For the maths class"));
         await deploy.InvokeAsync(() => fields[^1].Instance.ValueChanged.InvokeAsync("pupil.parent@fjordvik.example"));
@@ -106,8 +106,8 @@ public class J04DeployTests : ClientTestContext
     }
 
     [Theory]
-    [InlineData(false, false, "ChooseAppsError ChooseDevicesError")]
-    [InlineData(true, true, "BillingCodeErrorText JustificationErrorText ContactEmailRequiredErrorText")]
+    [InlineData(false, false, "Choose at least one app. Choose at least one device.")]
+    [InlineData(true, true, "Enter a billing code. Enter a justification. Enter a contact email address.")]
     public async Task Submit_shows_the_form_errors_and_sends_nothing(bool onDevice, bool chooseApp, string errors)
     {
         var app = await JobData.AppAsync(requiresApproval: true, requiresBillingCode: true);
@@ -115,12 +115,12 @@ public class J04DeployTests : ClientTestContext
         var deploy = RenderDeploy(onDevice ? device.SerialNumber : null);
         if (chooseApp)
         {
-            Pick<DeployFormAppItem>("ChooseAppsButtonText", i => i.App.RowKey, app.RowKey);
+            Pick<DeployFormAppItem>("Choose apps", i => i.App.RowKey, app.RowKey);
         }
 
         deploy.Find("form").Submit();
 
-        string[] all = ["ChooseAppsError", "ChooseDevicesError", "BillingCodeErrorText", "JustificationErrorText", "ContactEmailRequiredErrorText"];
+        string[] all = ["Choose at least one app.", "Choose at least one device.", "Enter a billing code.", "Enter a justification.", "Enter a contact email address."];
         deploy.WaitForAssertion(() => Assert.Equal(errors, string.Join(' ', all.Where(e => deploy.Markup.Contains(e)))), Wait);
         Assert.EndsWith("/deploy" + (onDevice ? "?sn=" + device.SerialNumber : ""), Navigation.Uri);
         Assert.Empty(await Storage.GetDeploymentRequestsAsync(requestorId: device.SerialNumber));

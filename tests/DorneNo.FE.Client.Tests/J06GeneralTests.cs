@@ -55,7 +55,7 @@ static class ConfigPage
     public static void Click<T>(this IRenderedComponent<T> component, string text) where T : IComponent =>
         component.FindAll("fluent-button").First(b => b.TextContent.Contains(text)).Click();
 
-    /// <summary>The Save button of the card whose title is the given resource key.</summary>
+    /// <summary>The Save button of the card whose title is the given text.</summary>
     public static void SaveCard<T>(this IRenderedComponent<T> component, string title) where T : IComponent =>
         component.FindAll("fluent-card").Last(c => c.TextContent.Contains(title)).QuerySelectorAll("fluent-button").First(b => b.TextContent.Trim() == "Save").Click();
 }
@@ -76,7 +76,7 @@ public class J06GeneralTests : ClientTestContext
         var admins = Assert.Single(args.Items!);
         await general.InvokeAsync(() => search.Instance.SelectedOptionsChanged.InvokeAsync([admins]));
 
-        general.SaveCard("AdminGroupId");
+        general.SaveCard("Admin group");
 
         await WaitStoredAsync(c => c.BillingCodePlaceHolder == placeholder && c.AdminGroupId == admins.Id);
         page.Dispose();
@@ -124,7 +124,7 @@ public class J06GeneralTests : ClientTestContext
         }
 
         await general.InvokeAsync(() => search.Instance.SelectedOptionsChanged.InvokeAsync([]));
-        general.SaveCard("AdminGroupId");
+        general.SaveCard("Admin group");
         await WaitStoredAsync(c => c.AdminGroupId == "");
     }
 

@@ -33,7 +33,7 @@ public class J07OnboardingTests : ClientTestContext
 
         var started = DateTimeOffset.UtcNow;
         onboarding.Instance.State.Configuration.BESitePrincipalId = Functions;
-        onboarding.Click("AuthorizeCallsForAutomationButtonTitle");
+        onboarding.Click("Authorize automation");
 
         page.WaitForAssertion(() => Assert.Contains("Successfully authorized backend automation!", page.Markup), Wait);
         Assert.True((await Storage.GetConfigurationAsync(User!.TenantId)).AppAuthGrantedDate >= started);
@@ -49,7 +49,7 @@ public class J07OnboardingTests : ClientTestContext
         var (page, onboarding) = await this.OpenAsync<OnboardingTab>("onboarding");
         onboarding.Instance.State.Configuration.BESitePrincipalId = "";
 
-        onboarding.Click("AuthorizeCallsForAutomationButtonTitle");
+        onboarding.Click("Authorize automation");
 
         page.WaitForAssertion(() => Assert.Contains("Backend automation principal isn't recorded in the database yet!", page.Markup), Wait);
     }

@@ -20,8 +20,8 @@ public class J08NotificationsTests : ClientTestContext
         await notifications.InvokeAsync(() => select.Instance.SelectedOptionChanged.InvokeAsync(select.Instance.Items!.Single(t => t.RowKey == template.RowKey)));
 
         var subject = "New subject %appName% " + JobData.NewId();
-        await notifications.FindAll("fluent-text-field").Single(f => f.GetAttribute("placeholder") == "SubjectLinePlaceholder").ChangeAsync(new() { Value = subject });
-        notifications.SaveCard("NotificationTemplatesTitle");
+        await notifications.FindAll("fluent-text-field").Single(f => f.GetAttribute("placeholder") == "Subject").ChangeAsync(new() { Value = subject });
+        notifications.SaveCard("Notification templates");
 
         page.WaitForAssertion(() => Assert.Contains("Notification template changes saved!", page.Markup), Wait);
         Assert.Equal(subject, (await Storage.GetNotificationTemplatesAsync()).Single(t => t.RowKey == template.RowKey).Subject);
@@ -37,7 +37,7 @@ public class J08NotificationsTests : ClientTestContext
         var sender = "dorneno-" + JobData.NewId().ToLowerInvariant() + "@fjordvik.example";
 
         await notifications.Find("fluent-text-field[placeholder='sender@mail.example']").ChangeAsync(new() { Value = sender });
-        notifications.SaveCard("SenderEmailAddressTitle");
+        notifications.SaveCard("Sender email address");
 
         page.WaitForAssertion(() => Assert.Contains("Config changes saved!", page.Markup), Wait);
         Assert.Equal(sender, (await Storage.GetConfigurationAsync(User!.TenantId)).SenderAddress);

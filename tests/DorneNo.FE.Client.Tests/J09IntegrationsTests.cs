@@ -19,12 +19,12 @@ public class J09IntegrationsTests : ClientTestContext
         var (page, integrations) = await OpenIntegrationsAsync();
 
         await SelectAsync(integrations.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[0], system.RowKey);
-        await integrations.Find("fluent-text-field[placeholder='TopdeskApiUsernamePlaceholder']").ChangeAsync(new() { Value = "svc-dorneno" });
-        integrations.SaveCard("AssetIntegrationTitle");
+        await integrations.Find("fluent-text-field[placeholder='User name']").ChangeAsync(new() { Value = "svc-dorneno" });
+        integrations.SaveCard("Asset management integration");
         page.WaitForAssertion(() => Assert.Contains("Asset System changes saved!", page.Markup), Wait);
         await SelectAsync(integrations.FindComponent<FluentSelect<EnrollmentProfileEntity>>(), profile.RowKey);
-        await integrations.Find("fluent-text-field[placeholder='NamingFormatPlaceholder']").ChangeAsync(new() { Value = "LON-%assetTag%" });
-        integrations.SaveCard("NamingConventionsTitle");
+        await integrations.Find("fluent-text-field[placeholder='Naming format']").ChangeAsync(new() { Value = "LON-%assetTag%" });
+        integrations.SaveCard("Naming conventions");
         page.WaitForAssertion(() => Assert.Contains("Enrollment Profile changes saved!", page.Markup), Wait);
 
         Assert.Equal("svc-dorneno", (await Storage.GetAssetManagementSystemsAsync()).Single(s => s.RowKey == system.RowKey).ApiUsername);
@@ -41,7 +41,7 @@ public class J09IntegrationsTests : ClientTestContext
         var (page, integrations) = await OpenIntegrationsAsync();
 
         await SelectAsync(integrations.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[1], system.RowKey);
-        integrations.SaveCard("NamingAuthorityTitle");
+        integrations.SaveCard("Naming authority");
 
         page.WaitForAssertion(() => Assert.Contains("Config changes saved!", page.Markup), Wait);
         Assert.Equal(system.RowKey, (await Storage.GetConfigurationAsync(User!.TenantId)).NamingAuthorityAssetMgmtSystemRowKey);

@@ -44,7 +44,7 @@ public class J10LocationsTests : ClientTestContext
 
     static async Task AddLocationAsync(IRenderedComponent<Bunit.Rendering.ContainerFragment> page, IRenderedComponent<LocationsTab> locations, string name, string button)
     {
-        locations.Click("AddButtonText");
+        locations.Click("Add");
         page.WaitForState(() => page.HasComponent<EditLocationDialog>(), Wait);
         var fields = page.FindComponent<EditLocationDialog>().FindAll("fluent-text-field");
         await fields[0].ChangeAsync(new() { Value = name });

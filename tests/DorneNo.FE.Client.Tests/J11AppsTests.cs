@@ -19,15 +19,15 @@ public class J11AppsTests : ClientTestContext
         apps.WaitForState(() => apps.Instance.State.Configuration != null && apps.FindComponents<AppItemConfig>().Count > 0, Wait);
         await apps.Find("fluent-search").ChangeAsync(new() { Value = app.DisplayName });
         var card = Assert.Single(apps.FindComponents<AppItemConfig>(), c => !c.IsDisposed);
-        var approval = card.FindComponents<FluentSwitch>().Single(s => s.Instance.CheckedMessage == "RequireApprovalText");
+        var approval = card.FindComponents<FluentSwitch>().Single(s => s.Instance.CheckedMessage == "Require approval");
         await card.InvokeAsync(() => approval.Instance.ValueChanged.InvokeAsync(true));
         card.FindAll("fluent-button")[1].Click();
         await ConfigPage.UntilAsync(async () => (await Storage.GetAppsAsync(appRowKey: app.RowKey, skipUnlicensedApps: false)).Single().RequiresApproval);
 
-        apps.Click("UpdateButtonText");
+        apps.Click("Update");
         page.WaitForAssertion(() => Assert.Contains("Triggered a backend update for apps!", page.Markup), Wait);
 
-        apps.Click("ExportButtonText");
+        apps.Click("Export");
         apps.WaitForState(() => JSInterop.Invocations.Any(i => i.Identifier == "triggerFileDownload"), Wait);
         var url = (string)JSInterop.VerifyInvoke("triggerFileDownload").Arguments[1]!;
         using var workbook = new ExcelPackage(new MemoryStream(await new HttpClient().GetByteArrayAsync(url)));
@@ -41,7 +41,7 @@ public class J11AppsTests : ClientTestContext
         var (page, apps) = await this.OpenAsync<AppsTab>("apps");
         apps.Instance.State.Configuration.BESiteUrl = "";
 
-        apps.Click("UpdateButtonText");
+        apps.Click("Update");
 
         page.WaitForAssertion(() => Assert.Contains("Failed to trigger a backend update for apps!", page.Markup), Wait);
     }

@@ -24,9 +24,9 @@ public class J12DevicesTabTests : ClientTestContext
         page.FindAll("fluent-dialog fluent-button").Single(b => b.TextContent.Trim() == "Save").Click();
         await ConfigPage.UntilAsync(async () => (await Storage.GetDevicesAsync(deviceRowKey: device.RowKey)).Single() is { } d && d.AssetTag == tag && d.LocationRowKey == location.RowKey);
 
-        tab.Click("RenameButtonText");
-        tab.Click("UpdateButtonText");
-        tab.Click("ExportButtonText");
+        tab.Click("Rename");
+        tab.Click("Update");
+        tab.Click("Export");
         tab.WaitForAssertion(() =>
         {
             Assert.Contains("GET /api/TriggerDeviceRename", Sent);
@@ -74,7 +74,7 @@ public class J12DevicesTabTests : ClientTestContext
             b.CloseComponent();
         });
 
-        page.FindComponent<DevicesTab>().Click("UpdateButtonText");
+        page.FindComponent<DevicesTab>().Click("Update");
 
         page.WaitForAssertion(() => Assert.Contains("Failed to trigger a device update cycle!", page.Markup), Wait);
         Assert.DoesNotContain(Sent, s => s.Contains("/api/"));

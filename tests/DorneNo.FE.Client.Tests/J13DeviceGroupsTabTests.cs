@@ -30,7 +30,7 @@ public class J13DeviceGroupsTabTests : ClientTestContext
         var devices = new[] { await JobData.DeviceAsync(JobData.NewId()), await JobData.DeviceAsync(JobData.NewId()) };
         var (page, tab) = await OpenOnAsync(location);
 
-        tab.Click("AddButtonText");
+        tab.Click("Add");
         var detail = tab.FindComponent<DeviceGroupDetail>();
         var group = detail.Instance.DeviceGroup;
         var names = new[] { "Cart " + JobData.NewId(), "Cart " + JobData.NewId() };

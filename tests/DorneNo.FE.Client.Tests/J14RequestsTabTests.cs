@@ -55,8 +55,8 @@ public class J14RequestsTabTests : ClientTestContext
         await tab.InvokeAsync(() => tab.FindComponent<FluentListbox<DeployRequestEntity>>().Instance.ValueChanged.InvokeAsync(second.RowKey));
         var detail = tab.FindComponent<DeployRequestDetail>();
         detail.WaitForAssertion(() => Assert.Contains(secondDevice.SerialNumber, detail.Markup), Wait);
-        detail.WaitForState(() => detail.Markup.Contains("ResubmitText"), Wait);
-        detail.Click("ResubmitText");
+        detail.WaitForState(() => detail.Markup.Contains("Resubmit"), Wait);
+        detail.Click("Resubmit");
         Assert.True(await TakeQueuedAsync("newdeploymentrequests", second.RowKey));
     }
 

@@ -27,7 +27,7 @@ public class J15TagsTabTests : ClientTestContext
         }
 
         Assert.Equal(apps.Select(a => a.RowKey), found.Select(a => a.RowKey));
-        tab.Click("AddButtonText");
+        tab.Click("Add");
         var detail = tab.FindComponent<AppTagDetail>();
         var tag = detail.Instance.AppTag;
         var name = "Tag " + JobData.NewId();

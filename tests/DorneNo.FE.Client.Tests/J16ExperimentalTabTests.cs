@@ -32,7 +32,7 @@ public class J16ExperimentalTabTests : ClientTestContext
     {
         var tab = Render<ExperimentalTab>();
 
-        Assert.Contains("ExperimentalFeaturesSubtitle", tab.Markup);
+        Assert.Contains("Experimental features", tab.Markup);
         Assert.Empty(tab.FindComponents<FluentSwitch>());
         Assert.Empty(tab.FindAll("fluent-button"));
     }
