@@ -2,7 +2,8 @@
 // host root) with the DorneNo.FE.Shared DTOs, doing the work through DorneNo.Common's IAzureStorageService over
 // Azurite (AzureWebJobsStorage). The signed-in user comes from the bearer token the sign-in stand-in issued; the
 // admin routes need its "admin" role. When a signed-in user asks for the configuration and none is stored for the
-// tenant, it stores the plainest one, with BESiteUrl = this host (the back-end functions stand-in).
+// tenant, it stores the plainest one, with BESiteUrl = this host (the back-end functions stand-in) and the service
+// principal of those functions in the Graph seed.
 using System.Reflection;
 using System.Text.Json;
 using DorneNo.Common;
@@ -40,14 +41,17 @@ public static class FeServerStandInExtensions
             _ => await next(filter),
         });
 
-        app.MapPost("/configuration", async (StateDto state, HttpContext context, IAzureStorageService storage) =>
+        app.MapPost("/configuration", async (StateDto state, HttpContext context, IAzureStorageService storage, GraphStore graph) =>
         {
             var user = User(context);
             state.Configuration = WithVersions(await storage.GetConfigurationAsync(user?.TenantId!));
             if (user != null && state.Configuration.Timestamp == null)
             {
-                // None stored for the tenant yet: store the plainest one, with the back-end functions at this host.
+                // None stored for the tenant yet: store the plainest one, with the back-end functions at this host, their
+                // service principal ("DorneNo Functions" of the Graph seed) and its app id.
                 state.Configuration.BESiteUrl = $"{context.Request.Scheme}://{context.Request.Host}{context.Request.PathBase}";
+                var functions = graph.Lists.GetValueOrDefault("servicePrincipals")?.FirstOrDefault(p => GraphStore.Same(p["displayName"], "DorneNo Functions"));
+                (state.Configuration.BESitePrincipalId, state.Configuration.DorneNoBotAppId) = (GraphStore.Text(functions?["id"])!, GraphStore.Text(functions?["appId"])!);
                 await storage.SaveConfigurationAsync(state.Configuration);
             }
 

@@ -139,15 +139,33 @@ public class DepIOSEnrollmentProfile : EnrollmentProfile;
 public class MobileApp : Entity
 {
     public string? DisplayName { get; set; }
+
+    public string? Publisher { get; set; }
 }
 
 public class IosVppApp : MobileApp
 {
+    public string? AppStoreUrl { get; set; }
+
+    public string? BundleId { get; set; }
+
+    public int? TotalLicenseCount { get; set; }
+
+    public int? UsedLicenseCount { get; set; }
+
     public string? VppTokenId { get; set; }
 }
 
 public class MacOsVppApp : MobileApp
 {
+    public string? AppStoreUrl { get; set; }
+
+    public string? BundleId { get; set; }
+
+    public int? TotalLicenseCount { get; set; }
+
+    public int? UsedLicenseCount { get; set; }
+
     public string? VppTokenId { get; set; }
 }
 
