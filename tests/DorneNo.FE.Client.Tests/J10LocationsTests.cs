@@ -5,17 +5,19 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J10: a location added through the dialog, found by search and edited on its card.</summary>
+/// <summary>J10: a location added through the dialog, listed at once, found by search and edited on its card.</summary>
 public class J10LocationsTests : ClientTestContext
 {
     [Fact]
-    public async Task Admin_adds_a_location_then_finds_and_edits_it_after_a_reload()
+    public async Task Admin_adds_a_location_sees_it_listed_then_finds_and_edits_it_after_a_reload()
     {
         var name = "Bergen " + JobData.NewId();
         var (page, locations) = await this.OpenAsync<LocationsTab>("locations");
         await AddLocationAsync(page, locations, name, "Save");
         page.WaitForAssertion(() => Assert.Contains("Location changes saved!", page.Markup), Wait);
         Assert.Equal("BGN", (await Storage.GetLocationsAsync()).Single(l => l.DisplayName == name).ShortCode);
+        await locations.Find("fluent-search").ChangeAsync(new() { Value = name });
+        locations.WaitForAssertion(() => Assert.Contains(name, Assert.Single(locations.FindComponents<LocationItemConfig>(), c => !c.IsDisposed).Markup), Wait);
 
         page.Dispose();
         (page, locations) = await this.OpenAsync<LocationsTab>("locations");

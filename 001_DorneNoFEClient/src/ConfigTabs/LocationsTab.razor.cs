@@ -199,8 +199,8 @@ public partial class LocationsTab : ClientComponentBase
         {
             EditLocationDto? newLocationResult = result.Data as EditLocationDto;
             DorneNoLogger.LogInformationMessage("Got a new location " + newLocationResult.Location?.DisplayName);
-            // Only the PATCH is sent here; LocationData is not updated locally, so the new item is
-            // not listed until the data is loaded again.
+            // Once the PATCH succeeds, SaveLocationAsync adds the new item to LocationData, so it is
+            // listed at once.
             await SaveLocationAsync(newLocationResult.Location).ConfigureAwait(false);
 
             await InvokeAsync(() =>
@@ -249,6 +249,7 @@ public partial class LocationsTab : ClientComponentBase
                 // before the success toast is shown.
                 await patchLocation.Content.ReadFromJsonAsync<LocationEntity>().ConfigureAwait(false);
                 ToastService?.ShowSuccess("Location changes saved!");
+                LocationData.Locations.Add(location);
             }
             else
             {
