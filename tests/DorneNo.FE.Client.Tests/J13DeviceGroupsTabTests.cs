@@ -9,7 +9,7 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J13: the Device groups tab: a group added, edited and two devices assigned.</summary>
+/// <summary>J13: the Device groups tab: a group added (a Cart), edited and two devices assigned; the next one added starts with none.</summary>
 public class J13DeviceGroupsTabTests : ClientTestContext
 {
     /// <summary>Opens the tab on the given location's groups.</summary>
@@ -33,6 +33,9 @@ public class J13DeviceGroupsTabTests : ClientTestContext
         tab.Click("AddButtonText");
         var detail = tab.FindComponent<DeviceGroupDetail>();
         var group = detail.Instance.DeviceGroup;
+        // A new group takes the type box's first type, so the box shows what is stored and the location picker shows.
+        Assert.Equal(DeviceGroupType.Cart, detail.FindComponent<FluentSelect<string>>().Instance.Value);
+        Assert.Single(detail.FindComponents<FluentSelect<LocationEntity>>());
         var names = new[] { "Cart " + JobData.NewId(), "Cart " + JobData.NewId() };
         foreach (var name in names)
         {
@@ -40,7 +43,8 @@ public class J13DeviceGroupsTabTests : ClientTestContext
             var before = detail.Instance.DeviceGroup;
             detail.Find("fluent-button").Click();
             detail.WaitForState(() => detail.Instance.DeviceGroup != before, Wait);
-            Assert.Equal(name, (await Storage.GetDeviceGroupsAsync(groupRowKey: group.RowKey)).Single().Name);
+            var stored = (await Storage.GetDeviceGroupsAsync(groupRowKey: group.RowKey)).Single();
+            Assert.Equal((name, DeviceGroupType.Cart), (stored.Name, stored.GroupType));
         }
 
         var picker = tab.FindComponent<FluentAutocomplete<DeviceItemDto>>();
@@ -56,6 +60,8 @@ public class J13DeviceGroupsTabTests : ClientTestContext
         tab.FindAll("fluent-card").Last().QuerySelector("fluent-button")!.Click();
         await ConfigPage.UntilAsync(async () => (await Storage.GetDeviceGroupAssignmentsAsync(groupRowKey: group.RowKey))
             .Select(a => a.DeviceRowKey).Order().SequenceEqual(devices.Select(d => d.RowKey).Order()));
+        tab.Click("AddButtonText");
+        Assert.Empty(picker.Instance.SelectedOptions!);
 
         page.Dispose();
         var reloaded = (await OpenOnAsync(location)).Tab;

@@ -147,7 +147,8 @@ public partial class DeviceGroupsTab : ClientComponentBase
 
     private async Task AddNewGroup()
     {
-        SelectedDeviceGroup = new DeviceGroupEntity("NAME", SelectedLocation.RowKey, "Location");
+        SelectedDeviceGroup = new DeviceGroupEntity("NAME", SelectedLocation.RowKey, "Location") { GroupType = DeviceGroupType.Cart };
+        SelectedItems = [];
         // Listed with the location's groups, so the list keeps it selected and the detail shows it.
         DeviceData.DeviceGroups.Add(SelectedDeviceGroup);
         await InvokeAsync(() => StateHasChanged()).ConfigureAwait(false);
