@@ -4,6 +4,7 @@
 // there by reference, e.g. group members), an object is a single entity (e.g. a used range), a
 // string is an alias path (e.g. "sites/root", "users/{id}/drive").
 using System.Globalization;
+using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using System.Text.Encodings.Web;
@@ -37,15 +38,15 @@ public static class GraphStandInExtensions
 
                 // Path keeps %2F encoded, so a segment such as "root:/Folder:" arrives as one piece.
                 var segments = request.Path.Value!.Split('/', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(Uri.UnescapeDataString).ToList();
-                var text = await new StreamReader(request.Body).ReadToEndAsync();
                 GraphResult result;
                 try
                 {
+                    var text = request.ContentType == "application/zip" ? await GraphStore.TeamsAppFromPackageAsync(request.Body) : await new StreamReader(request.Body).ReadToEndAsync();
                     var body = string.IsNullOrWhiteSpace(text) ? null : GraphStore.ParseJson(text);
                     var query = new Dictionary<string, StringValues>(request.Query.ToDictionary(), StringComparer.OrdinalIgnoreCase);
                     result = store.Dispatch(request.Method, version, segments, query, body, GraphStore.OidFromBearer(request.Headers.Authorization), $"{request.Scheme}://{request.Host}{request.PathBase}");
                 }
-                catch (JsonException ex)
+                catch (Exception ex) when (ex is JsonException or InvalidDataException)
                 {
                     result = GraphStore.Error(400, "BadRequest", ex.Message);
                 }
@@ -133,6 +134,16 @@ public sealed class GraphStore
     public static JsonNode? ParseJson(string text) => JsonNode.Parse(text, NodeOptions, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
 
     public static GraphResult Error(int status, string code, string message) => new(status, new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } });
+
+    /// <summary>A Teams app package (a zip with manifest.json) as the teamsApp it publishes: the manifest's id and short name.</summary>
+    public static async Task<string> TeamsAppFromPackageAsync(Stream body)
+    {
+        var package = new MemoryStream();
+        await body.CopyToAsync(package);
+        using var zip = new ZipArchive(package);
+        var manifest = ParseJson(await new StreamReader((zip.GetEntry("manifest.json") ?? throw new InvalidDataException("The package has no manifest.json.")).Open()).ReadToEndAsync());
+        return new JsonObject { ["externalId"] = manifest?["id"]?.DeepClone(), ["displayName"] = manifest?["name"]?["short"]?.DeepClone(), ["distributionMethod"] = "organization" }.ToJsonString();
+    }
 
     /// <summary>Reads the unvalidated "oid" claim of a bearer JWT.</summary>
     public static string? OidFromBearer(string? authorization)

@@ -8,7 +8,7 @@ using Microsoft.JSInterop;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J7: onboarding steps, the Teams app package, authorizing the back-end automation in Graph.</summary>
+/// <summary>J7: onboarding steps, the Teams app package downloaded and published, authorizing the back-end automation in Graph.</summary>
 [Collection("Configuration")]
 public class J07OnboardingTests : ClientTestContext
 {
@@ -16,7 +16,7 @@ public class J07OnboardingTests : ClientTestContext
     const string Functions = "90000000-0000-0000-0000-000000000002";
 
     [Fact]
-    public async Task Admin_walks_the_steps_downloads_the_Teams_package_and_authorizes_the_automation()
+    public async Task Admin_walks_the_steps_downloads_and_publishes_the_Teams_package_and_authorizes_the_automation()
     {
         var (page, onboarding) = await this.OpenAsync<OnboardingTab>("onboarding");
         var steps = onboarding.FindComponent<FluentTabs>();
@@ -31,13 +31,20 @@ public class J07OnboardingTests : ClientTestContext
         Assert.Equal(["color.png", "manifest.json", "outline.png"], zip.Entries.Select(e => e.Name).Order());
         Assert.DoesNotContain("BOTFUNCTIONSITE", new StreamReader(zip.GetEntry("manifest.json")!.Open()).ReadToEnd());
 
+        var botAppId = Guid.NewGuid().ToString();
+        onboarding.Instance.State.Configuration.DorneNoBotAppId = botAppId;
+        onboarding.Click("Publish Teams App");
+        page.WaitForAssertion(() => Assert.Contains("Successfully published the Teams app DorneNo!", page.Markup), Wait);
+        var graph = Services.GetRequiredService<GraphServiceClient>();
+        Assert.Equal("DorneNo", (await graph.AppCatalogs.TeamsApps.GetAsync())!.Value!.Single(a => a.ExternalId == botAppId).DisplayName);
+        onboarding.WaitForState(() => JSInterop.Invocations.Count(i => i.Identifier == "downloadFileFromStream") == 2, Wait);
+
         var started = DateTimeOffset.UtcNow;
         onboarding.Instance.State.Configuration.BESitePrincipalId = Functions;
         onboarding.Click("AuthorizeCallsForAutomationButtonTitle");
 
         page.WaitForAssertion(() => Assert.Contains("Successfully authorized backend automation!", page.Markup), Wait);
         Assert.True((await Storage.GetConfigurationAsync(User!.TenantId)).AppAuthGrantedDate >= started);
-        var graph = Services.GetRequiredService<GraphServiceClient>();
         var roles = (await graph.ServicePrincipals.GetAsync(r => r.QueryParameters.Filter = "appId eq '00000003-0000-0000-c000-000000000000'"))!.Value!.Single().AppRoles!;
         var granted = (await graph.ServicePrincipals[Functions].AppRoleAssignments.GetAsync())!.Value!.Select(a => a.AppRoleId);
         Assert.Contains(roles.Single(r => r.Value == "Group.ReadWrite.All").Id, granted);

@@ -407,12 +407,41 @@ namespace DorneNo.FE.Client.ConfigTabs
         }
 
         /// <summary>
-        /// Builds the Teams app package from the manifest template and icons and, when asked,
-        /// hands it to the browser to download.
+        /// Builds the Teams app package from the manifest template and icons and, as asked,
+        /// publishes it to the tenant's Teams app catalog through Graph and hands it to the
+        /// browser to download. The outcome of publishing shows in a toast.
         /// </summary>
-        private async Task PublishTeamsApp(bool buildPackage, bool downloadPackage)
+        private async Task PublishTeamsApp(bool publish, bool download)
         {
-            if (buildPackage && downloadPackage)
+            var fileBytes = await GenerateTeamsAppPackageAsync().ConfigureAwait(false);
+            if (fileBytes == null)
+            {
+                ToastService?.ShowError("Failed to build the Teams app package!");
+                return;
+            }
+
+            if (publish)
+            {
+                GraphAuthenticationProvider.Scopes = new List<string>
+                {
+                    "https://graph.microsoft.com/AppCatalog.ReadWrite.All"
+                };
+                try
+                {
+                    // The catalog takes the package itself as the body, so the request is built
+                    // by hand with the zip as its only content.
+                    var request = new RequestInformation(Method.POST, "{+baseurl}/appCatalogs/teamsApps", new Dictionary<string, object>());
+                    request.SetStreamContent(new MemoryStream(fileBytes), "application/zip");
+                    var teamsApp = await GraphServiceClient.RequestAdapter.SendAsync(request, Microsoft.Graph.Models.TeamsApp.CreateFromDiscriminatorValue).ConfigureAwait(false);
+                    ToastService?.ShowSuccess($"Successfully published the Teams app {teamsApp?.DisplayName}!");
+                }
+                catch (Exception ex)
+                {
+                    ToastService?.ShowWarning("Error publishing the Teams app! " + ex.Message);
+                }
+            }
+
+            if (download)
             {
                 await DownloadTeamsAppPackageAsync().ConfigureAwait(false);
             }
