@@ -2,9 +2,12 @@
 // at _content/Microsoft.Authentication.WebAssembly.Msal/AuthenticationService.js. It answers the calls of the client's
 // RemoteAuthenticationService (init, getUser, getAccessToken, signIn, completeSignIn, signOut, completeSignOut) with
 // the result shapes of the real script, signing in the user the host's settings name with the token the host issues
-// (POST {auth.authority}/token). The signed-in state is kept in sessionStorage; signing out clears it.
+// (POST {auth.authority}/token). The signed-in state is kept in sessionStorage; signing out clears it. Like MSAL's
+// redirect mode, signing in leaves the page: the app starts again at the sign-in callback (auth.redirectUri), signed in
+// from its start, and completeSignIn there hands back the state signIn was given.
 (function () {
     const storageKey = 'StandIn.SignIn';
+    const stateKey = 'StandIn.SignIn.State';
     let settings = { auth: {}, defaultAccessTokenScopes: [] };
 
     const signedIn = () => {
@@ -36,15 +39,21 @@
                 }
 
                 sessionStorage.setItem(storageKey, JSON.stringify(await response.json()));
-                return { status: 'success', state: context?.state };
+                sessionStorage.setItem(stateKey, JSON.stringify(context?.state ?? null));
+                location.assign(settings.auth.redirectUri);
+                return { status: 'redirect' };
             } catch (error) {
                 return { status: 'failure', errorMessage: error.message };
             }
         },
 
-        // Sign-in and sign-out finish at once, so no redirect ever comes back to complete.
-        completeSignIn: async () => ({ status: 'operationCompleted' }),
+        completeSignIn: async () => {
+            const state = sessionStorage.getItem(stateKey);
+            sessionStorage.removeItem(stateKey);
+            return state === null ? { status: 'operationCompleted' } : { status: 'success', state: JSON.parse(state) };
+        },
 
+        // Sign-out finishes at once, so no redirect ever comes back to complete it.
         signOut: async (context) => {
             sessionStorage.removeItem(storageKey);
             return { status: 'success', state: context?.state };
