@@ -60,7 +60,7 @@ public class J13DeviceGroupsTabTests : ClientTestContext
         tab.FindAll("fluent-card").Last().QuerySelector("fluent-button")!.Click();
         await ConfigPage.UntilAsync(async () => (await Storage.GetDeviceGroupAssignmentsAsync(groupRowKey: group.RowKey))
             .Select(a => a.DeviceRowKey).Order().SequenceEqual(devices.Select(d => d.RowKey).Order()));
-        tab.Click("AddButtonText");
+        tab.Click("Add");
         Assert.Empty(picker.Instance.SelectedOptions!);
 
         page.Dispose();

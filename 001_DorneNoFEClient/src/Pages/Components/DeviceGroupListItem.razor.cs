@@ -33,13 +33,12 @@ namespace DorneNo.FE.Client.Pages.Components
         }
         protected string Details { get; set; } = string.Empty;
         [Parameter] public LocationDataDto LocationData { get; set; } = new();
-        protected override async Task OnInitializedAsync()
+        protected override async Task OnParametersSetAsync()
         {
-            await base.OnInitializedAsync().ConfigureAwait(false);
+            await base.OnParametersSetAsync().ConfigureAwait(false);
 
             // Details is set only for "Location" owners. Every other owner type leaves it empty.
-            // It is computed once, at initialization, so later parameter changes do not refresh
-            // it.
+            // It is computed again whenever the list hands this item another group.
             if (DeviceGroup.OwnerType == "Location")
             {
                 // Matches the owner by RowKey. No match, or null location data, gives an empty
