@@ -8,7 +8,7 @@
 (function () {
     const storageKey = 'StandIn.SignIn';
     const stateKey = 'StandIn.SignIn.State';
-    let settings = { auth: {}, defaultAccessTokenScopes: [] };
+    let settings = { auth: {} };
 
     const signedIn = () => {
         const stored = JSON.parse(sessionStorage.getItem(storageKey) ?? 'null');
@@ -27,7 +27,8 @@
                 return { status: 'requiresRedirect' };
             }
 
-            const scopes = options?.scopes?.length ? options.scopes : (settings.defaultAccessTokenScopes ?? []);
+            // Like MSAL, the scopes granted are those the issued token carries (its scp claim).
+            const scopes = (current.idTokenClaims?.scp ?? '').split(' ').filter(scope => scope);
             return { status: 'success', token: { value: current.accessToken, expires: current.expiresOn, grantedScopes: scopes } };
         },
 

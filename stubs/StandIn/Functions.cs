@@ -1,8 +1,8 @@
 // Stand-in for the DorneNo back-end functions app (Configuration.BESiteUrl), not the real one. The triggers do their
 // work in the background through DorneNo.Common, against the Graph stand-in of this host (/v1.0 and /beta) and
 // IAzureStorageService: TriggerAppUpdate stores the tenant's VPP apps and tokens, TriggerDeviceUpdate its managed
-// devices (both keep what an admin set on the stored rows), TriggerDeviceRename renames in Graph each stored device
-// whose assigned name differs from its Intune name. CreateDeploymentRequest queues the named deployment request again
+// devices and DEP iOS enrollment profiles (both keep what an admin set on the stored rows), TriggerDeviceRename
+// renames in Graph each stored device whose assigned name differs from its Intune name. CreateDeploymentRequest queues the named deployment request again
 // on the request queue. The client calls them without a token, in no-cors mode, so the body is read whatever its
 // content type.
 using System.Text.Json;
@@ -17,7 +17,8 @@ namespace StandIn;
 
 public static class FunctionsStandInExtensions
 {
-    static readonly HttpClient Http = new();
+    /// <summary>The client the triggers call the Graph stand-in with; an in-process host (the tests') sets one on its own handler.</summary>
+    public static HttpClient Http { get; set; } = new();
 
     static GraphServiceClient Graph(string host) => new(Http, new AnonymousAuthenticationProvider(), $"{host}/v1.0");
 
@@ -82,8 +83,8 @@ public static class FunctionsStandInExtensions
                 return entity;
             }
 
-            var apps = iosApps.Select(a => Updated(a.Id!, "iOS", a.DisplayName, a.Publisher, a.BundleId, a.AppStoreUrl, a.VppTokenId, a.TotalLicenseCount, a.UsedLicenseCount))
-                .Concat((await beta.GetMacOsBetaVppAppAsync()).Select(a => Updated(a.Id!, "Mac", a.DisplayName, a.Publisher, a.BundleId, a.AppStoreUrl, a.VppTokenId, a.TotalLicenseCount, a.UsedLicenseCount)))
+            var apps = iosApps.Select(a => Updated(a.Id!, StringConstants.IOS_PLATFORM, a.DisplayName, a.Publisher, a.BundleId, a.AppStoreUrl, a.VppTokenId, a.TotalLicenseCount, a.UsedLicenseCount))
+                .Concat((await beta.GetMacOsBetaVppAppAsync()).Select(a => Updated(a.Id!, StringConstants.MAC_PLATFORM, a.DisplayName, a.Publisher, a.BundleId, a.AppStoreUrl, a.VppTokenId, a.TotalLicenseCount, a.UsedLicenseCount)))
                 .ToList();
             return await storage.SaveAppListAsync(apps) ? $"{apps.Count} apps and {tokens.Count} app tokens stored." : "The apps were not saved.";
         });
@@ -95,14 +96,27 @@ public static class FunctionsStandInExtensions
             foreach (var managed in await Graph(host).GetManagedDevicesAsync(iOSFilter: true, windowsFilter: true, macFilter: true))
             {
                 // The library keeps a device in the partition of its platform.
-                var platform = managed.OperatingSystem switch { "macOS" => "Mac", "Windows" => "Windows", _ => "iOS" };
+                var platform = managed.OperatingSystem switch { "macOS" => StringConstants.MAC_PLATFORM, "Windows" => StringConstants.WINDOWS_PLATFORM, _ => StringConstants.IOS_PLATFORM };
                 var device = stored.FirstOrDefault(d => d.ManagedDeviceId == managed.Id) ?? new DeviceEntity(managed.Id!) { PartitionKey = platform };
                 (device.Platform, device.SerialNumber, device.AzureAdDeviceId, device.DisplayName, device.ManagementName, device.ManagementNotes, device.Model, device.LastSynced) =
                     (platform, managed.SerialNumber!, managed.AzureADDeviceId!, managed.DeviceName!, managed.ManagedDeviceName!, managed.Notes!, managed.Model!, managed.LastSyncDateTime);
                 devices.Add(device);
             }
 
-            return await storage.SaveDeviceListAsync(devices) ? $"{devices.Count} devices stored." : "The devices were not saved.";
+            var storedProfiles = await storage.GetEnrollmentProfileAsync();
+            var profiles = 0;
+            var beta = BetaGraph(host);
+            foreach (var token in await beta.GetBetaDepOnboardingSettingAsync())
+            {
+                foreach (var profile in await beta.GetBetaDepIOSEnrollmentProfileAsync(token))
+                {
+                    var entity = storedProfiles.FirstOrDefault(p => p.RowKey == profile.Id) ?? new EnrollmentProfileEntity(profile.Id!);
+                    (entity.ProfileId, entity.Name, entity.Description) = (profile.Id!, profile.DisplayName!, profile.Description!);
+                    profiles += await storage.SaveEnrollmentProfileAsync(entity) ? 1 : 0;
+                }
+            }
+
+            return await storage.SaveDeviceListAsync(devices) ? $"{devices.Count} devices and {profiles} enrollment profiles stored." : "The devices were not saved.";
         });
 
         app.MapTrigger("TriggerDeviceRename", async (host, storage) =>

@@ -29,6 +29,7 @@ public class LocalRulesTests
     [Theory]
     [InlineData(" a.b ", " z-sg", "Z-SG-AB-")]
     [InlineData("ab1", "", "AB1-")]
+    [InlineData("All", "Z-DG", "Z-DG-")]
     public void LocationGroupNamePrefix_PerLocation(string shortCode, string prefix, string expected)
         => Assert.Equal(expected, new LocationEntity { ShortCode = shortCode }.BuildLocationGroupNamePrefix(prefix));
 

@@ -24,7 +24,12 @@ namespace DorneNo.FE.Client.Tests;
 /// <summary>The stand-in host in process, one for the whole test run, on the development storage account.</summary>
 public sealed class StandInHost : WebApplicationFactory<GraphStore>
 {
-    static readonly Lazy<StandInHost> shared = new(() => new StandInHost());
+    static readonly Lazy<StandInHost> shared = new(() =>
+    {
+        var host = new StandInHost();
+        FunctionsStandInExtensions.Http = new HttpClient(host.Server.CreateHandler());
+        return host;
+    });
 
     public static StandInHost Shared => shared.Value;
 

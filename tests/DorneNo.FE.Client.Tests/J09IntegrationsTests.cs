@@ -5,7 +5,7 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J9: an asset-management system, the naming authority and an enrollment profile's naming saved.</summary>
+/// <summary>J9: an asset-management system, the naming authority and the naming of an enrollment profile that Devices → Update stored saved.</summary>
 [Collection("Configuration")]
 public class J09IntegrationsTests : ClientTestContext
 {
@@ -13,9 +13,9 @@ public class J09IntegrationsTests : ClientTestContext
     public async Task Admin_saves_an_asset_system_and_a_profile_naming_and_both_stay_selected()
     {
         var system = new AssetMgmtSystemEntity("topdesk", "Desk " + JobData.NewId());
-        var profile = new EnrollmentProfileEntity("P" + JobData.NewId()) { Name = "Profile " + JobData.NewId(), DeviceNameFormat = "%serialNumber%" };
         Assert.True(await Storage.SaveAssetManagementSystemAsync(system));
-        Assert.True(await Storage.SaveEnrollmentProfileAsync(profile));
+        var profile = await UpdateDevicesAsync();
+        var format = "LON-%assetTag%-" + JobData.NewId()[..4];
         var (page, integrations) = await OpenIntegrationsAsync();
 
         await SelectAsync(integrations.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[0], system.RowKey);
@@ -23,14 +23,28 @@ public class J09IntegrationsTests : ClientTestContext
         integrations.SaveCard("Asset management integration");
         page.WaitForAssertion(() => Assert.Contains("Asset System changes saved!", page.Markup), Wait);
         await SelectAsync(integrations.FindComponent<FluentSelect<EnrollmentProfileEntity>>(), profile.RowKey);
-        await integrations.Find("fluent-text-field[placeholder='Naming format']").ChangeAsync(new() { Value = "LON-%assetTag%" });
+        await integrations.Find("fluent-text-field[placeholder='Naming format']").ChangeAsync(new() { Value = format });
         integrations.SaveCard("Naming conventions");
         page.WaitForAssertion(() => Assert.Contains("Enrollment Profile changes saved!", page.Markup), Wait);
 
         Assert.Equal("svc-dorneno", (await Storage.GetAssetManagementSystemsAsync()).Single(s => s.RowKey == system.RowKey).ApiUsername);
-        Assert.Equal("LON-%assetTag%", (await Storage.GetEnrollmentProfileAsync()).Single(p => p.RowKey == profile.RowKey).DeviceNameFormat);
         Assert.Equal(system.RowKey, integrations.FindComponents<FluentSelect<AssetMgmtSystemEntity>>()[0].Instance.SelectedOption?.RowKey);
         Assert.Equal(profile.RowKey, integrations.FindComponent<FluentSelect<EnrollmentProfileEntity>>().Instance.SelectedOption?.RowKey);
+        // The next device update keeps the naming an admin saved.
+        Assert.Equal((format, "LON iPad"), ((await UpdateDevicesAsync()).DeviceNameFormat, profile.Name));
+    }
+
+    /// <summary>
+    /// Devices → Update (J12 clicks it): the functions stand-in stores the Graph seed's DEP iOS enrollment profile;
+    /// returns it as stored by this update.
+    /// </summary>
+    static async Task<EnrollmentProfileEntity> UpdateDevicesAsync()
+    {
+        var since = DateTimeOffset.UtcNow;
+        (await Host.CreateClient().GetAsync("api/TriggerDeviceUpdate")).EnsureSuccessStatusCode();
+        EnrollmentProfileEntity? stored = null;
+        await ConfigPage.UntilAsync(async () => (stored = (await Storage.GetEnrollmentProfileAsync("72000000-0000-0000-0000-000000000001")).SingleOrDefault())?.Timestamp >= since);
+        return stored!;
     }
 
     [Fact]

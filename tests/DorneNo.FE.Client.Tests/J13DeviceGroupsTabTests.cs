@@ -9,7 +9,7 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J13: the Device groups tab: a group added (a Cart), edited and two devices assigned; the next one added starts with none.</summary>
+/// <summary>J13: the Device groups tab (also with a nameless location stored first): a group added (a Cart), edited and two devices assigned; the next one added starts with none.</summary>
 public class J13DeviceGroupsTabTests : ClientTestContext
 {
     /// <summary>Opens the tab on the given location's groups.</summary>
@@ -27,6 +27,8 @@ public class J13DeviceGroupsTabTests : ClientTestContext
     {
         var location = new LocationEntity("T" + JobData.NewId()[..5], "School " + JobData.NewId());
         Assert.True(await Storage.SaveLocationAsync(location));
+        // A nameless location, first of the route's list, is not among the select's items.
+        Assert.True(await Storage.SaveLocationAsync(new LocationEntity("NONAME") { RowKey = Guid.Empty.ToString(), PartitionKey = Guid.Empty.ToString() }));
         var devices = new[] { await JobData.DeviceAsync(JobData.NewId()), await JobData.DeviceAsync(JobData.NewId()) };
         var (page, tab) = await OpenOnAsync(location);
 

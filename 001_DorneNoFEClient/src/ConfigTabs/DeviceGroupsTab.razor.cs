@@ -90,9 +90,9 @@ public partial class DeviceGroupsTab : ClientComponentBase
                     {
                         LocationData = content;
                         Locations.AddRange(LocationData.Locations.Where(i => !string.IsNullOrEmpty(i.DisplayName)).OrderBy(i => i.DisplayName));
-                        if (LocationData.Locations.FirstOrDefault() is not null)
+                        if (Locations.FirstOrDefault() is not null)
                         {
-                            SelectedLocation = LocationData.Locations.First();
+                            SelectedLocation = Locations.First();
                         }
                     }
                 }
@@ -130,9 +130,9 @@ public partial class DeviceGroupsTab : ClientComponentBase
                     {
                         LocationData = content;
                         Locations.AddRange(LocationData.Locations.Where(i => !string.IsNullOrEmpty(i.DisplayName)).OrderBy(i => i.DisplayName));
-                        if (LocationData.Locations.FirstOrDefault() is not null)
+                        if (Locations.FirstOrDefault() is not null)
                         {
-                            SelectedLocation = LocationData.Locations.First();
+                            SelectedLocation = Locations.First();
                         }
                     }
                 }

@@ -389,9 +389,9 @@ namespace DorneNo.FE.Client.ConfigTabs
             }
         }
 
-        private async Task DownloadTeamsAppPackageAsync(byte[]? fileBytes = null)
+        private async Task DownloadTeamsAppPackageAsync()
         {
-            fileBytes ??= await GenerateTeamsAppPackageAsync().ConfigureAwait(false);
+            var fileBytes = await GenerateTeamsAppPackageAsync().ConfigureAwait(false);
             if (fileBytes != null)
             {
                 // The stream is not disposed here. DotNetStreamReference is created with its
@@ -443,7 +443,7 @@ namespace DorneNo.FE.Client.ConfigTabs
 
             if (download)
             {
-                await DownloadTeamsAppPackageAsync(fileBytes).ConfigureAwait(false);
+                await DownloadTeamsAppPackageAsync().ConfigureAwait(false);
             }
         }
     }

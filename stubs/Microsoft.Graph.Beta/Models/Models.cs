@@ -130,7 +130,12 @@ public enum DepTokenType
 
 public class ImportedAppleDeviceIdentity : Entity;
 
-public class EnrollmentProfile : Entity;
+public class EnrollmentProfile : Entity
+{
+    public string? DisplayName { get; set; }
+
+    public string? Description { get; set; }
+}
 
 public class DepIOSEnrollmentProfile : EnrollmentProfile;
 #endregion
