@@ -2,9 +2,9 @@
 // work in the background through DorneNo.Common, against the Graph stand-in of this host (/v1.0 and /beta) and
 // IAzureStorageService: TriggerAppUpdate stores the tenant's VPP apps and tokens, TriggerDeviceUpdate its managed
 // devices and DEP iOS enrollment profiles (both keep what an admin set on the stored rows), TriggerDeviceRename
-// renames in Graph each stored device whose assigned name differs from its Intune name. CreateDeploymentRequest queues the named deployment request again
-// on the request queue. The client calls them without a token, in no-cors mode, so the body is read whatever its
-// content type.
+// renames in Graph each stored device whose assigned name differs from its Intune name. CreateDeploymentRequest
+// queues the named deployment request again on the request queue. The client calls them without a token, in no-cors
+// mode, so the body is read whatever its content type.
 using System.Text.Json;
 using DorneNo.Common;
 using DorneNo.Common.Entities;
