@@ -18,6 +18,8 @@ public class J13DeviceGroupsTabTests : ClientTestContext
         var (page, tab) = await this.OpenAsync<DeviceGroupsTab>("deviceGroups");
         var locations = tab.FindComponent<FluentSelect<LocationEntity>>();
         tab.WaitForState(() => locations.Instance.Items!.Any(l => l.RowKey == location.RowKey), Wait);
+        // It opens on a named location, passing over the nameless one, not on the select's blank default.
+        tab.WaitForAssertion(() => Assert.False(string.IsNullOrEmpty(locations.Instance.SelectedOption?.DisplayName)), Wait);
         await tab.InvokeAsync(() => locations.Instance.SelectedOptionChanged.InvokeAsync(locations.Instance.Items!.First(l => l.RowKey == location.RowKey)));
         return (page, tab);
     }

@@ -90,9 +90,9 @@ public partial class DeviceGroupsTab : ClientComponentBase
                     {
                         LocationData = content;
                         Locations.AddRange(LocationData.Locations.Where(i => !string.IsNullOrEmpty(i.DisplayName)).OrderBy(i => i.DisplayName));
-                        if (Locations.FirstOrDefault() is not null)
+                        if (LocationData.Locations.FirstOrDefault(i => !string.IsNullOrEmpty(i.DisplayName)) is not null)
                         {
-                            SelectedLocation = Locations.First();
+                            SelectedLocation = LocationData.Locations.First(i => !string.IsNullOrEmpty(i.DisplayName));
                         }
                     }
                 }
@@ -130,9 +130,9 @@ public partial class DeviceGroupsTab : ClientComponentBase
                     {
                         LocationData = content;
                         Locations.AddRange(LocationData.Locations.Where(i => !string.IsNullOrEmpty(i.DisplayName)).OrderBy(i => i.DisplayName));
-                        if (Locations.FirstOrDefault() is not null)
+                        if (LocationData.Locations.FirstOrDefault(i => !string.IsNullOrEmpty(i.DisplayName)) is not null)
                         {
-                            SelectedLocation = Locations.First();
+                            SelectedLocation = LocationData.Locations.First(i => !string.IsNullOrEmpty(i.DisplayName));
                         }
                     }
                 }
