@@ -160,7 +160,15 @@ public partial class DevicesTab
                 }
 
                 //load enrollment profile data for displaying names
-                var enrollmentProfileData = await AuthenticatedHostClient.GetFromJsonAsync<EnrollmentProfilesDataDto>($"integrations/enrollmentprofiles").ConfigureAwait(false);
+                EnrollmentProfilesDataDto? enrollmentProfileData = null;
+                try
+                {
+                    enrollmentProfileData = await AuthenticatedHostClient.GetFromJsonAsync<EnrollmentProfilesDataDto>($"integrations/enrollmentprofiles").ConfigureAwait(false);
+                }
+                catch (HttpRequestException ex)
+                {
+                    DorneNoLogger.LogWarningMessage(ex.Message);
+                }
 
                 if (enrollmentProfileData != null)
                 {
