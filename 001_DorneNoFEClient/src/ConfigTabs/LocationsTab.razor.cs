@@ -140,10 +140,17 @@ public partial class LocationsTab : ClientComponentBase
             }
 
             // Unlike the location request, this call has no status check; an unsuccessful response
-            // surfaces as an exception from GetFromJsonAsync instead of a logged warning.
-            ScopeTagDataDto? tags =
-                await AuthenticatedHostClient.GetFromJsonAsync<ScopeTagDataDto>("integrations/scopetags")
-                                             .ConfigureAwait(false);
+            // surfaces as an exception from GetFromJsonAsync, which is caught and logged as a warning.
+            ScopeTagDataDto? tags = null;
+            try
+            {
+                tags = await AuthenticatedHostClient.GetFromJsonAsync<ScopeTagDataDto>("integrations/scopetags")
+                                                    .ConfigureAwait(false);
+            }
+            catch (HttpRequestException ex)
+            {
+                DorneNoLogger.LogWarningMessage(ex.ToString());
+            }
             if (tags != null)
             {
                 DorneNoLogger.LogInformationMessage($"Got {tags.ScopeTags.Count} scope tags");
