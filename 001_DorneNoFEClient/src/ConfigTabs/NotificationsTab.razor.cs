@@ -44,8 +44,11 @@ public partial class NotificationsTab
         {
             if (AuthenticatedHostClient is not null)
             {
-                NotificationsDataDto? data = await AuthenticatedHostClient.GetFromJsonAsync<NotificationsDataDto>($"notifications")
+                using HttpResponseMessage response = await AuthenticatedHostClient.GetAsync($"notifications")
                     .ConfigureAwait(false);
+                NotificationsDataDto? data = response.IsSuccessStatusCode
+                    ? await response.Content.ReadFromJsonAsync<NotificationsDataDto>().ConfigureAwait(false)
+                    : null;
                 if(data is not null)
                 {
                     notificationsData = data;
