@@ -122,7 +122,10 @@ public partial class RequestsTab
 
                     // Preselects the newest request so the detail pane is filled on first load;
                     // guarded by the Count check because First() throws on an empty list.
-                    await SelectRequest(requestEntities.First().RowKey).ConfigureAwait(false);
+                    if (requestEntities.Count != 0)
+                    {
+                        await SelectRequest(requestEntities.First().RowKey).ConfigureAwait(false);
+                    }
                 }
 
                 deviceStatuses = await AuthenticatedHostClient.GetFromJsonAsync<List<DeployRequestDeviceStatusEntity>>("deployrequests/devicestatuses").ConfigureAwait(false) ?? [];
