@@ -59,12 +59,13 @@ public class SupportTab : ClientComponentBase
         AuthenticationState state = await AuthenticationState.ConfigureAwait(false);
 
         // When no token can be obtained, for example because interactive sign-in is required,
-        // initialization stops with an exception. In that case AccessToken and every identity
+        // initialization redirects to sign-in and stops. In that case AccessToken and every identity
         // field below stay null.
-        if (!(await TokenProvider.RequestAccessToken().ConfigureAwait(false))
-            .TryGetToken(out AccessToken? accessToken))
+        AccessTokenResult tokenResult = await TokenProvider.RequestAccessToken().ConfigureAwait(false);
+        if (!tokenResult.TryGetToken(out AccessToken? accessToken))
         {
-            throw new InvalidOperationException("Failed to provision the access token.");
+            Navigator.NavigateToLogin(tokenResult.InteractiveRequestUrl!, tokenResult.InteractionOptions!);
+            return;
         }
 
         // These are stored only after the token check passes, so the page never shows a principal
