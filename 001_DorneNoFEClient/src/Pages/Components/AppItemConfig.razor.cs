@@ -102,16 +102,8 @@ namespace DorneNo.FE.Client.Pages.Components
             this.App!.InstallGroupId = (this.SelectedInstallGroup.Id);
             this.App!.RemoveGroupId = (this.SelectedRemoveGroup.Id);
 
+            // SaveAppAsync reports the outcome and sets IsSaved.
             await SaveAppAsync().ConfigureAwait(false);
-
-            if (IsSaved)
-            {
-                ToastService?.ShowSuccess(FESharedResourceLocalizer?["SavedAppChangesText"]);
-            }
-            else
-            {
-                ToastService?.ShowWarning(FESharedResourceLocalizer?["SavedAppChangesFailedText"]);
-            }
         }
 
         protected async Task SaveAppAsync()
@@ -126,6 +118,8 @@ namespace DorneNo.FE.Client.Pages.Components
             if (token.TryGetToken(out var accessToken) && AuthenticatedHostClient != null)
             {
                 var response = await AuthenticatedHostClient.PatchAsJsonAsync("apps", this.App).ConfigureAwait(false);
+
+                IsSaved = response.IsSuccessStatusCode;
 
                 if (response.IsSuccessStatusCode)
                 {
