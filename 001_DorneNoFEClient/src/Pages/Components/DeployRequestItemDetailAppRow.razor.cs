@@ -28,7 +28,7 @@ public partial class DeployRequestItemDetailAppRow : ClientComponentBase
     /// </summary>
     private string? ApprovalStatus 
         => this.RequestedApp.GetLocalizedAppApprovalStatus(DeployRequestDto?.RequestItem, this.CommonSharedResourceLocalizer, matchingApp, Approver, DeployRequestDto?.DeviceStatuses?.Count ?? 0, true)
-            .Replace("\\", string.Empty, StringComparison.OrdinalIgnoreCase)
+            ?.Replace("\\", string.Empty, StringComparison.OrdinalIgnoreCase)
         ?? this.RequestedApp?.ApprovalStatus;
 
     private string DeploymentStatus
