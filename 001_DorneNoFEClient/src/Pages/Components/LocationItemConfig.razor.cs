@@ -88,7 +88,14 @@ public class LocationItemConfig : ClientComponentBase
             var result = await AuthenticatedHostClient.PatchAsJsonAsync("locations", LocationItem).ConfigureAwait(false);
             if (result.IsSuccessStatusCode)
             {
-                var returnData = await result.Content.ReadFromJsonAsync<LocationEntity>().ConfigureAwait(false);
+                LocationEntity? returnData = null;
+                try
+                {
+                    returnData = await result.Content.ReadFromJsonAsync<LocationEntity>().ConfigureAwait(false);
+                }
+                catch (System.Text.Json.JsonException)
+                {
+                }
                 // Swap in the server's copy so the card shows what was stored. An empty or null
                 // body keeps the local edits on screen instead.
                 if (returnData is not null)
