@@ -156,7 +156,7 @@ public partial class SelectDevicesDialog : ClientComponentBase, IDialogContentCo
                 requestConfiguration.QueryParameters.Select = ["id"];
             }).ConfigureAwait(false);
 
-            var managedDevicesList = managedDevicesResults!.Value!.ToList();
+            var managedDevicesList = new List<Microsoft.Graph.Models.ManagedDevice>();
 
             // The iterator follows the next-page links and appends every device it visits to
             // managedDevicesList.
