@@ -1,5 +1,6 @@
 using Lumagate.Data.TableStorage;
 using System;
+using System.Security.Cryptography;
 
 namespace DorneNo.Common.Entities
 {
@@ -142,7 +143,7 @@ namespace DorneNo.Common.Entities
         /// </summary>
         public int RequireApprovalForUnauthenticatedRequestsAppCountThreshold { get; set; } = 3;
         public bool EnableUnauthenticatedOnDeviceView { get; set; } = true;
-        public string UnauthenticatedDeviceSecret { get; set; } = "REPLACEME";
+        public string UnauthenticatedDeviceSecret { get; set; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         public bool EnableModernLayout { get; set; }
         public bool EnableExperimentalFeatures { get; set; }
         public string AllW10AzureAdDevicesGroupId { get; set; }
