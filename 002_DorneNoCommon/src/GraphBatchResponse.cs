@@ -8,5 +8,5 @@ namespace DorneNo.Common;
 /// </summary>
 public class GraphBatchResponse
 {
-    public IEnumerable<GraphBatchResponseItem> Responses { get; } = new List<GraphBatchResponseItem>();
+    public IEnumerable<GraphBatchResponseItem> Responses { get; set; } = new List<GraphBatchResponseItem>();
 }
