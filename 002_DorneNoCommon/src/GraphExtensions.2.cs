@@ -26,9 +26,9 @@ public static partial class GraphExtensions
     public static async Task<bool> AuthorizeBackendBetaPrincipalAsync(this Microsoft.Graph.Beta.GraphServiceClient graphServiceBetaClient, string principalObjectId, IEnumerable<string>? scopesToGrant = null, string? targetAppId = "00000003-0000-0000-c000-000000000000", CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(graphServiceBetaClient);
-        // Starts as true and is only cleared by a failed POST. An empty principal id, an unknown
-        // scope, a missing assignment list or an outer Graph error all still return true; only a
-        // missing role list or SPN id return false.
+        // Starts as true and is cleared by a failed POST or an outer Graph error. An empty principal
+        // id, an unknown scope or a missing assignment list all still return true; a missing role
+        // list or SPN id return false.
         var authResult = true;
 
         try
@@ -104,7 +104,7 @@ public static partial class GraphExtensions
 
                                     Logger.LogWarningMessage($"Created new assignment for {scope} to function MSI {principalObjectId} for Microsoft Graph service principal {graphSpn.Id}, assignment ID {newAssignment?.Id}");
                                 }
-                                catch (Microsoft.Graph.ServiceException)
+                                catch (Exception ex) when (ex is Microsoft.Graph.ServiceException or Microsoft.Graph.Beta.Models.ODataErrors.ODataError)
                                 {
                                     // something bad happened (this does happen, e.g. when eco is so very slow to propagate new MSIs internally that the graph API/SDK respond with an MSI is unknown error code)
                                     authResult = false;
@@ -130,14 +130,17 @@ public static partial class GraphExtensions
         catch (Microsoft.Graph.Beta.Models.ODataErrors.ODataError ex)
         {
             Logger.LogErrorMessage(ex.Message, ex);
+            authResult = false;
         }
         catch (Microsoft.Graph.Models.ODataErrors.ODataError ex)
         {
             Logger.LogErrorMessage(ex.Message, ex);
+            authResult = false;
         }
         catch (Microsoft.Graph.ServiceException ex)
         {
             Logger.LogErrorMessage(ex.Message, ex);
+            authResult = false;
         }
 
         return authResult;
@@ -209,9 +212,9 @@ public static partial class GraphExtensions
     public static async Task<bool> AuthorizeBackendPrincipalAsync(this GraphServiceClient graphServiceClient, string principalObjectId, IEnumerable<string>? scopesToGrant = null, string? targetAppId = "00000003-0000-0000-c000-000000000000", CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(graphServiceClient);
-        // Starts as true and is only cleared by a failed POST. An empty principal id, an unknown
-        // scope, a missing assignment list or an outer Graph error all still return true; only a
-        // missing role list or SPN id return false.
+        // Starts as true and is cleared by a failed POST or an outer Graph error. An empty principal
+        // id, an unknown scope or a missing assignment list all still return true; a missing role
+        // list or SPN id return false.
         var authResult = true;
 
         try
@@ -288,7 +291,7 @@ public static partial class GraphExtensions
 
                                     Logger.LogWarningMessage($"Created new assignment for {scope} to function MSI {principalObjectId} for Microsoft Graph service principal {graphSpn.Id}, assignment ID {newAssignment?.Id}");
                                 }
-                                catch (Microsoft.Graph.ServiceException)
+                                catch (Exception ex) when (ex is Microsoft.Graph.ServiceException or Microsoft.Graph.Models.ODataErrors.ODataError)
                                 {
                                     // something bad happened (this does happen, e.g. when eco is so very slow to propagate new MSIs internally that the graph API/SDK respond with an MSI is unknown error code)
                                     authResult = false;
@@ -314,10 +317,12 @@ public static partial class GraphExtensions
         catch (Microsoft.Graph.Models.ODataErrors.ODataError ex)
         {
             Logger.LogErrorMessage(ex.Message, ex);
+            authResult = false;
         }
         catch (Microsoft.Graph.ServiceException ex)
         {
             Logger.LogErrorMessage(ex.Message, ex);
+            authResult = false;
         }
 
         return authResult;

@@ -54,6 +54,13 @@ public class GraphUserTests(GraphFixture fx)
         Assert.Equal(11, roles.Count);
     }
 
+    [Fact]
+    public async Task AuthorizeBackend_FailsWhenGraphRefusesThePrincipal()
+    {
+        Assert.False(await fx.V1.AuthorizeBackendPrincipalAsync(Unknown));
+        Assert.False(await fx.Beta.AuthorizeBackendBetaPrincipalAsync(Unknown));
+    }
+
     // L16
     [Theory]
     [InlineData(null, Ada, "ada.admin@fjordvik.example")]
