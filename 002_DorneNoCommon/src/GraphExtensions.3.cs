@@ -119,9 +119,9 @@ namespace DorneNo.Common
                 }
             }
 
-            // Falls back to the root site when no name is given or the named site could not be
-            // read. Returns null only if the root lookup also failed.
-            return subSite ?? rootSite;
+            // Returns the root site when no name is given. Returns null if the named site could
+            // not be read or the root lookup failed.
+            return string.IsNullOrEmpty(siteName) ? rootSite : subSite;
         }
 
         /// <summary>
@@ -146,8 +146,8 @@ namespace DorneNo.Common
 
             List<DriveItem> driveItemsList = [];
 
-            // Because GetSiteDetails falls back to the root site, an unreadable siteName leads to
-            // folderPath being read from the root site's drive.
+            // GetSiteDetails returns null for an unreadable siteName, so no folder items are read
+            // in that case.
             Site? site = await graphServiceClient.GetSiteDetails(siteName, cancellationToken).ConfigureAwait(false);
 
             if (site != null)

@@ -14,6 +14,7 @@ public class GraphSiteTests(GraphFixture fx)
     {
         Assert.Equal("Fjordvik", (await fx.V1.GetSiteDetails())!.DisplayName);
         Assert.Equal(Assets, (await fx.V1.GetSiteDetails("Assets"))!.Id);
+        Assert.Null(await fx.V1.GetSiteDetails("Nope"));
         Assert.Equal("Devices.xlsx", Assert.Single(await fx.V1.GetFolderItemsForPathInSiteName("Assets", "Inventory")).Name);
     }
 
