@@ -42,7 +42,7 @@ public class LocationDynamicGroupMapping
             if (!string.IsNullOrEmpty(configuration.BESiteUrl) && configuration.BESiteUrl.Contains("ldcsb", StringComparison.OrdinalIgnoreCase))
             {
                 // VS541379: match only devices named with a numeric site prefix followed by the short code
-                siteId = @"([0-9]|[0-9][0-9]|[0-9][0-9][0-9])\-" +  ShortCode + @"(\-([A-Za-z0-9]*))*";
+                siteId = @"^([0-9]|[0-9][0-9]|[0-9][0-9][0-9])\-" +  ShortCode + @"(\-([A-Za-z0-9]*))*$";
             }
 
             // If AadExtensionAttributeNameForDeviceLocationShortCode is populated, use that to determine which devices matches which location prefix

@@ -35,7 +35,7 @@ public class LocalRulesTests
 
     [Theory]
     [InlineData("ab1", null, null, "(device.displayName -startsWith \"AB1\") -and ((device.deviceOSType -eq \"iOS\")")]
-    [InlineData("ab1", "https://ldcsb.example", null, "(device.displayName -match \"([0-9]|[0-9][0-9]|[0-9][0-9][0-9])\\-AB1(\\-([A-Za-z0-9]*))*\") -and")]
+    [InlineData("ab1", "https://ldcsb.example", null, "(device.displayName -match \"^([0-9]|[0-9][0-9]|[0-9][0-9][0-9])\\-AB1(\\-([A-Za-z0-9]*))*$\") -and")]
     [InlineData("ab1", "https://ldcsb.example", "extensionAttribute3", "(device.extensionAttribute3 -eq \"AB1\") -and")]
     [InlineData("all", null, null, "((device.deviceOSType -eq \"iOS\")")]
     public void DynamicGroupRule_PerLocationAndSetting(string shortCode, string? site, string? attribute, string ruleStart)
