@@ -199,6 +199,8 @@ public class StorageTests(StorageFixture fx)
         Assert.Equal("Android", Assert.Single(await s.GetDevicesAsync(moved.RowKey)).PartitionKey);
         Assert.Single(await s.GetDevicesAsync(moved.RowKey, platforms: ["Android"]));
         Assert.Single(await s.GetDevicesAsync(plain.RowKey));
+        Assert.True(await s.SaveDeviceListAsync([plain, new DeviceEntity(plain.ManagedDeviceId) { PartitionKey = plain.PartitionKey, RowKey = plain.RowKey, DisplayName = "Last copy" }]));
+        Assert.Equal("Last copy", Assert.Single(await s.GetDevicesAsync(plain.RowKey)).DisplayName);
     }
 
     [Fact]

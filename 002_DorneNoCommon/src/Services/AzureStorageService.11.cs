@@ -252,11 +252,12 @@ public partial class AzureStorageService : IAzureStorageService
                 {
                     // Break the batches down so that we can loop through the batches and only add the rows (by partition + row key) that don't already exist to the list
                     var batchActions = new List<TableTransactionAction>();
+                    var deferredDuplicates = new List<DeviceEntity>();
                     foreach (DeviceEntity batchItem in batch)
                     {
                         // A transaction cannot hold two actions for the same partition and row
-                        // key. A later duplicate in the same set is written on its own instead, so
-                        // the last copy in the list may land after the batch that holds the first.
+                        // key. A later duplicate in the same set is written on its own instead,
+                        // after the batch that holds the first, so the last copy in the list lands last.
                         if (!batchActions.Where(i => i.Entity.RowKey == batchItem.RowKey && i.Entity.PartitionKey == batchItem.PartitionKey).Any())
                         {
                             batchActions.Add(new TableTransactionAction(TableTransactionActionType.UpsertReplace, batchItem));
@@ -264,7 +265,7 @@ public partial class AzureStorageService : IAzureStorageService
                         else
                         {
                             // Update the individual row instead
-                            await SaveDeviceAsync(batchItem, false, cancellationToken).ConfigureAwait(false);
+                            deferredDuplicates.Add(batchItem);
                             logger.LogWarningMessage($"Already added batch item for device entity {batchItem.PartitionKey}/{batchItem.RowKey} (SN: {batchItem.SerialNumber}, Name: {batchItem.DisplayName}), saving separately...");
                         }
                     }
@@ -274,7 +275,7 @@ public partial class AzureStorageService : IAzureStorageService
                         if (batchActions.Count != 0)
                         {
                             // The count logged is the whole set, including any duplicates that
-                            // were saved separately above.
+                            // are saved separately after it.
                             logger.LogInformationMessage($"Submitting batch of {batch.Count()} table rows to update of total {groupedBatch.Count()} rows...");
                             Response<IReadOnlyList<Response>> response = await tableClient.SubmitTransactionAsync(batchActions, cancellationToken).ConfigureAwait(false);
                         }
@@ -290,11 +291,11 @@ public partial class AzureStorageService : IAzureStorageService
                             var matchingDevice = batch.FirstOrDefault(i => i.RowKey == failedEntity.RowKey && i.PartitionKey == failedEntity.PartitionKey);
 
                             logger.LogErrorMessage(ex, $"Failed to update device entity {failedEntity.PartitionKey}/{failedEntity.RowKey} (SN: {matchingDevice?.SerialNumber}, Name: {matchingDevice?.DisplayName}): {ex.Message}");
-                            if (matchingDevice is not null)
+                            // The transaction is atomic, so none of its rows were written. Each
+                            // row of the transaction is retried on its own.
+                            foreach (TableTransactionAction action in batchActions)
                             {
-                                // Only the failing entity is retried here. The other rows of the
-                                // same transaction are not resubmitted by this method.
-                                await SaveDeviceAsync(matchingDevice, false, cancellationToken).ConfigureAwait(false);
+                                await SaveDeviceAsync((DeviceEntity)action.Entity, false, cancellationToken).ConfigureAwait(false);
                             }
                         }
                         else
@@ -304,6 +305,11 @@ public partial class AzureStorageService : IAzureStorageService
 
                         // Skip any batches that have already been updated and therefore would not save
                         rowKeysToSkip.AddRange(batch.Select(i => i.RowKey));
+                    }
+
+                    foreach (DeviceEntity duplicate in deferredDuplicates)
+                    {
+                        await SaveDeviceAsync(duplicate, false, cancellationToken).ConfigureAwait(false);
                     }
                 }
             }
