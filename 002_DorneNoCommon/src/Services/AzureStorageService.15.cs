@@ -62,16 +62,19 @@ namespace DorneNo.Common.Services
                 }
                 else if (!string.IsNullOrEmpty(templateName))
                 {
-                    // The name is lowercased with the current culture before the comparison, and
-                    // the table query compares strings exactly. A match therefore depends on the
-                    // stored Name, DisplayName or DisplayNameFr being in the same lowercase form.
-                    templateName =
+                    // The name is compared both as given and lowercased with the current culture,
+                    // and the table query compares strings exactly. A match therefore depends on
+                    // the stored Name, DisplayName or DisplayNameFr being in one of those forms.
+                    string lowerTemplateName =
                         templateName.ToLower(CultureInfo.CurrentCulture);
                     await foreach (Page<NotificationTemplateEntity> page in tableClient
                                        .QueryAsync<NotificationTemplateEntity>(template
                                                 => template.Name == templateName ||
                                             template.DisplayName == templateName ||
-                                            template.DisplayNameFr == templateName,
+                                            template.DisplayNameFr == templateName ||
+                                            template.Name == lowerTemplateName ||
+                                            template.DisplayName == lowerTemplateName ||
+                                            template.DisplayNameFr == lowerTemplateName,
                                             cancellationToken: cancellationToken)
                                        .AsPages().ConfigureAwait(false))
                     {
