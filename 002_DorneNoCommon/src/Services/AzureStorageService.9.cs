@@ -173,10 +173,10 @@ namespace DorneNo.Common.Services
                                             string queryFilter;
                                             if (!string.IsNullOrEmpty(odataFilter))
                                             {
-                                                // Callers' odataFilter is placed first and the built
-                                                // filter is wrapped in parentheses, so the or terms
-                                                // in the name filter cannot leak past the and.
-                                                queryFilter = odataFilter + $" and ({platformOdataFilter})";
+                                                // Callers' odataFilter is placed first and both filters
+                                                // are wrapped in parentheses, so the or terms in
+                                                // either cannot leak past the and.
+                                                queryFilter = $"({odataFilter}) and ({platformOdataFilter})";
                                             }
                                             else
                                             {
