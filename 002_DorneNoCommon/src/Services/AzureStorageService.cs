@@ -615,10 +615,10 @@ public partial class AzureStorageService : IAzureStorageService
                     // This replaces any table client built from a SAS with one using the account
                     // connection string.
                     tableServiceClient = new TableServiceClient(storageConnectionString);
-                    // This is an account-level SAS over every table resource type with all
-                    // permissions, signed with the account key from the connection string.
+                    // This is an account-level SAS over table and entity resources, without
+                    // service-level access, signed with the account key from the connection string.
                     // GenerateSasUri needs a shared key credential.
-                    var sasUri = tableServiceClient.GenerateSasUri(TableAccountSasPermissions.All, TableAccountSasResourceTypes.All, expirationTime);
+                    var sasUri = tableServiceClient.GenerateSasUri(TableAccountSasPermissions.All, TableAccountSasResourceTypes.Container | TableAccountSasResourceTypes.Object, expirationTime);
 
                     webClientSasUri = sasUri.ToString();
                     SasExpiryDateTime = expirationTime;
