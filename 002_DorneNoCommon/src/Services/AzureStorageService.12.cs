@@ -126,17 +126,14 @@ namespace DorneNo.Common.Services
 							if (ex.FailedTransactionActionIndex.HasValue)
 							{
 								ITableEntity failedEntity = tableTransactionActionBatch.ElementAt(ex.FailedTransactionActionIndex.Value).Entity;
-								DeviceGroupEntity matchingDeviceGroup = deviceGroupsForPartitionKeyBatch.FirstOrDefault(i => i.RowKey == failedEntity.RowKey && i.PartitionKey == failedEntity.PartitionKey);
 								logger.LogErrorMessage(ex, $"Failed to delete device group entity {failedEntity.PartitionKey}/{failedEntity.RowKey}: {ex.Message}");
 
-								if (matchingDeviceGroup != null)
+								foreach (TableTransactionAction action in tableTransactionActionBatch)
 								{
 									try
 									{
-										// Only the entity the service reported as failing is
-										// retried singly; the rest of the batch stays in the
-										// table.
-										await DeleteDeviceGroupAsync(matchingDeviceGroup, cancellationToken).ConfigureAwait(false);
+										// Each entity of the batch is retried singly.
+										await DeleteDeviceGroupAsync((DeviceGroupEntity)action.Entity, cancellationToken).ConfigureAwait(false);
 									}
 									catch (TableTransactionFailedException ex2)
 									{
