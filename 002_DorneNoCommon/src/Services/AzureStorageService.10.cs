@@ -135,9 +135,9 @@ namespace DorneNo.Common.Services
                         if (!string.IsNullOrEmpty(odataFilter))
                         {
                             // The caller's filter, or the default "ManagedDeviceId ne ''", is kept
-                            // and joined to the name search with "and". The search is wrapped in
-                            // parentheses so its "or" terms do not bind to the caller's filter.
-                            odataFilter += " and (" + odataFilter2 + ")";
+                            // and joined to the name search with "and". Both are wrapped in
+                            // parentheses so neither one's "or" terms bind to the other.
+                            odataFilter = "(" + odataFilter + ") and (" + odataFilter2 + ")";
                         }
                         else
                         {
@@ -153,7 +153,7 @@ namespace DorneNo.Common.Services
                     {
                         if (!string.IsNullOrEmpty(odataFilter))
                         {
-                            odataFilter += " and (" + odataFilter2 + ")";
+                            odataFilter = "(" + odataFilter + ") and (" + odataFilter2 + ")";
                         }
                         else
                         {
