@@ -126,7 +126,14 @@ namespace DorneNo.FE.Client.Pages.Components
                     // The entity returned by the server replaces the local copy, so any
                     // server-side changes appear after a save; an empty or null body keeps the
                     // local edits.
-                    var appEntity = await response.Content.ReadFromJsonAsync<AppEntity?>().ConfigureAwait(false);
+                    AppEntity? appEntity = null;
+                    try
+                    {
+                        appEntity = await response.Content.ReadFromJsonAsync<AppEntity?>().ConfigureAwait(false);
+                    }
+                    catch (System.Text.Json.JsonException)
+                    {
+                    }
 
                     if (appEntity != null)
                     {
