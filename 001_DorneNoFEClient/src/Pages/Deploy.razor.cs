@@ -516,19 +516,6 @@ public partial class Deploy : ClientPageBase
 
                     if (mobileApps is not null)
                     {
-                        if (mobileApps.Value is not null)
-                        {
-                            // Entries with a null or empty id are skipped in the first page.
-                            availableAppIds
-                                .AddRange(
-                                    mobileApps.Value
-                                        .Where(i =>
-                                            !string
-                                                .IsNullOrEmpty(
-                                                    i.Id))
-                                        .Select(i => i.Id!));
-                        }
-
                         // The page iterator follows next links on the Graph response. The callback
                         // returns true so that iteration never stops early.
                         var pageIterator = Microsoft.Graph
@@ -543,8 +530,8 @@ public partial class Deploy : ClientPageBase
                                 // the collection
                                 (app) =>
                                 {
-                                    // Entries without an id are skipped here too, so the list
-                                    // holds only non-empty strings.
+                                    // Entries without an id are skipped, so the list holds
+                                    // only non-empty strings.
                                     if (!string.IsNullOrEmpty(
                                         app?.Id))
                                     {
@@ -822,18 +809,6 @@ public partial class Deploy : ClientPageBase
 
                     if (managedDevices is not null)
                     {
-                        if (managedDevices.Value is not null)
-                        {
-                            availableDeviceIds
-                                .AddRange(
-                                    managedDevices.Value
-                                        .Where(i =>
-                                            !string
-                                                .IsNullOrEmpty(
-                                                    i.Id))
-                                        .Select(i => i.Id!));
-                        }
-
                         // The iterator follows next links, and the callback returns true to keep
                         // going until the last page.
                         var pageIterator = Microsoft.Graph

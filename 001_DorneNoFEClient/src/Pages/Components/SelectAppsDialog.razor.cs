@@ -193,7 +193,7 @@ namespace DorneNo.FE.Client.Pages.Components
 
                 }).ConfigureAwait(false);
 
-                List<MobileApp> mobileAppsList = mobileApps.Value.ToList();
+                List<MobileApp> mobileAppsList = new List<MobileApp>();
 
                 // The page iterator follows the next links and appends every item, so apps beyond
                 // the first page are included.
