@@ -1,8 +1,0 @@
-using DorneNo.Common.Interfaces;
-
-namespace DorneNo.Common.Services
-{
-    public partial class AzureStorageService : IAzureStorageService
-    {
-    }
-}
