@@ -17,9 +17,6 @@ public class DeploymentApprovalResponseBody : MessageApprovalResponseBody
         Type = MessageType.DeploymentApproval; // response to a deployment adaptive card
     }
 
-    /// <summary>
-    /// VS835681
-    /// </summary>
     [JsonProperty(PropertyName = "appRowKey", NullValueHandling = NullValueHandling.Ignore)]
     [JsonPropertyName("appRowKey")]
     public string? AppRowKey { get; set; }

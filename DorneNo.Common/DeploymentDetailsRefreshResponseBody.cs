@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 namespace DorneNo.Common;
 
 /// <summary>
-/// VS1187802
 /// Model to describe response body to the Deployment Details Refresh Post card
 /// </summary>
 public class DeploymentDetailsRefreshResponseBody : MessageResponseBody

@@ -41,7 +41,7 @@ public class LocationDynamicGroupMapping
             // case.
             if (!string.IsNullOrEmpty(configuration.BESiteUrl) && configuration.BESiteUrl.Contains("ldcsb", StringComparison.OrdinalIgnoreCase))
             {
-                // VS541379: match only devices named with a numeric site prefix followed by the short code
+                // match only devices named with a numeric site prefix followed by the short code
                 siteId = @"^([0-9]|[0-9][0-9]|[0-9][0-9][0-9])\-" +  ShortCode + @"(\-([A-Za-z0-9]*))*$";
             }
 

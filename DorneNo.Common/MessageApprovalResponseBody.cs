@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 namespace DorneNo.Common;
 
 /// <summary>
-/// VS1122783
 /// Base class for messages that can be 'approved'
 /// </summary>
 public class MessageApprovalResponseBody : MessageResponseBody

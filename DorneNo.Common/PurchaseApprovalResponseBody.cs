@@ -16,9 +16,6 @@ public class PurchaseApprovalResponseBody : MessageApprovalResponseBody
         Type = MessageType.PurchaseApproval; // response to a purchase adaptive card
     }
 
-    /// <summary>
-    /// VS816960
-    /// </summary>
     [JsonProperty(PropertyName = "appRowKey", NullValueHandling = NullValueHandling.Ignore)]
     [JsonPropertyName("appRowKey")]
     public string? AppRowKey { get; set; }

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 namespace DorneNo.Common;
 
 /// <summary>
-/// VS1179443
 /// Model to describe response body to the Purchase Details Refresh Post card
 /// </summary>
 public class PurchaseDetailsRefreshResponseBody : MessageResponseBody
