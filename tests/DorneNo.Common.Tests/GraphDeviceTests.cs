@@ -5,7 +5,7 @@ using BetaModels = Microsoft.Graph.Beta.Models;
 
 namespace DorneNo.Common.Tests;
 
-/// <summary>L12: Intune and Entra devices — lists, the five renames, sync, scope tags, extension attributes, delete, duplicates.</summary>
+/// <summary>Intune and Entra devices — lists, the five renames, sync, scope tags, extension attributes, delete, duplicates.</summary>
 [Collection("Graph")]
 public class GraphDeviceTests(GraphFixture fx)
 {

@@ -4,7 +4,7 @@ using static DorneNo.Common.Tests.GraphFixture;
 
 namespace DorneNo.Common.Tests;
 
-/// <summary>L11: groups — get, search, create, delete, members, batches for locations, parents, updates.</summary>
+/// <summary>Groups — get, search, create, delete, members, batches for locations, parents, updates.</summary>
 [Collection("Graph")]
 public class GraphGroupTests(GraphFixture fx)
 {

@@ -5,7 +5,7 @@ using BetaModels = Microsoft.Graph.Beta.Models;
 
 namespace DorneNo.Common.Tests;
 
-/// <summary>L13 (VPP assignments, macOS VPP apps, VPP tokens, DEP) and L14 (Intune roles and scope tags).</summary>
+/// <summary>VPP assignments, macOS VPP apps, VPP tokens, DEP, Intune roles and scope tags.</summary>
 [Collection("Graph")]
 public class GraphIntuneTests(GraphFixture fx)
 {
@@ -57,7 +57,7 @@ public class GraphIntuneTests(GraphFixture fx)
         Assert.Empty(await fx.Beta.GetBetaDepIOSEnrollmentProfileAsync(token, "72000000-0000-0000-0000-000000000002"));
     }
 
-    // L14
+    // Intune roles and scope tags
     [Fact]
     public async Task RoleDefinitionsAndAssignments()
     {

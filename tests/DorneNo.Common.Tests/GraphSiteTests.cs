@@ -3,7 +3,7 @@ using static DorneNo.Common.Tests.GraphFixture;
 
 namespace DorneNo.Common.Tests;
 
-/// <summary>L15: SharePoint site, folder items, Excel workbook worksheets/tables/rows/ranges, OneDrive folder.</summary>
+/// <summary>SharePoint site, folder items, Excel workbook worksheets/tables/rows/ranges, OneDrive folder.</summary>
 [Collection("Graph")]
 public class GraphSiteTests(GraphFixture fx)
 {

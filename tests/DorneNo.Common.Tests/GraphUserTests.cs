@@ -4,7 +4,7 @@ using static DorneNo.Common.Tests.GraphFixture;
 
 namespace DorneNo.Common.Tests;
 
-/// <summary>L10 (me, users, organisation, my details, service principals, back-end authorisation) and L16 (mail).</summary>
+/// <summary>Me, users, organisation, my details, service principals, back-end authorisation and mail.</summary>
 [Collection("Graph")]
 public class GraphUserTests(GraphFixture fx)
 {
@@ -61,7 +61,7 @@ public class GraphUserTests(GraphFixture fx)
         Assert.False(await fx.Beta.AuthorizeBackendBetaPrincipalAsync(Unknown));
     }
 
-    // L16
+    // mail
     [Theory]
     [InlineData(null, Ada, "ada.admin@fjordvik.example")]
     [InlineData("fia.tech@fjordvik.example", Fia, "fia.tech@fjordvik.example")]

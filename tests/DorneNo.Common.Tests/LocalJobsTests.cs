@@ -11,7 +11,7 @@ using Beta = Microsoft.Graph.Beta.Models;
 
 namespace DorneNo.Common.Tests;
 
-/// <summary>Library jobs L17–L22 (no storage), run as a caller runs them.</summary>
+/// <summary>Library jobs without storage, run as a caller runs them.</summary>
 public class LocalJobsTests
 {
     /// <summary>The localizer as a caller gets it: AddElronoLocalization, then IStringLocalizer&lt;SharedResource&gt;.</summary>
@@ -29,11 +29,11 @@ public class LocalJobsTests
 
     private static ExcelWorksheet Sheet(byte[] bytes) => new ExcelPackage(new MemoryStream(bytes)).Workbook.Worksheets.First();
 
-    // L17 Excel export; the sync time is written in the chosen zone
+    // Excel export; the sync time is written in the chosen zone
     [Theory]
     [InlineData(null, "2024-01-15T12:00:00")]
     [InlineData("America/New_York", "2024-01-15T07:00:00")]
-    public void L17_ExportsDevicesAndAppsToExcel(string? zone, string synced)
+    public void ExportsDevicesAndAppsToExcel(string? zone, string synced)
     {
         var devices = new[]
         {
@@ -56,9 +56,9 @@ public class LocalJobsTests
         Assert.Equal("A1:L3", a.Tables["Apps"].Address.Address);
     }
 
-    // L18 group names and dynamic membership rules
+    // group names and dynamic membership rules
     [Fact]
-    public void L18_BuildsGroupNamesAndRules()
+    public void BuildsGroupNamesAndRules()
     {
         var location = new LocationEntity { ShortCode = " ab.1 " };
         Assert.Equal("Z-DG-AB1-All iOS Devices", location.GetIosDeviceGroupName());
@@ -79,9 +79,9 @@ public class LocalJobsTests
         Assert.Equal("(device.displayName -startsWith \"AB1\") -and ((device.deviceOSType -eq \"macOS\") -or (device.deviceOSType -eq \"OS X\") -or (device.deviceOSType -eq \"MacMDM\"))", mapping.MacGroupRule);
     }
 
-    // L19 localized statuses and summaries through the registered localizer (English and French)
+    // localized statuses and summaries through the registered localizer (English and French)
     [Fact]
-    public void L19_LocalizesStatusesAndSummaries()
+    public void LocalizesStatusesAndSummaries()
     {
         var request = new DeployRequestEntity { Status = "DeploymentCompleted", Action = "Remove" };
         Assert.Equal("Completed", In("en-US", () => request.GetLocalizedStatus(Loc)));
@@ -96,9 +96,9 @@ public class LocalJobsTests
             In("fr-CA", () => new PurchaseRequestEntity { ProcurementQuantity = 3 }.GetLocalizedSummaryForCurrentUser(app, Loc)));
     }
 
-    // L20 alerts and notifications from Graph objects
+    // alerts and notifications from Graph objects
     [Fact]
-    public void L20_BuildsAndUpdatesAlertAndItsNotification()
+    public void BuildsAndUpdatesAlertAndItsNotification()
     {
         var cert = new Beta.ApplePushNotificationCertificate { Id = "c1", CertificateSerialNumber = "SER", ExpirationDateTime = DateTimeOffset.UtcNow.AddDays(10).AddHours(1) };
         var alert = In("en-US", () => cert.BuildAlertEntity(Loc));
@@ -117,9 +117,9 @@ public class LocalJobsTests
         Assert.Equal(("Alert", "AlertEntity", health.RowKey), (notification.NotificationType, notification.SourceEntityType, notification.SourceRowKey));
     }
 
-    // L21 activation/usage payload
+    // activation/usage payload
     [Fact]
-    public void L21_BuildsActivationPayload()
+    public void BuildsActivationPayload()
     {
         var now = DateTimeOffset.UtcNow;
         var configuration = new ConfigurationEntity { CustomerId = "c", SubscriptionId = "s", DeploymentApproverEmail = "dep@x.org", LatestTotalDeviceRecordCount = 7, FEVersion = "1.2" };
@@ -147,9 +147,9 @@ public class LocalJobsTests
         Assert.Equal(("tenant", "5", "3"), (legacy.TenantId, legacy.UsageDetails["DepDeviceCount"], legacy.UsageDetails["PurchaseRequestCount"]));
     }
 
-    // L22 registration: one provider gives the storage service and the localizer
+    // registration: one provider gives the storage service and the localizer
     [Fact]
-    public void L22_RegistrationResolvesStorageAndLocalizer()
+    public void RegistrationResolvesStorageAndLocalizer()
     {
         var provider = new ServiceCollection().AddSingleton<IConfiguration>(new ConfigurationBuilder().Build()).AddElronoServices().BuildServiceProvider();
         using var scope = provider.CreateScope();

@@ -11,7 +11,7 @@ using static DorneNo.Common.Tests.LocalJobsTests;
 
 namespace DorneNo.Common.Tests;
 
-/// <summary>The rules jobs L18–L21 rest on.</summary>
+/// <summary>The rules the local jobs rest on.</summary>
 public class LocalRulesTests
 {
     [Theory]
@@ -177,7 +177,7 @@ public class LocalRulesTests
         }
     }
 
-    // L9: the repositories' own key rules: a new GUID row key each time; the partition is the id's part before ':'.
+    // the repositories' own key rules: a new GUID row key each time; the partition is the id's part before ':'.
     [Fact]
     public void Repositories_RowKeysAndPartitionsFromIds()
     {

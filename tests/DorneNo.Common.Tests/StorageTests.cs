@@ -11,14 +11,14 @@ using static DorneNo.Common.Tests.StorageFixture;
 
 namespace DorneNo.Common.Tests;
 
-/// <summary>Library jobs L1–L8 of IAzureStorageService against Azurite.</summary>
+/// <summary>Library jobs of IAzureStorageService against Azurite.</summary>
 [Collection("Storage")]
 public class StorageTests(StorageFixture fx)
 {
     private const string Origin = "https://*.azurewebsites.net";
     private readonly IAzureStorageService s = fx.Storage;
 
-    // L1 storage start
+    // storage start
     [Theory]
     [InlineData(0)]
     [InlineData(1)]
@@ -92,7 +92,7 @@ public class StorageTests(StorageFixture fx)
         }
     }
 
-    // L2 apps, tags, tokens and assignments
+    // apps, tags, tokens and assignments
     [Fact]
     public async Task Apps_SaveListFindPageAndBackup()
     {
@@ -154,7 +154,7 @@ public class StorageTests(StorageFixture fx)
         Assert.Empty(await s.GetAppLocationAssignmentsAsync(appRowKey: app));
     }
 
-    // L3 devices, groups, tags, assignments, enrollment profiles
+    // devices, groups, tags, assignments, enrollment profiles
     [Fact]
     public async Task Devices_SaveFindPageCountDelete()
     {
@@ -255,7 +255,7 @@ public class StorageTests(StorageFixture fx)
         Assert.Equal("Cart iPads", Assert.Single(await s.GetEnrollmentProfileAsync(profile.RowKey)).Name);
     }
 
-    // L4 configuration, config items, locations, asset-management systems, scope tags, users
+    // configuration, config items, locations, asset-management systems, scope tags, users
     [Fact]
     public async Task Configuration_SaveAndReadPerTenant()
     {
@@ -337,7 +337,7 @@ public class StorageTests(StorageFixture fx)
         Assert.Equal([app, app], (await s.GetDeploymentRequestAppStatusesAsync(appRowKey: app)).Select(status => status.AppRowKey));
     }
 
-    // L5 deployment and purchase requests and their queues
+    // deployment and purchase requests and their queues
     [Fact]
     public async Task DeploymentRequests_SaveWithStatusesAndFind()
     {
@@ -398,7 +398,7 @@ public class StorageTests(StorageFixture fx)
             await queue.UpdateMessageAsync(other.MessageId, other.PopReceipt, visibilityTimeout: TimeSpan.Zero);
     }
 
-    // L6 alerts, sent notifications, notification source and templates
+    // alerts, sent notifications, notification source and templates
     [Fact]
     public async Task AlertsAndSentNotifications_SaveFindSourceDelete()
     {
@@ -447,7 +447,7 @@ public class StorageTests(StorageFixture fx)
         Assert.Equal("Hello %title%", Assert.Single(await s.GetNotificationTemplatesAsync(template.RowKey)).Subject);
     }
 
-    // L7 copy from another account, drop tables
+    // copy from another account, drop tables
     [Fact]
     public async Task CopyFromAnotherAccount_DataAndConfiguration()
     {
@@ -503,7 +503,7 @@ public class StorageTests(StorageFixture fx)
         Assert.Contains(local.Query(t => t.Name == "locations"), t => t.Name == "locations");
     }
 
-    // L8 blob upload
+    // blob upload
     [Fact]
     public async Task UploadFile_GivesAPublicUrlAndKeepsTheFirstUpload()
     {

@@ -4,9 +4,9 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J16: the Experimental tab's toggles saved.</summary>
+/// <summary>the Experimental tab's toggles saved.</summary>
 [Collection("Configuration")]
-public class J16ExperimentalTabTests : ClientTestContext
+public class ExperimentalTabTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_saves_toggles_and_reads_them_back()

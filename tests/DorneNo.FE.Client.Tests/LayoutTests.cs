@@ -7,8 +7,8 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J1: sign in and out, profile card (J2's Home), culture choice, dark mode, nav menu.</summary>
-public class J01LayoutTests : ClientTestContext
+/// <summary>sign in and out, profile card (Home), culture choice, dark mode, nav menu.</summary>
+public class LayoutTests : ClientTestContext
 {
     NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
 

@@ -5,9 +5,9 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J8: a notification template edited and saved; the settings cards saved with the configuration.</summary>
+/// <summary>a notification template edited and saved; the settings cards saved with the configuration.</summary>
 [Collection("Configuration")]
-public class J08NotificationsTests : ClientTestContext
+public class NotificationsTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_edits_a_template_saves_it_and_keeps_it_selected()

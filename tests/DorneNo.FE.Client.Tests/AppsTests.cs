@@ -7,8 +7,8 @@ using OfficeOpenXml;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J11: the app list (hidden and unlicensed too), an app's flags saved, app update triggered, export.</summary>
-public class J11AppsTests : ClientTestContext
+/// <summary>the app list (hidden and unlicensed too), an app's flags saved, app update triggered, export.</summary>
+public class AppsTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_saves_a_hidden_apps_flags_triggers_an_update_and_exports_a_workbook_listing_it()

@@ -4,8 +4,8 @@ using DorneNo.FE.Client.ConfigTabs;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J17: the Support tab shows the signed-in user's claims, the token's scopes and the versions.</summary>
-public class J17SupportTabTests : ClientTestContext
+/// <summary>the Support tab shows the signed-in user's claims, the token's scopes and the versions.</summary>
+public class SupportTabTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_sees_claims_token_scopes_and_versions()

@@ -5,8 +5,8 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J10: a location added through the dialog, listed at once, found by search and edited on its card.</summary>
-public class J10LocationsTests : ClientTestContext
+/// <summary>a location added through the dialog, listed at once, found by search and edited on its card.</summary>
+public class LocationsTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_adds_a_location_sees_it_listed_then_finds_and_edits_it_after_a_reload()

@@ -8,8 +8,8 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J14: the Requests tab: all requests filtered by device and by user; a request's detail; resubmit.</summary>
-public class J14RequestsTabTests : ClientTestContext
+/// <summary>the Requests tab: all requests filtered by device and by user; a request's detail; resubmit.</summary>
+public class RequestsTabTests : ClientTestContext
 {
     static string Listed(IRenderedComponent<RequestsTab> tab) => tab.FindComponent<FluentListbox<DeployRequestEntity>>().Markup;
 

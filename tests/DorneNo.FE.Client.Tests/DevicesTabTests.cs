@@ -6,8 +6,8 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J12: the Devices tab: a device edited in the dialog, sync and rename triggered, devices exported.</summary>
-public class J12DevicesTabTests : ClientTestContext
+/// <summary>the Devices tab: a device edited in the dialog, sync and rename triggered, devices exported.</summary>
+public class DevicesTabTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_edits_a_device_triggers_sync_and_rename_exports_devices_and_reads_the_edit_back()

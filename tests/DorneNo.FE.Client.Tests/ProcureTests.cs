@@ -6,8 +6,8 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J5: submit an app purchase request; without a signed-in user nothing is sent.</summary>
-public class J05ProcureTests : ClientTestContext
+/// <summary>submit an app purchase request; without a signed-in user nothing is sent.</summary>
+public class ProcureTests : ClientTestContext
 {
     [Theory]
     [InlineData(true)]

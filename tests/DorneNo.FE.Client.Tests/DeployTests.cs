@@ -10,8 +10,8 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J4: request apps on devices through the Deploy form, with its checks.</summary>
-public class J04DeployTests : ClientTestContext
+/// <summary>request apps on devices through the Deploy form, with its checks.</summary>
+public class DeployTests : ClientTestContext
 {
     // The iOS VPP apps and managed devices of the Graph seed: the signed-in form offers only what Graph lists.
     const string Pages = "50000000-0000-0000-0000-000000000001", Keynote = "50000000-0000-0000-0000-000000000002";

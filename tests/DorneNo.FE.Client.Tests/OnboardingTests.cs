@@ -8,9 +8,9 @@ using Microsoft.JSInterop;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J7: onboarding steps, the Teams app package downloaded and published, authorizing the back-end automation in Graph.</summary>
+/// <summary>onboarding steps, the Teams app package downloaded and published, authorizing the back-end automation in Graph.</summary>
 [Collection("Configuration")]
-public class J07OnboardingTests : ClientTestContext
+public class OnboardingTests : ClientTestContext
 {
     // The back end's managed identity in the Graph seed.
     const string Functions = "90000000-0000-0000-0000-000000000002";

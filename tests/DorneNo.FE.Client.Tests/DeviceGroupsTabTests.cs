@@ -9,8 +9,8 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J13: the Device groups tab (also with a nameless location stored first): a group added (a Cart), edited and two devices assigned; the next one added starts with none.</summary>
-public class J13DeviceGroupsTabTests : ClientTestContext
+/// <summary>the Device groups tab (also with a nameless location stored first): a group added (a Cart), edited and two devices assigned; the next one added starts with none.</summary>
+public class DeviceGroupsTabTests : ClientTestContext
 {
     /// <summary>Opens the tab on the given location's groups.</summary>
     async Task<(IRenderedComponent<ContainerFragment> Page, IRenderedComponent<DeviceGroupsTab> Tab)> OpenOnAsync(LocationEntity location)

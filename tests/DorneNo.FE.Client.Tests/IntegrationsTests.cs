@@ -5,9 +5,9 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J9: an asset-management system, the naming authority and the naming of an enrollment profile that Devices → Update stored saved.</summary>
+/// <summary>an asset-management system, the naming authority and the naming of an enrollment profile that Devices → Update stored saved.</summary>
 [Collection("Configuration")]
-public class J09IntegrationsTests : ClientTestContext
+public class IntegrationsTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_saves_an_asset_system_and_a_profile_naming_and_both_stay_selected()
@@ -35,7 +35,7 @@ public class J09IntegrationsTests : ClientTestContext
     }
 
     /// <summary>
-    /// Devices → Update (J12 clicks it): the functions stand-in stores the Graph seed's DEP iOS enrollment profile;
+    /// Devices → Update (the Devices tab test clicks it): the functions stand-in stores the Graph seed's DEP iOS enrollment profile;
     /// returns it as stored by this update.
     /// </summary>
     static async Task<EnrollmentProfileEntity> UpdateDevicesAsync()

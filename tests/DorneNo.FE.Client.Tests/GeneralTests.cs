@@ -60,9 +60,9 @@ static class ConfigPage
         component.FindAll("fluent-card").Last(c => c.TextContent.Contains(title)).QuerySelectorAll("fluent-button").First(b => b.TextContent.Trim() == "Save").Click();
 }
 
-/// <summary>J6: the Config page is for admins; General tab edits and the admin group found by name are saved.</summary>
+/// <summary>the Config page is for admins; General tab edits and the admin group found by name are saved.</summary>
 [Collection("Configuration")]
-public class J06GeneralTests : ClientTestContext
+public class GeneralTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_saves_General_edits_and_an_admin_group_found_by_name_and_reads_them_back()

@@ -6,8 +6,8 @@ using Microsoft.FluentUI.AspNetCore.Components;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J15: the Tags tab: a tag added, edited and two apps assigned.</summary>
-public class J15TagsTabTests : ClientTestContext
+/// <summary>the Tags tab: a tag added, edited and two apps assigned.</summary>
+public class TagsTabTests : ClientTestContext
 {
     [Fact]
     public async Task Admin_adds_and_edits_a_tag_assigns_two_apps_and_reads_them_back()

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>Data of J2–J5 made through DorneNo.Common, new for each test.</summary>
+/// <summary>Data of the history, resubmit, deploy and procure tests made through DorneNo.Common, new for each test.</summary>
 static class JobData
 {
     public static string NewId() => Guid.NewGuid().ToString("N")[..12].ToUpperInvariant();
@@ -43,8 +43,8 @@ static class JobData
     }
 }
 
-/// <summary>J2: own (or this device's) request history and a request's detail.</summary>
-public class J02HistoryTests() : ClientTestContext(Teacher)
+/// <summary>own (or this device's) request history and a request's detail.</summary>
+public class HistoryTests() : ClientTestContext(Teacher)
 {
     [Theory]
     [InlineData(false)]

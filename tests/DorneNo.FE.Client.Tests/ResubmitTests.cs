@@ -3,8 +3,8 @@ using DorneNo.FE.Client.Pages;
 
 namespace DorneNo.FE.Client.Tests;
 
-/// <summary>J3: an admin resubmits an unfinished request; the back-end functions queue it again.</summary>
-public class J03ResubmitTests() : ClientTestContext("fia.tech@fjordvik.example", "admin")
+/// <summary>an admin resubmits an unfinished request; the back-end functions queue it again.</summary>
+public class ResubmitTests() : ClientTestContext("fia.tech@fjordvik.example", "admin")
 {
     [Fact]
     public async Task Admin_resubmits_the_shown_request_and_the_functions_queue_it()
