@@ -117,13 +117,13 @@ public partial class AppsTab : ClientComponentBase
         {
             if (AuthenticatedHostClient != null)
             {
-                string? response = await AuthenticatedHostClient.GetStringAsync("export/apps").ConfigureAwait(false);
-                if (!string.IsNullOrEmpty(response))
+                string? filePath = await AuthenticatedHostClient.GetStringAsync("export/apps").ConfigureAwait(false);
+                if (!string.IsNullOrEmpty(filePath))
                 {
-                    string fileName = response.Split('/', StringSplitOptions.TrimEntries).LastOrDefault() ?? "Apps.xlsx";
+                    string fileName = filePath.Split('/', StringSplitOptions.TrimEntries).LastOrDefault() ?? "Apps.xlsx";
                     if (JS != null)
                     {
-                        await JS.InvokeVoidAsync("triggerFileDownload", fileName, response).ConfigureAwait(false);
+                        await JS.InvokeVoidAsync("triggerFileDownload", fileName, filePath).ConfigureAwait(false);
                     }
                     else
                     {

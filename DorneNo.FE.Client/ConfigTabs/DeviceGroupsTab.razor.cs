@@ -164,13 +164,13 @@ public partial class DeviceGroupsTab : ClientComponentBase
     {
         SelectedDeviceGroup = deviceGroupEntity;
         var deviceGroupAssignments = DeviceData.DeviceGroupAssignments.Where(i => i.GroupRowKey == deviceGroupEntity.RowKey).ToList();
-        List<DeviceItemDto> tmp = [];
+        List<DeviceItemDto> groupDevices = [];
         foreach (var deviceGroupAssignment in deviceGroupAssignments)
         {
-            tmp.AddRange(DeviceData.Devices.Where(i => i.RowKey == deviceGroupAssignment.DeviceRowKey));
+            groupDevices.AddRange(DeviceData.Devices.Where(i => i.RowKey == deviceGroupAssignment.DeviceRowKey));
         }
 
-        SelectedItems = tmp;
+        SelectedItems = groupDevices;
         await InvokeAsync(() => StateHasChanged()).ConfigureAwait(false);
     }
 

@@ -104,10 +104,10 @@ namespace DorneNo.FE.Client.ConfigTabs
         {
             await AuthenticationStateTask.ConfigureAwait(false);
 
-            var accessToken = await TokenProvider.RequestAccessToken().ConfigureAwait(false);
+            var tokenResult = await TokenProvider.RequestAccessToken().ConfigureAwait(false);
 
             // Without a token, nothing is searched or loaded and no error is logged.
-            if (accessToken.TryGetToken(out var token))
+            if (tokenResult.TryGetToken(out _))
             {
                 List<String> scopes = ["https://graph.microsoft.com/User.Read", "https://graph.microsoft.com/Group.Read.All"];
                 // Scopes are set before the Graph call so its requests ask for group read access.
@@ -150,9 +150,9 @@ namespace DorneNo.FE.Client.ConfigTabs
         {
             await AuthenticationStateTask.ConfigureAwait(false);
 
-            var accessToken = await TokenProvider.RequestAccessToken().ConfigureAwait(false);
+            var tokenResult = await TokenProvider.RequestAccessToken().ConfigureAwait(false);
 
-            if (accessToken.TryGetToken(out var token))
+            if (tokenResult.TryGetToken(out _))
             {
                 List<String> scopes = ["https://graph.microsoft.com/User.Read", "https://graph.microsoft.com/Group.Read.All"];
                 GraphAuthenticationProvider.Scopes = scopes;

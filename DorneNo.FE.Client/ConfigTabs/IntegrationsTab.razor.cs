@@ -302,13 +302,13 @@ public partial class IntegrationsTab : ClientComponentBase
                 if (httpResponseMessage.IsSuccessStatusCode)
                 {
                     // Retrieve the data from the response body
-                    AssetMgmtSystemEntity? namingAuth = await httpResponseMessage.Content.ReadFromJsonAsync<AssetMgmtSystemEntity>().ConfigureAwait(false);
-                    if (namingAuth != null)
+                    AssetMgmtSystemEntity? savedSystem = await httpResponseMessage.Content.ReadFromJsonAsync<AssetMgmtSystemEntity>().ConfigureAwait(false);
+                    if (savedSystem != null)
                     {
                         // The returned system replaces SelectedSystem and its entry in
                         // AssetMgmtSystems, so both dropdowns hold the saved object.
-                        AssetMgmtSystems[AssetMgmtSystems.IndexOf(SelectedSystem)] = namingAuth;
-                        SelectedSystem = namingAuth;
+                        AssetMgmtSystems[AssetMgmtSystems.IndexOf(SelectedSystem)] = savedSystem;
+                        SelectedSystem = savedSystem;
                     }
                     ToastService?.ShowSuccess("Asset System changes saved!");
                 }

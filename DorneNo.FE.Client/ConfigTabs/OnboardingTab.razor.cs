@@ -168,7 +168,7 @@ namespace DorneNo.FE.Client.ConfigTabs
             return automationGraphPermissions.Distinct().ToList();
         }
 
-        private List<string> BuildFrontendPermissionSetAsync()
+        private List<string> BuildFrontendPermissionSet()
         {
             // Unlike the automation set, these are fully qualified delegated scopes requested for
             // signed-in users. Group.Read.All is already in the base list, so the conditional add
@@ -299,7 +299,7 @@ namespace DorneNo.FE.Client.ConfigTabs
 
         private async Task AuthorizeUsersAsync()
         {
-            var graphPermissions = BuildFrontendPermissionSetAsync();
+            var graphPermissions = BuildFrontendPermissionSet();
             await AuthorizeScopesAsync(graphPermissions, true, null).ConfigureAwait(false);
         }
 

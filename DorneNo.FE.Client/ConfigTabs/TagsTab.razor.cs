@@ -239,15 +239,15 @@ public partial class TagsTab : ClientComponentBase
             if (AuthenticatedHostClient is not null)
             {
                 var requestDto = new AppTagAssignmentsDto { AppTag = SelectedAppTag };
-                var appTAgAssignments = new List<AppTagAssignmentEntity>();
+                var appTagAssignments = new List<AppTagAssignmentEntity>();
                 foreach (var app in SelectedItems)
                 {
                     // One assignment is sent per selected app, all keyed to the selected tag's
                     // RowKey. An empty selection sends an empty list under that tag.
-                    appTAgAssignments.Add(new AppTagAssignmentEntity(app.RowKey, SelectedAppTag.RowKey));
+                    appTagAssignments.Add(new AppTagAssignmentEntity(app.RowKey, SelectedAppTag.RowKey));
                 }
 
-                requestDto.AppTagAssignments = appTAgAssignments;
+                requestDto.AppTagAssignments = appTagAssignments;
                 // The request carries the tag itself along with its assignments, so a tag created
                 // by AddNewTag reaches the server only through this call.
                 var response = await AuthenticatedHostClient.PostAsJsonAsync("apps/tagAssignments", requestDto).ConfigureAwait(false);

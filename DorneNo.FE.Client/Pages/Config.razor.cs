@@ -42,14 +42,14 @@ namespace DorneNo.FE.Client.Pages
         private string activeid = "general";
 
         //Referenced in fluentTabs
-        private FluentTab changedto;
+        private FluentTab lastChangedTab;
 
         /// <summary>
         /// Only records the tab; selection itself is tracked by activeid.
         /// </summary>
         private void HandleOnTabChange(FluentTab tab)
         {
-            changedto = tab;
+            lastChangedTab = tab;
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -111,11 +111,11 @@ namespace DorneNo.FE.Client.Pages.Components
             // Waits for authentication state to settle before asking for a token, so the request
             // is not made while sign-in is still resolving.
             await AuthenticationStateTask.ConfigureAwait(false);
-            var token = await TokenProvider!.RequestAccessToken().ConfigureAwait(false);
+            var tokenResult = await TokenProvider!.RequestAccessToken().ConfigureAwait(false);
 
             // When no token is available, nothing is sent and no toast is shown; the component
             // only re-renders.
-            if (token.TryGetToken(out var accessToken) && AuthenticatedHostClient != null)
+            if (tokenResult.TryGetToken(out _) && AuthenticatedHostClient != null)
             {
                 var response = await AuthenticatedHostClient.PatchAsJsonAsync("apps", this.App).ConfigureAwait(false);
 
@@ -166,9 +166,9 @@ namespace DorneNo.FE.Client.Pages.Components
             try
             {
                 await AuthenticationStateTask.ConfigureAwait(false);
-                var token = await TokenProvider!.RequestAccessToken().ConfigureAwait(false);
+                var tokenResult = await TokenProvider!.RequestAccessToken().ConfigureAwait(false);
 
-                if (token.TryGetToken(out var accessToken))
+                if (tokenResult.TryGetToken(out _))
                 {
                     var scopesList = new List<string>
                     {

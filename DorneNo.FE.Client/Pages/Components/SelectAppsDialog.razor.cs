@@ -198,9 +198,9 @@ namespace DorneNo.FE.Client.Pages.Components
                 // The page iterator follows the next links and appends every item, so apps beyond
                 // the first page are included.
                 var pageIterator = PageIterator<MobileApp, MobileAppCollectionResponse>
-                .CreatePageIterator(GraphServiceClient, mobileApps, (group) =>
+                .CreatePageIterator(GraphServiceClient, mobileApps, (mobileApp) =>
                 {
-                    mobileAppsList.Add(group);
+                    mobileAppsList.Add(mobileApp);
                     return true;
                 });
 

@@ -161,9 +161,9 @@ public partial class SelectDevicesDialog : ClientComponentBase, IDialogContentCo
             // The iterator follows the next-page links and appends every device it visits to
             // managedDevicesList.
             var iterator = Microsoft.Graph.PageIterator<Microsoft.Graph.Models.ManagedDevice, Microsoft.Graph.Models.ManagedDeviceCollectionResponse>
-            .CreatePageIterator(GraphServiceClient, managedDevicesResults, (group) =>
+            .CreatePageIterator(GraphServiceClient, managedDevicesResults, (managedDevice) =>
             {
-                managedDevicesList.Add(group);
+                managedDevicesList.Add(managedDevice);
                 return true;
             });
 
