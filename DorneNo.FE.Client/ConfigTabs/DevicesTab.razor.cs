@@ -486,7 +486,7 @@ public partial class DevicesTab
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var dataRecord = await response.Content.ReadFromJsonAsync<DeviceItemDto>().ConfigureAwait(false);
+                    await response.Content.ReadFromJsonAsync<DeviceItemDto>().ConfigureAwait(false);
 
                     ToastService?.ShowSuccess("Device changes saved!");
 

@@ -293,7 +293,7 @@ namespace DorneNo.FE.Client.ConfigTabs
                 buttons.AddComponentParameter(121, "Appearance", (Appearance?)Appearance.Accent);
                 // The callback is created with this component as receiver, so the component
                 // re-renders after the save task completes.
-                buttons.AddComponentParameter(122, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(SaveConfigurationAsync)));
+                buttons.AddComponentParameter(122, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveConfigurationAsync));
                 buttons.AddAttribute(123, "ChildContent", (RenderFragment)(button =>
                 {
                     // The final ?? "" keeps the button content non-null when the localizer or the

@@ -144,7 +144,7 @@ public partial class NotificationsTab
                             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken!.Value);
                             HttpResponseMessage result = await AnonymousHostClient.SendAsync(request)
                                 .ConfigureAwait(false);
-                            string json = await result.Content.ReadAsStringAsync()
+                            await result.Content.ReadAsStringAsync()
                                 .ConfigureAwait(false);
                             DorneNoLogger.LogInformationMessage($"{result}");
                             request.Dispose();

@@ -163,9 +163,7 @@ public class ClientComponentBase : ComponentBase
             State ??= new StateDto();
 
             // Read before the POST so the server receives the device serial in the request body.
-            var currentSerial = await GetCurrentDeviceSerialNumber().ConfigureAwait(false);
-
-            State.CurrentDeviceSerial = currentSerial;
+            State.CurrentDeviceSerial = await GetCurrentDeviceSerialNumber().ConfigureAwait(false);
 
             //Invokes Identity module to get the current authenticated user info based on the request's client cookie.
             if (AuthenticationStateTask != null)
@@ -517,11 +515,6 @@ public class ClientComponentBase : ComponentBase
                     // appear depending on claim mapping.
                     var requestorId = authState.User.Claims
                                         .Where(i => i.Type == "http://schemas.microsoft.com/identity/claims/objectidentifier" || i.Type == "oid")
-                                        .Select(i => i.Value)
-                                        .FirstOrDefault();
-
-                    var requestorTenantId = authState.User.Claims
-                                        .Where(i => i.Type == "http://schemas.microsoft.com/identity/claims/tenantid" || i.Type == "tid")
                                         .Select(i => i.Value)
                                         .FirstOrDefault();
 

@@ -81,7 +81,7 @@ namespace DorneNo.FE.Client.Pages
             builder.AddComponentParameter(1, "OnTabChange", EventCallback.Factory.Create<FluentTab>(this, HandleOnTabChange));
             builder.AddComponentParameter(2, "Width", "90%");
             builder.AddComponentParameter(3, "ActiveTabId", activeid);
-            builder.AddComponentParameter(4, "ActiveTabIdChanged", EventCallback.Factory.Create<string>(this, (Action<string>)(value => activeid = value)));
+            builder.AddComponentParameter(4, "ActiveTabIdChanged", EventCallback.Factory.Create<string>(this, value => activeid = value));
             builder.AddAttribute(5, "ChildContent", (RenderFragment)(tabsBuilder =>
             {
                 foreach (var tab in tabs)
@@ -93,7 +93,7 @@ namespace DorneNo.FE.Client.Pages
                     tabsBuilder.AddComponentParameter(7, "Id", tab.Id);
                     if (tab.Id == "onboarding")
                     {
-                        tabsBuilder.AddComponentParameter(8, "Icon", (Icon)new Icons.Regular.Size24.Rocket());
+                        tabsBuilder.AddComponentParameter(8, "Icon", new Icons.Regular.Size24.Rocket());
                     }
                     // If the localizer is null, Label is null rather than the key.
                     tabsBuilder.AddComponentParameter(9, "Label", (string)FESharedResourceLocalizer?[tab.LabelKey]);

@@ -140,7 +140,7 @@ public class DeployFormAppItem : ClientComponentBase
             // The remaining count is computed again here instead of reusing availableLicenses. The
             // colour and the number therefore have to be kept in step by hand when either is
             // changed.
-            labelBuilder.AddContent(50, (object)(App.LicenseCount - App.LicenseCountUsed));
+            labelBuilder.AddContent(50, App.LicenseCount - App.LicenseCountUsed);
             labelBuilder.AddContent(51, " ");
             // The null-conditional operator means that, without a localizer, only the number and a
             // trailing space are shown.

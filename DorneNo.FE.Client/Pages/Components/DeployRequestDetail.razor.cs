@@ -41,7 +41,7 @@ public partial class DeployRequestDetail : ClientComponentBase
         {   
             if (AuthenticationStateTask != null && TokenProvider != null)
             {
-                var authState = await AuthenticationStateTask.ConfigureAwait(false);
+                await AuthenticationStateTask.ConfigureAwait(false);
                 var tokenResult = await TokenProvider.RequestAccessToken().ConfigureAwait(false);
                 // If no token is obtained, the anonymous branch below runs instead of the
                 // authenticated one.

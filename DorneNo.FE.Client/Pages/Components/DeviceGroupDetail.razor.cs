@@ -46,7 +46,7 @@ public partial class DeviceGroupDetail : ClientComponentBase
             }
             else if (DeviceGroup.OwnerType == DeviceGroupOwnerType.User)
             {
-                var state = await AuthenticationStateTask.ConfigureAwait(false);
+                await AuthenticationStateTask.ConfigureAwait(false);
 
                 if ((await TokenProvider.RequestAccessToken().ConfigureAwait(false)).TryGetToken(out var token))
                 {
@@ -55,10 +55,10 @@ public partial class DeviceGroupDetail : ClientComponentBase
 
             // Re-renders through the dispatcher because the awaits above use
             // ConfigureAwait(false).
-            await InvokeAsync(new Action(() =>
+            await InvokeAsync(() =>
             {
                 StateHasChanged();
-            })).ConfigureAwait(false);
+            }).ConfigureAwait(false);
         }
     }
 
@@ -77,15 +77,15 @@ public partial class DeviceGroupDetail : ClientComponentBase
             }
             else if (DeviceGroup.OwnerType == DeviceGroupOwnerType.User)
             {
-                var state = await AuthenticationStateTask.ConfigureAwait(false);
+                await AuthenticationStateTask.ConfigureAwait(false);
                 if ((await TokenProvider.RequestAccessToken().ConfigureAwait(false)).TryGetToken(out var token))
                 {
                 }
             }
-            await InvokeAsync(new Action(() =>
+            await InvokeAsync(() =>
             {
                 StateHasChanged();
-            })).ConfigureAwait(false);
+            }).ConfigureAwait(false);
         }
     }
 
@@ -96,7 +96,7 @@ public partial class DeviceGroupDetail : ClientComponentBase
     /// </summary>
     protected async Task SaveDeviceGroupAsync()
     {
-        var state = await AuthenticationStateTask.ConfigureAwait(false);
+        await AuthenticationStateTask.ConfigureAwait(false);
         // Nothing is sent, and no toast is shown, when no token is issued or the client is null;
         // the re-render below still runs.
         if ((await TokenProvider.RequestAccessToken().ConfigureAwait(false)).TryGetToken(out var token)
@@ -115,10 +115,10 @@ public partial class DeviceGroupDetail : ClientComponentBase
                 DorneNoLogger?.LogWarningMessage(result.ToString());
             }
         }
-        await InvokeAsync(new Action(() =>
+        await InvokeAsync(() =>
         {
             StateHasChanged();
-        })).ConfigureAwait(false);
+        }).ConfigureAwait(false);
 
     }
 }

@@ -47,10 +47,9 @@ namespace DorneNo.FE.Client.Pages.Components
             }
             else if (DeviceGroup.OwnerType == "User")
             {
-                var authState = await AuthenticationStateTask.ConfigureAwait(false);
+                await AuthenticationStateTask.ConfigureAwait(false);
 
-                var token = await TokenProvider.RequestAccessToken().ConfigureAwait(false);
-                token.TryGetToken(out AccessToken accessToken);
+                await TokenProvider.RequestAccessToken().ConfigureAwait(false);
             }
         }
 

@@ -80,7 +80,7 @@ public class LocationItemConfig : ClientComponentBase
         // The access token is only checked for presence and never read. Nothing is sent when no
         // token can be obtained or AuthenticatedHostClient is null, yet the card still re-renders
         // below.
-        if ((await TokenProvider.RequestAccessToken().ConfigureAwait(false)).TryGetToken(out var tokenResult) && AuthenticatedHostClient is not null)
+        if ((await TokenProvider.RequestAccessToken().ConfigureAwait(false)).TryGetToken(out _) && AuthenticatedHostClient is not null)
         {
 
             // PATCH sends the whole LocationItem. It includes the approver emails, display name
@@ -125,7 +125,7 @@ public class LocationItemConfig : ClientComponentBase
         try
         {
             await AuthenticationStateTask.ConfigureAwait(false);
-            if ((await TokenProvider.RequestAccessToken().ConfigureAwait(false)).TryGetToken(out var tokenResult))
+            if ((await TokenProvider.RequestAccessToken().ConfigureAwait(false)).TryGetToken(out _))
             {
                 List<string> scopes =
                 [
@@ -497,7 +497,7 @@ public class LocationItemConfig : ClientComponentBase
                             tokens.OpenComponent<FluentSelect<AppTokenEntity>>(216);
                             // The options come straight from LocationData.AppTokens, not from
                             // AvailableTokens.
-                            tokens.AddComponentParameter(217, "Items", (IEnumerable<AppTokenEntity>)LocationData.AppTokens);
+                            tokens.AddComponentParameter(217, "Items", LocationData.AppTokens);
                             tokens.AddComponentParameter(218, "Multiple", true);
                             // RowKey is each option's value, so tokens need distinct RowKeys for
                             // the multi-select to tell them apart.

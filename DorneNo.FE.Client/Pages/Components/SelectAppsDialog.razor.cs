@@ -310,7 +310,7 @@ namespace DorneNo.FE.Client.Pages.Components
                                 stack.CloseComponent();
 
                                 stack.OpenComponent<FluentSelect<AppTagEntity>>(37);
-                                stack.AddAttribute(38, "Items", (IEnumerable<AppTagEntity>)AppTags);
+                                stack.AddAttribute(38, "Items", AppTags);
                                 stack.AddAttribute(39, "OptionText", (Func<AppTagEntity, string>)(i => i.DisplayName));
                                 stack.AddAttribute(40, "Style", "min-width: 150px; width: 150px;");
                                 stack.AddAttribute(41, "SelectedOption", SelectedAppTag);
@@ -333,7 +333,7 @@ namespace DorneNo.FE.Client.Pages.Components
                                 // A List implements ICollection, which lets Virtualize read the
                                 // count without enumerating. The property is recomputed on every
                                 // render, so filtering reruns each time.
-                                listbox.AddAttribute(51, "Items", (ICollection<AppEntity>)FilteredAvailableAppItems);
+                                listbox.AddAttribute(51, "Items", FilteredAvailableAppItems);
                                 // ItemSize is a 100-pixel estimate that Virtualize uses for
                                 // spacing before it measures rows. OverscanCount renders 4 extra
                                 // rows beyond the visible window to reduce blank flashes while
@@ -429,7 +429,7 @@ namespace DorneNo.FE.Client.Pages.Components
                             card.AddAttribute(101, "ChildContent", (RenderFragment)(listbox =>
                             {
                                 listbox.OpenComponent<Virtualize<AppEntity>>(102);
-                                listbox.AddAttribute(103, "Items", (ICollection<AppEntity>)FilteredSelectedAppItems);
+                                listbox.AddAttribute(103, "Items", FilteredSelectedAppItems);
                                 listbox.AddAttribute(104, "ItemSize", 100f);
                                 listbox.AddAttribute(105, "OverscanCount", 4);
                                 listbox.AddAttribute(106, "ItemContent", (RenderFragment<AppEntity>)(app => item =>
