@@ -205,7 +205,7 @@ public partial class IntegrationsTab : ClientComponentBase
 
                         // Both requests must return a body before loading counts as done. If
                         // either comes back null, the next parameter set runs the whole load
-                        // again, including the append at line 144.
+                        // again, including the AssetMgmtSystems.AddRange append above.
                         isDataLoaded = gotAssetData && gotProfileData;
                         if (isDataLoaded)
                         {

@@ -10,7 +10,7 @@ public partial class Home : ClientPageBase
 {
 
     /// <summary>
-    /// Shown only when purchase is enabled and no alternate URL is set; line 18 is its exact
+    /// Shown only when purchase is enabled and no alternate URL is set; ShowAltPurchaseFormLink is its exact
     /// complement, so at most one purchase link appears.
     /// </summary>
     public bool ShowPurchaseFormLink =>  State is not null && (State.Configuration?.EnableSelfServicePurchaseForm ?? false) && string.IsNullOrEmpty(State.Configuration?.ProcurementFormAlternateUrl);
