@@ -434,8 +434,8 @@ public static partial class GraphExtensions
                     .CreatePageIterator(
                         graphServiceClient,
                         worksheets,
-                        (group) => {
-                            worksheetsInWorkbook.Add(group);
+                        (worksheet) => {
+                            worksheetsInWorkbook.Add(worksheet);
                             // Returning true tells the iterator to keep going; false would stop it
                             // after the current item.
                             return true;
@@ -470,7 +470,7 @@ public static partial class GraphExtensions
     {
         ArgumentNullException.ThrowIfNull(graphServiceClient);
 
-        List<WorkbookTable?> excelWorkbookList = new();
+        List<WorkbookTable?> workbookTableList = new();
         try
         {
             // obtain handle to sharepoint drive with excel workbook (we get one automatically for each site that exists)
@@ -485,8 +485,8 @@ public static partial class GraphExtensions
                     .CreatePageIterator(
                         graphServiceClient,
                         excelworkbookTables,
-                        (group) => {
-                            excelWorkbookList.Add(group);
+                        (table) => {
+                            workbookTableList.Add(table);
                             // Returning true tells the iterator to keep going; false would stop it
                             // after the current item.
                             return true;
@@ -506,6 +506,6 @@ public static partial class GraphExtensions
 
         // The list is never null here. On a caught error it holds whatever pages were read before
         // the failure, so an empty list can mean either no tables or an error.
-        return excelWorkbookList;
+        return workbookTableList;
     }
 }

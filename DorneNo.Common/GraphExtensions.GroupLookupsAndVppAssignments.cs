@@ -28,7 +28,7 @@ public static partial class GraphExtensions
         ArgumentNullException.ThrowIfNull(appList, nameof(appList));
         ArgumentNullException.ThrowIfNull(appAssignments, nameof(appAssignments));
 
-        var responseGroupList = new List<AppAssignment>();
+        var createdAssignments = new List<AppAssignment>();
         // Materialized once because it is searched twice for every app below; a lazy sequence
         // would be re-enumerated on each search.
         var mobileAppAssignments = appAssignments.ToList();
@@ -194,7 +194,7 @@ public static partial class GraphExtensions
                             // A step that returns an error status throws here, and the catch
                             // blocks below log it and skip it.
                             var response = await batchResponseContent.GetResponseByIdAsync<AppAssignment>(batchRequestStep.Key).ConfigureAwait(continueOnCapturedContext: false);
-                            responseGroupList.Add(response);
+                            createdAssignments.Add(response);
                         }
                         catch (Microsoft.Graph.Beta.Models.ODataErrors.ODataError betaOde)
                         {
@@ -226,7 +226,7 @@ public static partial class GraphExtensions
             throw;
         }
 
-        return responseGroupList;
+        return createdAssignments;
     }
 
     /// <summary>

@@ -117,14 +117,14 @@ public static partial class GraphExtensions
                             if (responsesStatusCode.TryGetValue(batchRequestStep.Key, out HttpStatusCode responseStatusCode))
                             {
                                 // Check the response status code
-                                HttpRequestMessage? requestResult = batchRequest.BatchRequestSteps.Where(i => i.Key.Equals(batchRequestStep.Key)).Select(i => i.Value.Request).FirstOrDefault();
+                                HttpRequestMessage? sentRequest = batchRequest.BatchRequestSteps.Where(i => i.Key.Equals(batchRequestStep.Key)).Select(i => i.Value.Request).FirstOrDefault();
                                 // Any status of 300 or higher counts as a failure. For example,
                                 // 204 is logged as an update and 404 as a warning.
                                 if (responseStatusCode >= System.Net.HttpStatusCode.MultipleChoices)
                                 {
-                                    if (requestResult?.Content != null)
+                                    if (sentRequest?.Content != null)
                                     {
-                                        string requestError = await requestResult.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+                                        string requestError = await sentRequest.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                                         if (!string.IsNullOrEmpty(requestError))
                                         {
                                             // A body that is not valid JSON throws JsonException,
@@ -137,21 +137,21 @@ public static partial class GraphExtensions
                                             // The last path segment of the request URI is the
                                             // device id placed in the PATCH URL, used when there
                                             // is no body to name the device.
-                                            string? graphRequestId = requestResult.RequestUri?.ToString().Split('/').LastOrDefault();
+                                            string? graphRequestId = sentRequest.RequestUri?.ToString().Split('/').LastOrDefault();
                                             Logger.LogWarningMessage($"Error updating management name for device {graphRequestId}: {responseStatusCode} ({(int)responseStatusCode})");
                                         }
                                     }
                                     else
                                     {
-                                        string? graphRequestId = requestResult?.RequestUri?.ToString().Split('/').LastOrDefault();
+                                        string? graphRequestId = sentRequest?.RequestUri?.ToString().Split('/').LastOrDefault();
                                         Logger.LogWarningMessage($"Error updating management name for device {graphRequestId}: {responseStatusCode} ({(int)responseStatusCode})");
                                     }
                                 }
                                 else
                                 {
-                                    if (requestResult?.Content != null)
+                                    if (sentRequest?.Content != null)
                                     {
-                                        string requestSuccess = await requestResult.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+                                        string requestSuccess = await sentRequest.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                                         if (!string.IsNullOrEmpty(requestSuccess))
                                         {
                                             Microsoft.Graph.Models.ManagedDevice? deviceRequestSuccess = requestSuccess.SafeDeserialize<Microsoft.Graph.Models.ManagedDevice>();
@@ -166,13 +166,13 @@ public static partial class GraphExtensions
                                         }
                                         else
                                         {
-                                            string? graphRequestId = requestResult.RequestUri?.ToString().Split('/').LastOrDefault();
+                                            string? graphRequestId = sentRequest.RequestUri?.ToString().Split('/').LastOrDefault();
                                             Logger.LogInformationMessage($"Updated management name for device {graphRequestId}: {responseStatusCode} ({(int)responseStatusCode})");
                                         }
                                     }
                                     else
                                     {
-                                        string? graphRequestId = requestResult?.RequestUri?.ToString().Split('/').LastOrDefault();
+                                        string? graphRequestId = sentRequest?.RequestUri?.ToString().Split('/').LastOrDefault();
                                         Logger.LogInformationMessage($"Updated management name for device {graphRequestId}: {responseStatusCode} ({(int)responseStatusCode})");
                                     }
                                 }
@@ -310,14 +310,14 @@ public static partial class GraphExtensions
                                 try
                                 {
                                     // Check the response status code
-                                    HttpRequestMessage? requestResult = batchRequest.BatchRequestSteps.Where(i => i.Key.Equals(batchRequestStep.Key)).Select(i => i.Value.Request).FirstOrDefault();
+                                    HttpRequestMessage? sentRequest = batchRequest.BatchRequestSteps.Where(i => i.Key.Equals(batchRequestStep.Key)).Select(i => i.Value.Request).FirstOrDefault();
                                     // Any status of 300 or higher counts as a failure, as in the
                                     // device method.
                                     if (responseStatusCode >= System.Net.HttpStatusCode.MultipleChoices)
                                     {
-                                        if (requestResult?.Content != null)
+                                        if (sentRequest?.Content != null)
                                         {
-                                            string requestError = await requestResult.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+                                            string requestError = await sentRequest.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                                             if (!string.IsNullOrEmpty(requestError))
                                             {
                                                 // The group is read back from the PATCH request body
@@ -330,21 +330,21 @@ public static partial class GraphExtensions
                                             {
                                                 // The last segment of the request URI is the group
                                                 // key used in the PATCH URL.
-                                                string? graphRequestId = requestResult.RequestUri?.ToString().Split('/').LastOrDefault();
+                                                string? graphRequestId = sentRequest.RequestUri?.ToString().Split('/').LastOrDefault();
                                                 Logger.LogWarningMessage($"Error updating location group membership rule for reqest ID {graphRequestId}: {responseStatusCode} ({(int)responseStatusCode})");
                                             }
                                         }
                                         else
                                         {
-                                            string? graphRequestId = requestResult?.RequestUri?.ToString().Split('/').LastOrDefault();
+                                            string? graphRequestId = sentRequest?.RequestUri?.ToString().Split('/').LastOrDefault();
                                             Logger.LogWarningMessage($"Error updating location group membership rule for request ID {graphRequestId}: {responseStatusCode} ({(int)responseStatusCode})");
                                         }
                                     }
                                     else
                                     {
-                                        if (requestResult?.Content != null)
+                                        if (sentRequest?.Content != null)
                                         {
-                                            string requestSuccess = await requestResult.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+                                            string requestSuccess = await sentRequest.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                                             if (!string.IsNullOrEmpty(requestSuccess))
                                             {
                                                 Microsoft.Graph.Models.Group? groupRequestSuccess = requestSuccess.SafeDeserialize<Microsoft.Graph.Models.Group>();
@@ -359,13 +359,13 @@ public static partial class GraphExtensions
                                             }
                                             else
                                             {
-                                                string? graphRequestId = requestResult.RequestUri?.ToString().Split('/').LastOrDefault();
+                                                string? graphRequestId = sentRequest.RequestUri?.ToString().Split('/').LastOrDefault();
                                                 Logger.LogInformationMessage($"Updated location group membership rule for request ID {graphRequestId}: {responseStatusCode} ({(int)responseStatusCode})");
                                             }
                                         }
                                         else
                                         {
-                                            string? graphRequestId = requestResult?.RequestUri?.ToString().Split('/').LastOrDefault();
+                                            string? graphRequestId = sentRequest?.RequestUri?.ToString().Split('/').LastOrDefault();
                                             Logger.LogInformationMessage($"Updated location group membership rule for request ID {graphRequestId}: {responseStatusCode} ({(int)responseStatusCode})");
                                         }
                                     }

@@ -362,12 +362,12 @@ public static partial class GraphExtensions
                         // Each step posts a reference to the parent group's members collection.
                         // The member is identified by its directoryObjects URL built from the
                         // group key, so the key must be a bare object ID.
-                        var batchRequestStep = graphServiceClient.Groups[parentGroupId].Members.Ref.ToPostRequestInformation(new ReferenceCreate
+                        var addMemberRequest = graphServiceClient.Groups[parentGroupId].Members.Ref.ToPostRequestInformation(new ReferenceCreate
                         {
                             OdataId = "https://graph.microsoft.com/v1.0/directoryObjects/" + groupMembershipMappingBatch.Key,
                         });
 
-                        var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(batchRequestStep).ConfigureAwait(false);
+                        var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(addMemberRequest).ConfigureAwait(false);
                     }
 
                     if (batchRequestContent.BatchRequestSteps.Any())

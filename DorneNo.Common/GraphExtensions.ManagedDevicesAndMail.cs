@@ -64,7 +64,7 @@ namespace DorneNo.Common
             // Stays empty unless the post succeeds and returns an id, so callers must treat an
             // empty string as "nothing created". Graph errors are logged and swallowed rather than
             // thrown.
-            var roleId = string.Empty;
+            var roleAssignmentId = string.Empty;
             try
             {
                 // Get the role scope tags
@@ -112,7 +112,7 @@ namespace DorneNo.Common
                     var roleAssignment = await graphServiceBetaClient.DeviceManagement.RoleAssignments.PostAsync(roleAssignmentRequestBody, default, cancellationToken).ConfigureAwait(false);
                     // A null response or a response without an id is also reported as an empty
                     // string.
-                    roleId = roleAssignment?.Id ?? string.Empty;
+                    roleAssignmentId = roleAssignment?.Id ?? string.Empty;
                 }
             }
             catch (ODataError ex)
@@ -129,7 +129,7 @@ namespace DorneNo.Common
             {
                 LoggerExtensions.LogErrorMessage(Logger, ex.Message, ex);
             }
-            return roleId;
+            return roleAssignmentId;
         }
 
         /// <summary>
@@ -193,9 +193,9 @@ namespace DorneNo.Common
                         .CreatePageIterator(
                         graphServiceClient,
                             deviceResultsResponse,
-                            (group) =>
+                            (managedDevice) =>
                             {
-                                managedDeviceList.Add(group);
+                                managedDeviceList.Add(managedDevice);
                                 // Returning true tells the iterator to keep going; returning false
                                 // would stop after the current item.
                                 return true;
@@ -272,9 +272,9 @@ namespace DorneNo.Common
                         .CreatePageIterator(
                         graphServiceBetaClient,
                             deviceResultsResponse,
-                            (group) =>
+                            (managedDevice) =>
                             {
-                                managedDeviceList.Add(group);
+                                managedDeviceList.Add(managedDevice);
                                 return true;
                             }
                         );

@@ -149,7 +149,7 @@ public static partial class GraphExtensions
                         {
                             // This reads the outgoing request stored on the step, so its content
                             // is the PATCH body sent, not the server reply.
-                            var responseMessage =
+                            var requestMessage =
                                 batchRequestContent.BatchRequestSteps.Where(i => i.Key == batchRequestStep.Key)
                                     .Select(i => i.Value.Request)
                                     .FirstOrDefault();
@@ -158,13 +158,13 @@ public static partial class GraphExtensions
                             // 204 with no body, count as success.
                             if (statusCode >= HttpStatusCode.MultipleChoices)
                             {
-                                if (responseMessage?.Content is not null)
+                                if (requestMessage?.Content is not null)
                                 {
-                                    var response = await responseMessage.Content
+                                    var requestContent = await requestMessage.Content
                                         .ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-                                    if (!string.IsNullOrEmpty(response))
+                                    if (!string.IsNullOrEmpty(requestContent))
                                     {
-                                        var group = JsonSerializer.Deserialize<Group>(response);
+                                        var group = JsonSerializer.Deserialize<Group>(requestContent);
                                         Logger.LogWarningMessage(
                                             $"Error updating group {group?.DisplayName}: {statusCode} ({(int)statusCode})");
                                     }
@@ -172,27 +172,27 @@ public static partial class GraphExtensions
                                     {
                                         // Without a body, the group is identified by the last URI
                                         // segment, which is the group id from the mapping key.
-                                        var groupId = responseMessage.RequestUri?.ToString().Split('/').LastOrDefault();
+                                        var groupId = requestMessage.RequestUri?.ToString().Split('/').LastOrDefault();
                                         Logger.LogWarningMessage(
                                             $"Error updating group {groupId}: {statusCode} ({(int)statusCode})");
                                     }
                                 }
                                 else
                                 {
-                                    var groupId = responseMessage?.RequestUri?.ToString().Split('/').LastOrDefault();
+                                    var groupId = requestMessage?.RequestUri?.ToString().Split('/').LastOrDefault();
                                     Logger.LogWarningMessage(
                                         $"Error updating group {groupId}: {statusCode} ({(int)statusCode})");
                                 }
                             }
                             else
                             {
-                                if (responseMessage?.Content is not null)
+                                if (requestMessage?.Content is not null)
                                 {
-                                    var response = await responseMessage.Content
+                                    var requestContent = await requestMessage.Content
                                         .ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-                                    if (!string.IsNullOrEmpty(response))
+                                    if (!string.IsNullOrEmpty(requestContent))
                                     {
-                                        var group = response.SafeDeserialize<Group>();
+                                        var group = requestContent.SafeDeserialize<Group>();
                                         Logger.LogInformationMessage(
                                             $"Updated group {group?.DisplayName}: {statusCode} ({(int)statusCode})");
 
@@ -205,14 +205,14 @@ public static partial class GraphExtensions
                                     }
                                     else
                                     {
-                                        var groupId = responseMessage.RequestUri?.ToString().Split('/').LastOrDefault();
+                                        var groupId = requestMessage.RequestUri?.ToString().Split('/').LastOrDefault();
                                         Logger.LogInformationMessage(
                                             $"Updated group {groupId}: {statusCode} ({(int)statusCode})");
                                     }
                                 }
                                 else
                                 {
-                                    var groupId = responseMessage?.RequestUri?.ToString().Split('/').LastOrDefault();
+                                    var groupId = requestMessage?.RequestUri?.ToString().Split('/').LastOrDefault();
                                     Logger.LogInformationMessage(
                                         $"Updated group {groupId}: {statusCode} ({(int)statusCode})");
                                 }

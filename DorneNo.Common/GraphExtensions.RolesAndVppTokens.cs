@@ -75,9 +75,9 @@ public static partial class GraphExtensions
 
                 if (appTokensResponse?.Value != null)
                 {
-                    PageIterator<VppToken, VppTokenCollectionResponse> pageIterator = PageIterator<VppToken, VppTokenCollectionResponse>.CreatePageIterator(graphServiceBetaClient, appTokensResponse, (group) =>
+                    PageIterator<VppToken, VppTokenCollectionResponse> pageIterator = PageIterator<VppToken, VppTokenCollectionResponse>.CreatePageIterator(graphServiceBetaClient, appTokensResponse, (appToken) =>
                     {
-                        resultList.Add(group);
+                        resultList.Add(appToken);
                         return true;
                     });
 

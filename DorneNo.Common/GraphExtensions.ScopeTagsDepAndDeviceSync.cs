@@ -34,19 +34,19 @@ namespace DorneNo.Common
                     filterString += " and id eq '" + vppAppId.Replace("'", "''", StringComparison.Ordinal) + "'";
                 }
 
-                var deviceResultsResponse = await graphServiceBetaClient.DeviceAppManagement.MobileApps.GetAsync((requestConfiguration) =>
+                var mobileAppsResponse = await graphServiceBetaClient.DeviceAppManagement.MobileApps.GetAsync((requestConfiguration) =>
                 {
                     // Querystring params => OData inline , e.g. $filter=startswith(givenName, 'G') or startswith(surname, 'w') $top=5
                     requestConfiguration.QueryParameters.Filter = filterString;
                 }, cancellationToken: cancellationToken).ConfigureAwait(false);
-                if (deviceResultsResponse?.Value != null)
+                if (mobileAppsResponse?.Value != null)
                 {
                     // The iterator follows next links until every page is read; the callback
                     // returns true so iteration never stops early.
                     PageIterator<MobileApp, MobileAppCollectionResponse> pageIterator = PageIterator<MobileApp, MobileAppCollectionResponse>
-                        .CreatePageIterator(graphServiceBetaClient, deviceResultsResponse, (group) =>
+                        .CreatePageIterator(graphServiceBetaClient, mobileAppsResponse, (mobileApp) =>
                         {
-                            mobileAppsList.Add(group);
+                            mobileAppsList.Add(mobileApp);
                             return true;
                         });
                     await pageIterator.IterateAsync(cancellationToken).ConfigureAwait(false);
@@ -93,9 +93,9 @@ namespace DorneNo.Common
                 if (deviceListPage?.Value != null)
                 {
                     PageIterator<ImportedAppleDeviceIdentity, ImportedAppleDeviceIdentityCollectionResponse> pageIterator = PageIterator<ImportedAppleDeviceIdentity, ImportedAppleDeviceIdentityCollectionResponse>
-                        .CreatePageIterator(graphServiceBetaClient, deviceListPage, (group) =>
+                        .CreatePageIterator(graphServiceBetaClient, deviceListPage, (device) =>
                         {
-                            deviceList.Add(group);
+                            deviceList.Add(device);
                             return true;
                         });
                     await pageIterator.IterateAsync(cancellationToken).ConfigureAwait(false);
@@ -447,11 +447,11 @@ namespace DorneNo.Common
                 if (enrollmentProfilesResponse?.Value != null)
                 {
                     PageIterator<EnrollmentProfile, EnrollmentProfileCollectionResponse> pageIterator = PageIterator<EnrollmentProfile, EnrollmentProfileCollectionResponse>
-                        .CreatePageIterator(graphServiceBetaClient, enrollmentProfilesResponse, (group) =>
+                        .CreatePageIterator(graphServiceBetaClient, enrollmentProfilesResponse, (enrollmentProfile) =>
                         {
                             // The collection is typed as the EnrollmentProfile base, so items of
                             // any other profile type are skipped rather than cast.
-                            if (group is DepIOSEnrollmentProfile depEnrollmentProfile)
+                            if (enrollmentProfile is DepIOSEnrollmentProfile depEnrollmentProfile)
                             {
                                 resultList.Add(depEnrollmentProfile);
                             }

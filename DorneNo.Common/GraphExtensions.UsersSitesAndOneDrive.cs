@@ -50,9 +50,9 @@ namespace DorneNo.Common
                         // not just the first page. Returning true from the callback keeps it
                         // going.
                         PageIterator<WorkbookTableRow, WorkbookTableRowCollectionResponse>? pageIterator = PageIterator<WorkbookTableRow, WorkbookTableRowCollectionResponse>
-                            .CreatePageIterator(graphServiceClient, rows, (group) =>
+                            .CreatePageIterator(graphServiceClient, rows, (row) =>
                             {
-                                rowResults.Add(group);
+                                rowResults.Add(row);
                                 return true;
                             });
 
@@ -166,9 +166,9 @@ namespace DorneNo.Common
                         if (driveItems?.Value != null)
                         {
                             PageIterator<DriveItem, DriveItemCollectionResponse>? pageIterator = PageIterator<DriveItem, DriveItemCollectionResponse>
-                                .CreatePageIterator(graphServiceClient, driveItems, (group) =>
+                                .CreatePageIterator(graphServiceClient, driveItems, (driveItem) =>
                                 {
-                                    driveItemsList.Add(group);
+                                    driveItemsList.Add(driveItem);
                                     return true;
                                 });
 
@@ -249,11 +249,11 @@ namespace DorneNo.Common
             {
                 // Every later request is addressed by this drive id. Nothing is walked when the
                 // drive has no id.
-                Drive? driveItem = await graphServiceClient.Me.Drive.GetAsync(requestConfiguration: null, cancellationToken: cancellationToken).ConfigureAwait(false);
+                Drive? userDrive = await graphServiceClient.Me.Drive.GetAsync(requestConfiguration: null, cancellationToken: cancellationToken).ConfigureAwait(false);
 
-                if (!string.IsNullOrEmpty(driveItem?.Id))
+                if (!string.IsNullOrEmpty(userDrive?.Id))
                 {
-                    string userDriveId = driveItem.Id;
+                    string userDriveId = userDrive.Id;
 
                     string[] pathComponents = folderPath.Split('/');
 

@@ -242,21 +242,21 @@ public static partial class GraphExtensions
                     var pageIterator = PageIterator<
                         DirectoryObject, DirectoryObjectCollectionResponse>
                         .CreatePageIterator(
-                            graphServiceClient, groupResultsResponse, group =>
+                            graphServiceClient, groupResultsResponse, member =>
                             {
                                 // The page iterator walks every page, including the first one
                                 // already used to seed the mapping, so this check keeps each
                                 // member ID once. Example: members A and B on page one seed [A,
                                 // B], and the iterator's visits to A and B leave it unchanged.
-                                var groupList = groupMemberMapping.MemberObjectIds.ToList();
-                                if (!string.IsNullOrEmpty(group.Id) && !groupList.Contains(group.Id))
+                                var memberIdList = groupMemberMapping.MemberObjectIds.ToList();
+                                if (!string.IsNullOrEmpty(member.Id) && !memberIdList.Contains(member.Id))
                                 {
-                                    groupList.Add(group.Id);
+                                    memberIdList.Add(member.Id);
                                 }
                                 // The list is copied, changed and set back on every member
                                 // visited, so the mapping always holds a fresh list rather than
                                 // one shared with this callback.
-                                groupMemberMapping.SetMemberObjectIds(groupList);
+                                groupMemberMapping.SetMemberObjectIds(memberIdList);
 
                                 // Returning true tells the page iterator to keep requesting
                                 // further pages.
@@ -548,11 +548,11 @@ public static partial class GraphExtensions
             {
                 var pageIterator = PageIterator<Device, DeviceCollectionResponse>
                     .CreatePageIterator(
-                        graphServiceClient, deviceResultsResponse, group =>
+                        graphServiceClient, deviceResultsResponse, device =>
                         {
                             // Every device on every page is collected. Returning true continues
                             // paging.
-                            deviceList.Add(group);
+                            deviceList.Add(device);
 
                             return true;
                         });

@@ -36,13 +36,13 @@ public class LocationDynamicGroupMapping
 
             var shortCodeMatchExpression = string.Empty;
 
-            var siteId = string.Empty;
+            var siteNamePattern = string.Empty;
             // The numeric site pattern is used only when the site URL contains "ldcsb", in any
             // case.
             if (!string.IsNullOrEmpty(configuration.BESiteUrl) && configuration.BESiteUrl.Contains("ldcsb", StringComparison.OrdinalIgnoreCase))
             {
                 // match only devices named with a numeric site prefix followed by the short code
-                siteId = @"^([0-9]|[0-9][0-9]|[0-9][0-9][0-9])\-" +  ShortCode + @"(\-([A-Za-z0-9]*))*$";
+                siteNamePattern = @"^([0-9]|[0-9][0-9]|[0-9][0-9][0-9])\-" +  ShortCode + @"(\-([A-Za-z0-9]*))*$";
             }
 
             // If AadExtensionAttributeNameForDeviceLocationShortCode is populated, use that to determine which devices matches which location prefix
@@ -56,9 +56,9 @@ public class LocationDynamicGroupMapping
                 // valid device attribute name.
                 prefixMatchExpression = $"(device.{configuration.AadExtensionAttributeNameForDeviceLocationShortCode} -eq \"{ShortCode}\")";
             }
-            else if (!string.IsNullOrEmpty(siteId))
+            else if (!string.IsNullOrEmpty(siteNamePattern))
             {
-                prefixMatchExpression = $"(device.displayName -match \"{siteId}\")";
+                prefixMatchExpression = $"(device.displayName -match \"{siteNamePattern}\")";
             }
 
             // "ALL" drops the location filter, so every matching device in the tenant joins the

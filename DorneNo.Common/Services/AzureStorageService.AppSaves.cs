@@ -52,10 +52,10 @@ namespace DorneNo.Common.Services
                 if (!string.IsNullOrEmpty(appTokenRowKey) && appTokenRowKey != AzureStorageService.INVALID_ROWKEY && !string.IsNullOrEmpty(assignmentRowKey) && assignmentRowKey != AzureStorageService.INVALID_ROWKEY)
                 {
                     // Return the actual assignment the caller wants.
-                    Expression<Func<AppTokenLocationAssignmentEntity, bool>> web_filter = (appTagAssignment) => appTagAssignment.PartitionKey == appTokenRowKey && appTagAssignment.RowKey == assignmentRowKey;
+                    Expression<Func<AppTokenLocationAssignmentEntity, bool>> filter = (assignment) => assignment.PartitionKey == appTokenRowKey && assignment.RowKey == assignmentRowKey;
                     // All pages are drained so that results beyond the service's per-response
                     // limit are included.
-                    await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+                    await foreach (var page in tableClient.QueryAsync(filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                     {
                         resultList.AddRange(page.Values);
                     }
@@ -63,9 +63,9 @@ namespace DorneNo.Common.Services
                 else if (!string.IsNullOrEmpty(appTokenRowKey) && appTokenRowKey != AzureStorageService.INVALID_ROWKEY)
                 {
                     // Return all the assignments for the specific token row key.
-                    Expression<Func<AppTokenLocationAssignmentEntity, bool>> web_filter = (appTagAssignment) => appTagAssignment.PartitionKey == appTokenRowKey && (appTagAssignment.AppTokenRowKey == appTokenRowKey || appTagAssignment.VppTokenRowKey == appTokenRowKey);
+                    Expression<Func<AppTokenLocationAssignmentEntity, bool>> filter = (assignment) => assignment.PartitionKey == appTokenRowKey && (assignment.AppTokenRowKey == appTokenRowKey || assignment.VppTokenRowKey == appTokenRowKey);
 
-                    await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+                    await foreach (var page in tableClient.QueryAsync(filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                     {
                         resultList.AddRange(page.Values);
                     }
@@ -95,8 +95,8 @@ namespace DorneNo.Common.Services
                         }
 
                         // Return only the specific assignment row requested by the caller.
-                        Expression<Func<AppTokenLocationAssignmentEntity, bool>> web_filter = (appTagAssignment) => appTagAssignment.PartitionKey == partitionKey && appTagAssignment.RowKey == assignmentRowKey;
-                        await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+                        Expression<Func<AppTokenLocationAssignmentEntity, bool>> filter = (assignment) => assignment.PartitionKey == partitionKey && assignment.RowKey == assignmentRowKey;
+                        await foreach (var page in tableClient.QueryAsync(filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                         {
                             resultList.AddRange(page.Values);
                         }
@@ -104,8 +104,8 @@ namespace DorneNo.Common.Services
                     else if (!string.IsNullOrEmpty(locationRowKey) && locationRowKey != AzureStorageService.INVALID_ROWKEY)
                     {
                         // Return only the assignments that involve the specific location the caller is interested in.
-                        Expression<Func<AppTokenLocationAssignmentEntity, bool>> web_filter = (appTagAssignment) => appTagAssignment.LocationRowKey == locationRowKey;
-                        await foreach (var page in tableClient.QueryAsync(web_filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+                        Expression<Func<AppTokenLocationAssignmentEntity, bool>> filter = (assignment) => assignment.LocationRowKey == locationRowKey;
+                        await foreach (var page in tableClient.QueryAsync(filter, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
                         {
                             resultList.AddRange(page.Values);
                         }

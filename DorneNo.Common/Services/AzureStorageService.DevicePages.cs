@@ -125,25 +125,25 @@ namespace DorneNo.Common.Services
                     // string literal. Display names are compared in lowercase, and serial numbers
                     // and asset tags in uppercase, to match the case they are stored in. The "ne
                     // ''" terms keep empty values out of each range.
-                    String odataFilter2 = TableClient.CreateQueryFilter($"(DisplayNameSearchable ne '' and DisplayNameSearchable ge {displayName.ToLower(System.Globalization.CultureInfo.CurrentCulture)} and DisplayNameSearchable lt {endPattern.ToLower(System.Globalization.CultureInfo.CurrentCulture)}) or (SerialNumber ne '' and SerialNumber ge {displayName.ToUpper(System.Globalization.CultureInfo.CurrentCulture)} and SerialNumber lt {endPattern.ToUpper(System.Globalization.CultureInfo.CurrentCulture)}) or (AssetTag ne '' and AssetTag ge {displayName.ToUpper(System.Globalization.CultureInfo.CurrentCulture)} and AssetTag lt {endPattern.ToUpper(System.Globalization.CultureInfo.CurrentCulture)})");
+                    String nameSearchFilter = TableClient.CreateQueryFilter($"(DisplayNameSearchable ne '' and DisplayNameSearchable ge {displayName.ToLower(System.Globalization.CultureInfo.CurrentCulture)} and DisplayNameSearchable lt {endPattern.ToLower(System.Globalization.CultureInfo.CurrentCulture)}) or (SerialNumber ne '' and SerialNumber ge {displayName.ToUpper(System.Globalization.CultureInfo.CurrentCulture)} and SerialNumber lt {endPattern.ToUpper(System.Globalization.CultureInfo.CurrentCulture)}) or (AssetTag ne '' and AssetTag ge {displayName.ToUpper(System.Globalization.CultureInfo.CurrentCulture)} and AssetTag lt {endPattern.ToUpper(System.Globalization.CultureInfo.CurrentCulture)})");
                     if (!string.IsNullOrEmpty(platform))
                     {
                         // A platform turns the name search into a single-partition query by
                         // placing a PartitionKey condition in front of the range terms.
-                        odataFilter2 = TableClient.CreateQueryFilter($"PartitionKey eq {platform}") + " and (" + odataFilter2 + ")";
+                        nameSearchFilter = TableClient.CreateQueryFilter($"PartitionKey eq {platform}") + " and (" + nameSearchFilter + ")";
 
                         if (!string.IsNullOrEmpty(odataFilter))
                         {
                             // The caller's filter, or the default "ManagedDeviceId ne ''", is kept
                             // and joined to the name search with "and". Both are wrapped in
                             // parentheses so neither one's "or" terms bind to the other.
-                            odataFilter = "(" + odataFilter + ") and (" + odataFilter2 + ")";
+                            odataFilter = "(" + odataFilter + ") and (" + nameSearchFilter + ")";
                         }
                         else
                         {
-                            odataFilter = odataFilter2;
+                            odataFilter = nameSearchFilter;
                         }
-                        await foreach (Page<DeviceEntity> devicePage in tableClient.QueryAsync<DeviceEntity>((String?)odataFilter, null, properties, cancellationToken).AsPages(continuationToken, maxPageSize).ConfigureAwait(false))
+                        await foreach (Page<DeviceEntity> devicePage in tableClient.QueryAsync<DeviceEntity>(odataFilter, null, properties, cancellationToken).AsPages(continuationToken, maxPageSize).ConfigureAwait(false))
                         {
                             resultPage = devicePage;
                             break;
@@ -153,14 +153,14 @@ namespace DorneNo.Common.Services
                     {
                         if (!string.IsNullOrEmpty(odataFilter))
                         {
-                            odataFilter = "(" + odataFilter + ") and (" + odataFilter2 + ")";
+                            odataFilter = "(" + odataFilter + ") and (" + nameSearchFilter + ")";
                         }
                         else
                         {
-                            odataFilter = odataFilter2;
+                            odataFilter = nameSearchFilter;
                         }
 
-                        await foreach (Page<DeviceEntity> devicePage in tableClient.QueryAsync<DeviceEntity>((String?)odataFilter, null, properties, cancellationToken).AsPages(continuationToken, maxPageSize).ConfigureAwait(false))
+                        await foreach (Page<DeviceEntity> devicePage in tableClient.QueryAsync<DeviceEntity>(odataFilter, null, properties, cancellationToken).AsPages(continuationToken, maxPageSize).ConfigureAwait(false))
                         {
                             resultPage = devicePage;
                             break;
@@ -329,10 +329,10 @@ namespace DorneNo.Common.Services
                     }
                     // The managed device ID goes in as the third argument to GetDevicesAsync, next
                     // to the platform list and serial number.
-                    string? odataFilter = device.ManagedDeviceId;
+                    string? managedDeviceId = device.ManagedDeviceId;
                     // The lookup runs after the serial number is uppercased, so it compares the
                     // same value that will be stored.
-                    List<DeviceEntity> existingDeviceMatches = await this.GetDevicesAsync(null, platforms, odataFilter, device.SerialNumber, null, null, "ManagedDeviceId ne ''", null, cancellationToken).ConfigureAwait(false); ;
+                    List<DeviceEntity> existingDeviceMatches = await this.GetDevicesAsync(null, platforms, managedDeviceId, device.SerialNumber, null, null, "ManagedDeviceId ne ''", null, cancellationToken).ConfigureAwait(false); ;
                     if (existingDeviceMatches.Count != 0)
                     {
                         if (existingDeviceMatches.Count > 1)

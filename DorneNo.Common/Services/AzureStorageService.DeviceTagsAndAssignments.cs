@@ -44,7 +44,7 @@ namespace DorneNo.Common.Services
 				}
 
 				// create a table client so we can talk to the tags table
-				TableClient appTableClient = tableServiceClient.GetTableClient(DEVICE_TAGS_TABLE_NAME);
+				TableClient deviceTagsTableClient = tableServiceClient.GetTableClient(DEVICE_TAGS_TABLE_NAME);
 
 				// return the list of data set objects from the table
 				if (!string.IsNullOrEmpty(tagRowKey) && tagRowKey != INVALID_ROWKEY && !string.IsNullOrEmpty(tagName))
@@ -53,7 +53,7 @@ namespace DorneNo.Common.Services
 					// the same way it was when stored; this uses the current culture, which can
 					// differ from invariant lowering for some letters.
 					string partitionKey = tagName.ToLower(CultureInfo.CurrentCulture);
-					await foreach (Page<DeviceTagEntity> page in appTableClient.QueryAsync<DeviceTagEntity>((DeviceTagEntity deviceGroup) => deviceGroup.PartitionKey == partitionKey && deviceGroup.RowKey == tagRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagEntity> page in deviceTagsTableClient.QueryAsync<DeviceTagEntity>((DeviceTagEntity deviceTag) => deviceTag.PartitionKey == partitionKey && deviceTag.RowKey == tagRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -62,7 +62,7 @@ namespace DorneNo.Common.Services
 				{
 					// With only a row key the partition key is assumed to equal the row key; a tag
 					// stored under a name-based partition is not found by this branch.
-					await foreach (Page<DeviceTagEntity> page in appTableClient.QueryAsync<DeviceTagEntity>((DeviceTagEntity deviceGroup) => deviceGroup.PartitionKey == tagRowKey && deviceGroup.RowKey == tagRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagEntity> page in deviceTagsTableClient.QueryAsync<DeviceTagEntity>((DeviceTagEntity deviceTag) => deviceTag.PartitionKey == tagRowKey && deviceTag.RowKey == tagRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -71,7 +71,7 @@ namespace DorneNo.Common.Services
 				{
 					// Filtering on DisplayName is not a key lookup, so it scans the whole table
 					// and matches the name exactly and case-sensitively.
-					await foreach (Page<DeviceTagEntity> page in appTableClient.QueryAsync<DeviceTagEntity>((DeviceTagEntity deviceGroup) => deviceGroup.DisplayName == tagName, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagEntity> page in deviceTagsTableClient.QueryAsync<DeviceTagEntity>((DeviceTagEntity deviceTag) => deviceTag.DisplayName == tagName, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -80,7 +80,7 @@ namespace DorneNo.Common.Services
 				{
 					// With no usable filter every tag row is returned, paging through the whole
 					// table into memory.
-					await foreach (Page<DeviceTagEntity> page in appTableClient.QueryAsync<DeviceTagEntity>(cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagEntity> page in deviceTagsTableClient.QueryAsync<DeviceTagEntity>(cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -121,14 +121,14 @@ namespace DorneNo.Common.Services
 				}
 
 				// create a table client so we can talk to the tag assignments table
-				TableClient appTagAssignmentTableClient = tableServiceClient.GetTableClient(DEVICE_TAG_ASSIGNMENTS_TABLE_NAME);
+				TableClient deviceTagAssignmentsTableClient = tableServiceClient.GetTableClient(DEVICE_TAG_ASSIGNMENTS_TABLE_NAME);
 
 				// return the list of data set objects from the table
 				if (!string.IsNullOrEmpty(deviceRowKey) && deviceRowKey != INVALID_ROWKEY && !string.IsNullOrEmpty(assignmentRowKey) && assignmentRowKey != INVALID_ROWKEY)
 				{
 					// The device key is given priority over the tag key: when both are set the tag
 					// key is ignored.
-					await foreach (Page<DeviceTagAssignmentEntity> page in appTagAssignmentTableClient.QueryAsync<DeviceTagAssignmentEntity>((DeviceTagAssignmentEntity appTagAssignment) => appTagAssignment.PartitionKey == deviceRowKey && appTagAssignment.RowKey == assignmentRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagAssignmentEntity> page in deviceTagAssignmentsTableClient.QueryAsync<DeviceTagAssignmentEntity>((DeviceTagAssignmentEntity deviceTagAssignment) => deviceTagAssignment.PartitionKey == deviceRowKey && deviceTagAssignment.RowKey == assignmentRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -137,7 +137,7 @@ namespace DorneNo.Common.Services
 				{
 					// Assignments are partitioned by device, so this reads one partition; rows
 					// whose DeviceRowKey differs from their partition key are skipped.
-					await foreach (Page<DeviceTagAssignmentEntity> page in appTagAssignmentTableClient.QueryAsync<DeviceTagAssignmentEntity>((DeviceTagAssignmentEntity appTagAssignment) => appTagAssignment.PartitionKey == deviceRowKey && appTagAssignment.DeviceRowKey == deviceRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagAssignmentEntity> page in deviceTagAssignmentsTableClient.QueryAsync<DeviceTagAssignmentEntity>((DeviceTagAssignmentEntity deviceTagAssignment) => deviceTagAssignment.PartitionKey == deviceRowKey && deviceTagAssignment.DeviceRowKey == deviceRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -159,7 +159,7 @@ namespace DorneNo.Common.Services
 						// 4-character partition key and an empty key is already excluded above.
 						partitionKey = assignmentRowKey[..(assignmentRowKey.Length / 2)];
 					}
-					await foreach (Page<DeviceTagAssignmentEntity> page in appTagAssignmentTableClient.QueryAsync<DeviceTagAssignmentEntity>((DeviceTagAssignmentEntity appTagAssignment) => appTagAssignment.PartitionKey == partitionKey && appTagAssignment.RowKey == assignmentRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagAssignmentEntity> page in deviceTagAssignmentsTableClient.QueryAsync<DeviceTagAssignmentEntity>((DeviceTagAssignmentEntity deviceTagAssignment) => deviceTagAssignment.PartitionKey == partitionKey && deviceTagAssignment.RowKey == assignmentRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -168,7 +168,7 @@ namespace DorneNo.Common.Services
 				{
 					// Filtering on TagRowKey alone crosses all partitions and scans the whole
 					// table.
-					await foreach (Page<DeviceTagAssignmentEntity> page in appTagAssignmentTableClient.QueryAsync<DeviceTagAssignmentEntity>((DeviceTagAssignmentEntity deviceTagAssignment) => deviceTagAssignment.TagRowKey == tagRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagAssignmentEntity> page in deviceTagAssignmentsTableClient.QueryAsync<DeviceTagAssignmentEntity>((DeviceTagAssignmentEntity deviceTagAssignment) => deviceTagAssignment.TagRowKey == tagRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -176,7 +176,7 @@ namespace DorneNo.Common.Services
 				else
 				{
 					// With no usable filter every assignment row is returned.
-					await foreach (Page<DeviceTagAssignmentEntity> page in appTagAssignmentTableClient.QueryAsync<DeviceTagAssignmentEntity>(cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceTagAssignmentEntity> page in deviceTagAssignmentsTableClient.QueryAsync<DeviceTagAssignmentEntity>(cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -217,21 +217,21 @@ namespace DorneNo.Common.Services
 				}
 
 				// create a table client so we can talk to the group assignments table
-				TableClient appGroupAssignmentTableClient = tableServiceClient.GetTableClient(DEVICE_GROUP_ASSIGNMENTS_TABLE_NAME);
+				TableClient deviceGroupAssignmentsTableClient = tableServiceClient.GetTableClient(DEVICE_GROUP_ASSIGNMENTS_TABLE_NAME);
 
 				// return the list of data set objects from the table
 				if (!string.IsNullOrEmpty(deviceRowKey) && deviceRowKey != INVALID_ROWKEY && !string.IsNullOrEmpty(groupAssignmentRowKey) && groupAssignmentRowKey != INVALID_ROWKEY)
 				{
 					// The device key is given priority over the group key: when both are set the
 					// group key is ignored.
-					await foreach (Page<DeviceGroupAssignmentEntity> page in appGroupAssignmentTableClient.QueryAsync<DeviceGroupAssignmentEntity>((DeviceGroupAssignmentEntity deviceGroupAssignment) => deviceGroupAssignment.PartitionKey == deviceRowKey && deviceGroupAssignment.RowKey == groupAssignmentRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceGroupAssignmentEntity> page in deviceGroupAssignmentsTableClient.QueryAsync<DeviceGroupAssignmentEntity>((DeviceGroupAssignmentEntity deviceGroupAssignment) => deviceGroupAssignment.PartitionKey == deviceRowKey && deviceGroupAssignment.RowKey == groupAssignmentRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
 				}
 				else if (!string.IsNullOrEmpty(deviceRowKey) && deviceRowKey != INVALID_ROWKEY)
 				{
-					await foreach (Page<DeviceGroupAssignmentEntity> page in appGroupAssignmentTableClient.QueryAsync<DeviceGroupAssignmentEntity>((DeviceGroupAssignmentEntity deviceGroupAssignment) => deviceGroupAssignment.PartitionKey == deviceRowKey && deviceGroupAssignment.DeviceRowKey == deviceRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceGroupAssignmentEntity> page in deviceGroupAssignmentsTableClient.QueryAsync<DeviceGroupAssignmentEntity>((DeviceGroupAssignmentEntity deviceGroupAssignment) => deviceGroupAssignment.PartitionKey == deviceRowKey && deviceGroupAssignment.DeviceRowKey == deviceRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -253,7 +253,7 @@ namespace DorneNo.Common.Services
 						// key as its first half.
 						partitionKey = groupAssignmentRowKey[..(groupAssignmentRowKey.Length / 2)];
 					}
-					await foreach (Page<DeviceGroupAssignmentEntity> page in appGroupAssignmentTableClient.QueryAsync<DeviceGroupAssignmentEntity>((DeviceGroupAssignmentEntity deviceGroupAssignment) => deviceGroupAssignment.PartitionKey == partitionKey && deviceGroupAssignment.RowKey == groupAssignmentRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceGroupAssignmentEntity> page in deviceGroupAssignmentsTableClient.QueryAsync<DeviceGroupAssignmentEntity>((DeviceGroupAssignmentEntity deviceGroupAssignment) => deviceGroupAssignment.PartitionKey == partitionKey && deviceGroupAssignment.RowKey == groupAssignmentRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -262,7 +262,7 @@ namespace DorneNo.Common.Services
 				{
 					// Filtering on GroupRowKey alone crosses all partitions and scans the whole
 					// table.
-					await foreach (Page<DeviceGroupAssignmentEntity> page in appGroupAssignmentTableClient.QueryAsync<DeviceGroupAssignmentEntity>((DeviceGroupAssignmentEntity deviceGroupAssignment) => deviceGroupAssignment.GroupRowKey == groupRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceGroupAssignmentEntity> page in deviceGroupAssignmentsTableClient.QueryAsync<DeviceGroupAssignmentEntity>((DeviceGroupAssignmentEntity deviceGroupAssignment) => deviceGroupAssignment.GroupRowKey == groupRowKey, cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -270,7 +270,7 @@ namespace DorneNo.Common.Services
 				else
 				{
 					// With no usable filter every group assignment row is returned.
-					await foreach (Page<DeviceGroupAssignmentEntity> page in appGroupAssignmentTableClient.QueryAsync<DeviceGroupAssignmentEntity>(cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+					await foreach (Page<DeviceGroupAssignmentEntity> page in deviceGroupAssignmentsTableClient.QueryAsync<DeviceGroupAssignmentEntity>(cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 					{
 						resultList.AddRange(page.Values);
 					}
@@ -316,10 +316,10 @@ namespace DorneNo.Common.Services
 				}
 
 				// create a table client so we can talk to the devices table
-				TableClient appTableClient = tableServiceClient.GetTableClient(DEVICES_TABLE_NAME);
+				TableClient devicesTableClient = tableServiceClient.GetTableClient(DEVICES_TABLE_NAME);
 
 				// return the list of data set objects from the table
-				await foreach (Page<DeviceEntity> page in appTableClient.QueryAsync<DeviceEntity>(select: ["PartitionKey", "RowKey"], cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
+				await foreach (Page<DeviceEntity> page in devicesTableClient.QueryAsync<DeviceEntity>(select: ["PartitionKey", "RowKey"], cancellationToken: cancellationToken).AsPages().ConfigureAwait(false))
 				{
 					resultList.AddRange(page.Values);
 				}

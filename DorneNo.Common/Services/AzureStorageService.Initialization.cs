@@ -134,18 +134,18 @@ namespace DorneNo.Common.Services
                         // non-null even if the check or create fails.
                         newDeploymentRequestsQueueClient = new QueueClient(connectionStringValue, queueName: NEW_DEPLOYMENT_REQUEST_QUEUE_NAME);
 
-                        var newDeploymentRequestsQueueProperties = await newDeploymentRequestsQueueClient.ExistsAsync(cancellationToken).ConfigureAwait(false);
+                        var newDeploymentRequestsQueueExists = await newDeploymentRequestsQueueClient.ExistsAsync(cancellationToken).ConfigureAwait(false);
 
-                        if (!newDeploymentRequestsQueueProperties)
+                        if (!newDeploymentRequestsQueueExists)
                         {
                             await newDeploymentRequestsQueueClient.CreateAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
                         }
 
                         pendingPurchaseRequestsQueueClient = new QueueClient(connectionStringValue, queueName: NEW_PURCHASE_REQUEST_QUEUE_NAME);
 
-                        var pendingPurchaseRequestsQueueProperties = await pendingPurchaseRequestsQueueClient.ExistsAsync(cancellationToken).ConfigureAwait(false);
+                        var pendingPurchaseRequestsQueueExists = await pendingPurchaseRequestsQueueClient.ExistsAsync(cancellationToken).ConfigureAwait(false);
 
-                        if (!pendingPurchaseRequestsQueueProperties)
+                        if (!pendingPurchaseRequestsQueueExists)
                         {
                             await pendingPurchaseRequestsQueueClient.CreateAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
                         }
