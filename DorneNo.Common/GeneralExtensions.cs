@@ -227,8 +227,7 @@ public static class GeneralExtensions
             ArgumentNullException.ThrowIfNull(location, nameof(location));
 
             // The configuration is not null-checked here and is passed to the mapping as given.
-            var mapping = new LocationDynamicGroupMapping(location, configuration);
-            return mapping;
+            return new LocationDynamicGroupMapping(location, configuration);
         }
 
         public static string BuildLocationGroupNamePrefix(this LocationEntity location, string groupNamePrefix = "Z-DG")
@@ -2329,9 +2328,7 @@ public static class GeneralExtensions
 
             // Grouping is by exact, case-sensitive display name, so "Lab-1" and "lab-1" fall into
             // separate groups. Devices without a name are left out.
-            var grouping = sourceList.Where(i => !string.IsNullOrEmpty(i.DisplayName)).GroupBy(device => device.DisplayName).Where(group => group.Count() > 1 && !string.IsNullOrEmpty(group.Key));
-
-            return grouping;
+            return sourceList.Where(i => !string.IsNullOrEmpty(i.DisplayName)).GroupBy(device => device.DisplayName).Where(group => group.Count() > 1 && !string.IsNullOrEmpty(group.Key));
         }
 
         /// <summary>
@@ -2345,9 +2342,7 @@ public static class GeneralExtensions
 
             // The group key is the first physical ID that starts with "[HWID]"; devices without
             // that tag get no key and are left out.
-            var grouping = sourceList.Where(device => device.PhysicalIds != null && device.PhysicalIds.Count > 0).GroupBy(device => device.PhysicalIds.Where(physicalId => !string.IsNullOrEmpty(physicalId) && physicalId.StartsWith("[HWID]", StringComparison.OrdinalIgnoreCase)).FirstOrDefault()).Where(group => group != null && group.Count() > 1 && !string.IsNullOrEmpty(group.Key));
-
-            return grouping;
+            return sourceList.Where(device => device.PhysicalIds != null && device.PhysicalIds.Count > 0).GroupBy(device => device.PhysicalIds.Where(physicalId => !string.IsNullOrEmpty(physicalId) && physicalId.StartsWith("[HWID]", StringComparison.OrdinalIgnoreCase)).FirstOrDefault()).Where(group => group != null && group.Count() > 1 && !string.IsNullOrEmpty(group.Key));
         }
 
         /// <summary>

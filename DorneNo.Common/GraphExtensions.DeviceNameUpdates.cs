@@ -85,14 +85,13 @@ public static partial class GraphExtensions
                                 var requestInformation = graphServiceBetaClient.DeviceManagement.ManagedDevices[device.Id!].ToPatchRequestInformation(new(){ManagedDeviceName = deviceNameMapping.DeviceName.ToUpper(CultureInfo.CurrentCulture)});
                         	    // The collection assigns the step key. That key is later used to
                         	    // match each step with its status code in the batch response.
-                        	    var key = await batchRequestContent.AddBatchRequestStepAsync(requestInformation).ConfigureAwait(false);
+                        	    await batchRequestContent.AddBatchRequestStepAsync(requestInformation).ConfigureAwait(false);
                                 // This counts queued requests, not successful ones, and it feeds
                                 // the final "attempted" log.
                                 count += 1;
                                 
                                 // Avoid holding onto unused resources
                                 requestInformation = null;
-                                key = null;
                             }
                         }
                     }
@@ -295,14 +294,13 @@ public static partial class GraphExtensions
                             var requestInformation = graphServiceClient.DeviceManagement.ManagedDevices[device.Id!].ToPatchRequestInformation(new() { ManagedDeviceName = deviceNameMapping.DeviceName.ToUpper(CultureInfo.CurrentCulture) });
                             // The collection assigns the step key. That key is later used to match
                             // each step with its status code in the batch response.
-                            var key = await batchRequestContent.AddBatchRequestStepAsync(requestInformation).ConfigureAwait(false);
+                            await batchRequestContent.AddBatchRequestStepAsync(requestInformation).ConfigureAwait(false);
                             // This counts queued requests, not successful ones, and it feeds the
                             // final "attempted" log.
                             count += 1;
 
                             // Avoid holding onto unused resources
                             requestInformation = null;
-                            key = null;
                         }
                     }
                 }

@@ -174,7 +174,7 @@ public static partial class GraphExtensions
 
                             var deviceUpdateRequest = graphServiceBetaClient.Devices[aadDevice.Id].ToPatchRequestInformation(requestBody);
 
-                            string? deviceUpdateRequestId = await batchRequestContent.AddBatchRequestStepAsync(deviceUpdateRequest).ConfigureAwait(false);
+                            await batchRequestContent.AddBatchRequestStepAsync(deviceUpdateRequest).ConfigureAwait(false);
                             totalDevicesToUpdate++;
                         }
                         else
@@ -329,7 +329,7 @@ public static partial class GraphExtensions
 
                             // The step is counted when it is queued, so the total includes renames
                             // that later fail.
-                            string? groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(deviceRenameRequest).ConfigureAwait(false);
+                            await batchRequestContent.AddBatchRequestStepAsync(deviceRenameRequest).ConfigureAwait(false);
                             totalDevicesToRename++;
                         }
                     }

@@ -111,7 +111,7 @@ public static partial class GraphExtensions
 
                             // RowKey is used as the mobile app ID in the request path.
                             var assignmentRequest = graphServiceBetaClient.DeviceAppManagement.MobileApps[app.RowKey].Assignments.ToPostRequestInformation(request);
-                            string assignmentRequestId = await batchRequestContent.AddBatchRequestStepAsync(assignmentRequest).ConfigureAwait(continueOnCapturedContext: false);
+                            await batchRequestContent.AddBatchRequestStepAsync(assignmentRequest).ConfigureAwait(continueOnCapturedContext: false);
                         }
                     }
 
@@ -169,7 +169,7 @@ public static partial class GraphExtensions
                             }
 
                             var assignmentRequest = graphServiceBetaClient.DeviceAppManagement.MobileApps[app.RowKey].Assignments.ToPostRequestInformation(request);
-                            string assignmentRequestId = await batchRequestContent.AddBatchRequestStepAsync(assignmentRequest).ConfigureAwait(continueOnCapturedContext: false);
+                            await batchRequestContent.AddBatchRequestStepAsync(assignmentRequest).ConfigureAwait(continueOnCapturedContext: false);
                         }
                     }
 
@@ -257,7 +257,7 @@ public static partial class GraphExtensions
                     var groupRequest = graphServiceClient.Groups.ToGetRequestInformation(requestConfiguration =>
                     requestConfiguration.QueryParameters.Filter = $"startsWith(displayName, '{groupName?.Replace("'", "''")}')");
 
-                    string groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(continueOnCapturedContext: false);
+                    await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(continueOnCapturedContext: false);
                 }
 
                 if (batchRequestContent.BatchRequestSteps.Any())
@@ -333,7 +333,7 @@ public static partial class GraphExtensions
                     var groupRequest = graphServiceBetaClient.Groups.ToGetRequestInformation(requestConfiguration =>
                     requestConfiguration.QueryParameters.Filter = $"startsWith(displayName, '{groupName?.Replace("'", "''")}')");
 
-                    string groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(continueOnCapturedContext: false);
+                    await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(continueOnCapturedContext: false);
                 }
 
                 if (batchRequestContent.BatchRequestSteps.Any())
@@ -412,7 +412,7 @@ public static partial class GraphExtensions
                     var deviceRequest = graphServiceClient.Devices.ToGetRequestInformation(requestConfiguration =>
                     requestConfiguration.QueryParameters.Filter = $"deviceId eq '{deviceRegistrationId?.Replace("'", "''")}'");
 
-                    string deviceRequestId = await batchRequestContent.AddBatchRequestStepAsync(deviceRequest).ConfigureAwait(continueOnCapturedContext: false);
+                    await batchRequestContent.AddBatchRequestStepAsync(deviceRequest).ConfigureAwait(continueOnCapturedContext: false);
                 }
 
                 if (batchRequestContent.BatchRequestSteps.Any())

@@ -55,7 +55,7 @@ public static partial class GraphExtensions {
                             var deviceRenameRequest = graphServiceBetaClient.DeviceManagement.ManagedDevices[existingDevice.Id].SetDeviceName.ToPostRequestInformation(new() {
                                 DeviceName = deviceNameMapping.DeviceName.ToUpper(System.Globalization.CultureInfo.CurrentCulture)
                             });
-                            var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(deviceRenameRequest).ConfigureAwait(false);
+                            await batchRequestContent.AddBatchRequestStepAsync(deviceRenameRequest).ConfigureAwait(false);
                             totalDevicesToRename++;
                         }
 
@@ -183,7 +183,7 @@ public static partial class GraphExtensions {
                     // add-reference call.
                     groupRequest.HttpMethod = Microsoft.Kiota.Abstractions.Method.POST;
 
-                    var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
+                    await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
                 }
 
 
@@ -249,7 +249,7 @@ public static partial class GraphExtensions {
                     // Deleting the $ref removes only the membership link. The member object itself
                     // is left in place.
                     var groupRequest = graphServiceClient.Groups[targetGroupId].Members[memberObjectId].Ref.ToDeleteRequestInformation();
-                    var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
+                    await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
                 }
 
 

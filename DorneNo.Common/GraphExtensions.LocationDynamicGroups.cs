@@ -211,7 +211,7 @@ public static partial class GraphExtensions
 
             Logger.LogInformationMessage($"Attempted to update management names for {deviceUpdateCount} managed devices");
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // A bare throw rethrows the exception with its original stack trace intact.
             throw;
@@ -421,7 +421,7 @@ public static partial class GraphExtensions
             // failed or were never sent because of throttling.
             Logger.LogInformationMessage($"Attempted to update names for {deviceUpdateCount} location groups");
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // A bare throw rethrows the exception with its original stack trace intact.
             throw;

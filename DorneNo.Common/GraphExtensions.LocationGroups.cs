@@ -43,7 +43,7 @@ public static partial class GraphExtensions
                     // Nothing is deleted until the whole batch is posted.
                     var groupDeleteRequest = graphServiceClient.Groups[groupId].ToDeleteRequestInformation();
 
-                    var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(groupDeleteRequest).ConfigureAwait(false);
+                    await batchRequestContent.AddBatchRequestStepAsync(groupDeleteRequest).ConfigureAwait(false);
                 }
 
                 // If a batch ends up with no steps, nothing is posted and the empty batch is only
@@ -162,7 +162,7 @@ public static partial class GraphExtensions
                     {
                         var groupRequest = graphServiceClient.Groups.ToPostRequestInformation(groupCreationRequestBody.ToGroup());
 
-                        var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
+                        await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
                     }
 
                     //reset values
@@ -252,7 +252,7 @@ public static partial class GraphExtensions
                         Ids = groupMembershipMapping.ParentGroupIds.ToList(),
                     });
 
-                    var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
+                    await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
 
                 }
 
@@ -367,7 +367,7 @@ public static partial class GraphExtensions
                             OdataId = "https://graph.microsoft.com/v1.0/directoryObjects/" + groupMembershipMappingBatch.Key,
                         });
 
-                        var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(addMemberRequest).ConfigureAwait(false);
+                        await batchRequestContent.AddBatchRequestStepAsync(addMemberRequest).ConfigureAwait(false);
                     }
 
                     if (batchRequestContent.BatchRequestSteps.Any())
@@ -429,7 +429,7 @@ public static partial class GraphExtensions
 
                     var groupRequest = graphServiceClient.Groups.ToPostRequestInformation(groupRequestBody.ToGroup());
 
-                    var groupRequestId = await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
+                    await batchRequestContent.AddBatchRequestStepAsync(groupRequest).ConfigureAwait(false);
                 }
 
                 if (batchRequestContent.BatchRequestSteps.Any())

@@ -222,8 +222,6 @@ public static partial class GraphExtensions
         ArgumentNullException.ThrowIfNull(graphServiceBetaClient);
         ArgumentNullException.ThrowIfNull(location);
 
-        List<RoleAssignment> roleAssignments = [];
-
         try
         {
             // An empty or null assignment ID is logged and nothing is changed.

@@ -216,7 +216,7 @@ namespace DorneNo.Common
             {
                 // Makes sure the target folder exists in the signed-in user's drive. Folder errors
                 // are logged here rather than thrown.
-                DriveItem? folder = await graphServiceClient.OneDriveCreateFolderPath(folderPath, cancellationToken).ConfigureAwait(false);
+                await graphServiceClient.OneDriveCreateFolderPath(folderPath, cancellationToken).ConfigureAwait(false);
             }
             catch (ODataError ex)
             {
@@ -303,7 +303,7 @@ namespace DorneNo.Common
                                 {
                                     Microsoft.Graph.Drives.Item.Items.Item.Children.ChildrenRequestBuilder childrenClient = graphServiceClient.Drives[userDriveId].Items[parentFolder.Id].Children;
 
-                                    DriveItem? newSubFolder = await childrenClient.PostAsync(new DriveItem
+                                    await childrenClient.PostAsync(new DriveItem
                                     {
                                         Name = component,
                                         Folder = new Folder { },

@@ -99,7 +99,7 @@ public static partial class GraphExtensions
             {
                 // Only a value that parses as a GUID is used as a direct key. Anything else must
                 // pass the email check or nothing is requested.
-                if (Guid.TryParse(userId, out var objectId))
+                if (Guid.TryParse(userId, out _))
                 {
                     user = await graphServiceClient.Users[userId]
                                 .GetAsync(default, cancellationToken)

@@ -34,8 +34,6 @@ public class LocationDynamicGroupMapping
         {
             ShortCode = location.ShortCode.Trim().ToUpper(CultureInfo.CurrentCulture);
 
-            var shortCodeMatchExpression = string.Empty;
-
             var siteNamePattern = string.Empty;
             // The numeric site pattern is used only when the site URL contains "ldcsb", in any
             // case.

@@ -218,7 +218,7 @@ namespace DorneNo.Common.Services
                     // Each group is atomic on its own, but the groups are not atomic together. If
                     // a later group fails, the earlier groups stay committed and the method
                     // returns false.
-                    var response = await tableClient.SubmitTransactionAsync(batchActions, cancellationToken).ConfigureAwait(false);
+                    await tableClient.SubmitTransactionAsync(batchActions, cancellationToken).ConfigureAwait(false);
                     // The count is taken from the caller's enumerable again for every batch, so a
                     // lazily built sequence is re-enumerated once per batch.
                     this.logger.LogInformationMessage($"Submitted {batch.Count()} rows to update of {appList.Count()}");

@@ -72,8 +72,6 @@ namespace DorneNo.Common.Services
 
 				TableClient tableClient = tableServiceClient.GetTableClient(DEVICE_GROUPS_TABLE_NAME);
 
-				List<string> rowKeysToSkip = new List<string>();
-
 				// Grouping by partition key is required because one transaction cannot span
 				// partitions.
 				List<IGrouping<string, DeviceGroupEntity>> deviceGroupsByPartitionKeyList = deviceGroupsToDelete.GroupBy(i => i.PartitionKey).ToList();
@@ -113,7 +111,7 @@ namespace DorneNo.Common.Services
 							if (tableTransactionActionBatch.Count != 0)
 							{
 								logger.LogInformationMessage($"Submitting batch of {deviceGroupsForPartitionKeyBatch.Count()} table rows to delete of total {deviceGroupsForPartitionKey.Count()} rows...");
-								var response = await tableClient.SubmitTransactionAsync(tableTransactionActionBatch, cancellationToken).ConfigureAwait(false);
+								await tableClient.SubmitTransactionAsync(tableTransactionActionBatch, cancellationToken).ConfigureAwait(false);
 							}
 						}
 						catch (TableTransactionFailedException ex)
@@ -145,8 +143,6 @@ namespace DorneNo.Common.Services
 							{
 								logger.LogErrorMessage(ex, ex.Message);
 							}
-
-							rowKeysToSkip.AddRange(deviceGroupsForPartitionKeyBatch.Select(i => i.RowKey));
 						}
 					}
 				}

@@ -277,7 +277,7 @@ public partial class AzureStorageService : IAzureStorageService
                             // The count logged is the whole set, including any duplicates that
                             // are saved separately after it.
                             logger.LogInformationMessage($"Submitting batch of {batch.Count()} table rows to update of total {groupedBatch.Count()} rows...");
-                            Response<IReadOnlyList<Response>> response = await tableClient.SubmitTransactionAsync(batchActions, cancellationToken).ConfigureAwait(false);
+                            await tableClient.SubmitTransactionAsync(batchActions, cancellationToken).ConfigureAwait(false);
                         }
                     }
                     catch (TableTransactionFailedException ex)

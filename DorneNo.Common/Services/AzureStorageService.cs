@@ -669,14 +669,14 @@ public partial class AzureStorageService : IAzureStorageService
                 var containerClient = blobServiceClient.GetBlobContainerClient(containerName);
                 // Any container missing at upload time is created with public blob read, including
                 // the default "downloads".
-                var containerInfo = await containerClient.CreateIfNotExistsAsync(PublicAccessType.Blob, cancellationToken: cancellationToken).ConfigureAwait(false);
+                await containerClient.CreateIfNotExistsAsync(PublicAccessType.Blob, cancellationToken: cancellationToken).ConfigureAwait(false);
                 var blobClient = containerClient.GetBlobClient(fileName);
 
                 using (var ms = new MemoryStream(fileData, false))
                 {
                     // This UploadAsync overload does not overwrite. An existing blob with the same
                     // name throws, which is logged, and the method returns an empty string.
-                    var uploadResult = await blobClient.UploadAsync(ms, cancellationToken).ConfigureAwait(false);
+                    await blobClient.UploadAsync(ms, cancellationToken).ConfigureAwait(false);
                     // The returned address carries no SAS. It is only readable anonymously because
                     // the container allows public blob access.
                     uploadedFileUrl = blobClient.Uri.ToString();
