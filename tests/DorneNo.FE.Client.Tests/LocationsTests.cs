@@ -1,4 +1,5 @@
 using Bunit;
+using DorneNo.Common.Entities;
 using DorneNo.FE.Client.ConfigTabs;
 using DorneNo.FE.Client.Pages.Components;
 using Microsoft.FluentUI.AspNetCore.Components;
@@ -12,7 +13,10 @@ public class LocationsTests : ClientTestContext
     public async Task Admin_adds_a_location_sees_it_listed_then_finds_and_edits_it_after_a_reload()
     {
         var name = "Bergen " + JobData.NewId();
+        Assert.True(await Storage.SaveLocationAsync(new LocationEntity("T" + JobData.NewId()[..5], "Listed " + JobData.NewId())));
         var (page, locations) = await this.OpenAsync<LocationsTab>("locations");
+        // The tab's own load replaces its list, so the new location is added only after that load has shown.
+        locations.WaitForState(() => locations.FindComponents<LocationItemConfig>().Count > 0, Wait);
         await AddLocationAsync(page, locations, name, "Save");
         page.WaitForAssertion(() => Assert.Contains("Location changes saved!", page.Markup), Wait);
         Assert.Equal("BGN", (await Storage.GetLocationsAsync()).Single(l => l.DisplayName == name).ShortCode);
