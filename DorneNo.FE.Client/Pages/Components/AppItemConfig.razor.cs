@@ -12,6 +12,7 @@ using DorneNo.Common;
 using DorneNo.Common.Entities;
 using DorneNo.FE.Client.Models;
 using DorneNo.FE.Shared.Dto;
+using Lumagate.StringHelpers;
 
 namespace DorneNo.FE.Client.Pages.Components
 {
@@ -126,14 +127,7 @@ namespace DorneNo.FE.Client.Pages.Components
                     // The entity returned by the server replaces the local copy, so any
                     // server-side changes appear after a save; an empty or null body keeps the
                     // local edits.
-                    AppEntity? appEntity = null;
-                    try
-                    {
-                        appEntity = await response.Content.ReadFromJsonAsync<AppEntity?>().ConfigureAwait(false);
-                    }
-                    catch (System.Text.Json.JsonException)
-                    {
-                    }
+                    var appEntity = (await response.Content.ReadAsStringAsync().ConfigureAwait(false)).SafeDeserialize<AppEntity>();
 
                     if (appEntity != null)
                     {

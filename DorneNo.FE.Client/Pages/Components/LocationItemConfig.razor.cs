@@ -12,6 +12,7 @@ using DorneNo.Common;
 using DorneNo.Common.Entities;
 using DorneNo.FE.Client.Models;
 using DorneNo.FE.Shared.Dto;
+using Lumagate.StringHelpers;
 using System.Linq.Expressions;
 using System.Net.Http.Json;
 
@@ -88,14 +89,7 @@ public class LocationItemConfig : ClientComponentBase
             var result = await AuthenticatedHostClient.PatchAsJsonAsync("locations", LocationItem).ConfigureAwait(false);
             if (result.IsSuccessStatusCode)
             {
-                LocationEntity? returnData = null;
-                try
-                {
-                    returnData = await result.Content.ReadFromJsonAsync<LocationEntity>().ConfigureAwait(false);
-                }
-                catch (System.Text.Json.JsonException)
-                {
-                }
+                var returnData = (await result.Content.ReadAsStringAsync().ConfigureAwait(false)).SafeDeserialize<LocationEntity>();
                 // Swap in the server's copy so the card shows what was stored. An empty or null
                 // body keeps the local edits on screen instead.
                 if (returnData is not null)
