@@ -1,6 +1,7 @@
 using Bunit;
 using DorneNo.Common.Entities;
 using DorneNo.FE.Client.Pages;
+using DorneNo.FE.Client.Pages.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -65,5 +66,18 @@ public class HistoryTests() : ClientTestContext(Teacher)
         Assert.Contains(device.DisplayName, home.Markup);
         Assert.Contains("You asked to deploy 2 apps to 1 device(s).", home.Markup);
         Assert.Equal(!onDevice, home.Markup.Contains("Tom Teacher"));
+    }
+
+    [Fact]
+    public async Task A_request_the_host_refuses_leaves_the_detail_to_the_next_one()
+    {
+        var (refused, _) = await JobData.RequestAsync("someone-else");
+        var (own, device) = await JobData.RequestAsync(User!.Oid);
+
+        var detail = Render<DeployRequestDetail>(p => p.Add(d => d.SelectedRequest, refused));
+        detail.WaitForAssertion(() => Assert.Contains($"GET /deployrequests/{refused.RowKey}", Sent), Wait);
+        detail.Render(p => p.Add(d => d.SelectedRequest, own));
+
+        detail.WaitForAssertion(() => Assert.Contains(device.SerialNumber, detail.Markup), Wait);
     }
 }

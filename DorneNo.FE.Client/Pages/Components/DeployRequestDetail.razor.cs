@@ -48,11 +48,10 @@ public partial class DeployRequestDetail : ClientComponentBase
                 var hasToken = tokenResult.TryGetToken(out var token);
                 if (hasToken && AuthenticatedHostClient != null)
                 {
-                    // Exceptions from this fetch are not caught by the try below and propagate to
-                    // the caller.
-                    deployRequestDto = await AuthenticatedHostClient.GetFromJsonAsync<DeployRequestDto>($"deployrequests/{SelectedRequest.RowKey}").ConfigureAwait(false);
                     try
                     {
+                        // A failed fetch is caught below and logged, and the detail keeps what it showed.
+                        deployRequestDto = await AuthenticatedHostClient.GetFromJsonAsync<DeployRequestDto>($"deployrequests/{SelectedRequest.RowKey}").ConfigureAwait(false);
                         StatusString = deployRequestDto?.RequestItem?.GetLocalizedStatus(CommonSharedResourceLocalizer);
                         // Any action that does not start with "install" (ignoring case) gets the
                         // remove wording. A null or empty action gets the install wording.
@@ -96,10 +95,9 @@ public partial class DeployRequestDetail : ClientComponentBase
                 {
                     // The device serial lets the backend look up the request without a user token.
                     // A null State sends an empty sn value.
-                    deployRequestDto = await AnonymousHostClient.GetFromJsonAsync<DeployRequestDto>($"deployrequests/{SelectedRequest.RowKey}?sn={State?.CurrentDeviceSerial}").ConfigureAwait(false);
-        
                     try
                     {
+                        deployRequestDto = await AnonymousHostClient.GetFromJsonAsync<DeployRequestDto>($"deployrequests/{SelectedRequest.RowKey}?sn={State?.CurrentDeviceSerial}").ConfigureAwait(false);
                         StatusString = deployRequestDto?.RequestItem?.GetLocalizedStatus(CommonSharedResourceLocalizer);
                         if (!string.IsNullOrEmpty(SelectedRequest?.Action) && !SelectedRequest.Action.StartsWith("install", StringComparison.OrdinalIgnoreCase))
                         {
