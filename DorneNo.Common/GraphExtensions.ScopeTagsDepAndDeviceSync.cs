@@ -148,10 +148,9 @@ namespace DorneNo.Common
                         tagIds = device.RoleScopeTagIds.ToList();
                     }
 
-                    // Tags are compared case-insensitively under the current culture; when the
-                    // device already holds the tag in any casing, nothing is patched and the other
-                    // tags stay as they are.
-                    if (!tagIds.Select(i => i.ToLower(CultureInfo.CurrentCulture)).Contains(scopeTagId.ToLower(CultureInfo.CurrentCulture)))
+                    // Tags are compared case-insensitively under the current culture; only when the
+                    // tag, in any casing, is already the device's only tag is nothing patched.
+                    if (tagIds.Count != 1 || !tagIds.Select(i => i.ToLower(CultureInfo.CurrentCulture)).Contains(scopeTagId.ToLower(CultureInfo.CurrentCulture)))
                     {
                         // Clearing before the add is what makes this a replace: the patch sends
                         // only the new tag, so every tag the device held before is dropped.

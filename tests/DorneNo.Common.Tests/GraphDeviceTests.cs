@@ -77,6 +77,8 @@ public class GraphDeviceTests(GraphFixture fx)
         await fx.Beta.AddBetaDeviceScopeTagAsync(Md(4), "1");
         Assert.Equal("[\"2\"]", Managed(3, "roleScopeTagIds"));
         Assert.Equal("[\"0\",\"1\",\"2\"]", Managed(4, "roleScopeTagIds"));
+        await fx.Beta.ReplaceBetaDeviceScopeTagAsync(Md(4), "1");
+        Assert.Equal("[\"1\"]", Managed(4, "roleScopeTagIds"));
     }
 
     [Fact]
